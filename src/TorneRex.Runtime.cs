@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TorneRex.Data;
 using TorneRex.Input;
+using TorneRex.Sim;
 
 // Auto-built main menu. One canvas holding every screen.
 
@@ -138,7 +139,7 @@ namespace TorneRex.Presentation
 
             // One entry point into a match: PLAY opens a quickmatch/wager/practice chooser.
             UIKit.NavButton(navCol, "play", "PLAY", "Quickmatch · Wager · Practice",
-                () => { AudioKit.Click(); if (_pPlayChoose != null) _pPlayChoose.SetActive(true); }, big: true, height: 100);
+                () => { AudioKit.Click(); if (_pPlayChoose != null) _pPlayChoose.SetActive(true); }, primary: true, height: 100);
             UIKit.NavButton(navCol, "collection", "COLLECTION", "Manage your pogs", () => Show(Screen.Collection));
             UIKit.NavButton(navCol, "shop", "SHOP", "Spend coins on packs", () => Show(Screen.Shop));
             UIKit.NavButton(navCol, "deck", "DECK", "Pick what you bring", () => Show(Screen.Deck));
@@ -518,8 +519,8 @@ namespace TorneRex.Presentation
             _deckCount = BannerLabel(_pDeck.transform, "", 22, Color.white, 64, 26);
             _deckStatus = BannerLabel(_pDeck.transform, "", 17, new Color(0.95f, 0.8f, 0.5f), 92, 22);
 
-            _deckCollContent = DeckCollectionColumn(_pDeck.transform, 0f, 0.5f, "COLLECTION — tap to add", top: 122, bottom: 156);
-            _deckGrid = DeckColumn(_pDeck.transform, 0.5f, 1f, "YOUR DECK — tap to remove", top: 122, bottom: 156);
+            _deckCollContent = DeckCollectionColumn(_pDeck.transform, 0f, 0.5f, "COLLECTION — tap to add", topInset: 122, bottomInset: 156);
+            _deckGrid = DeckColumn(_pDeck.transform, 0.5f, 1f, "YOUR DECK — tap to remove", topInset: 122, bottomInset: 156);
 
             // Slammer strip — tap to add/remove (up to 4); bottom strip
             var slamStrip = new GameObject("SlamStrip", typeof(RectTransform));
@@ -790,5 +791,60 @@ namespace TorneRex.Presentation
             _pBoot.AddComponent<CanvasGroup>();
         }
 
+        void ToggleRemember()
+        {
+            AuthSession.RememberMe = !AuthSession.RememberMe;
+            UpdateRememberLabel();
+        }
+
+        void UpdateRememberLabel()
+        {
+            var t = _rememberBtn != null ? _rememberBtn.GetComponentInChildren<Text>() : null;
+            if (t != null) t.text = (AuthSession.RememberMe ? "[x]" : "[  ]") + "  Remember me";
+        }
+
+        // Picks (or changes) the public name; the server adds the #tag.
+        System.Collections.IEnumerator DoSetUsername(InputField field, Text status, bool firstRun)
+        {
+            if (_settingBusy) yield break;
+            var name = field != null ? (field.text ?? "").Trim() : "";
+            if (name.Length < 3 || name.Length > 16 || !name.All(c => char.IsLetterOrDigit(c) || c == '_'))
+            {
+                if (status != null) status.text = "3–16 letters, digits, _";
+                yield break;
+            }
+            EnsureMenuClient();
+            _settingBusy = true;
+            if (status != null) status.text = "saving…";
+            UsernameResp r = null;
+            yield return _menuClient.SetUsername(name, x => r = x);
+            _settingBusy = false;
+            if (r == null || !string.IsNullOrEmpty(r.error))
+            {
+                if (status != null) status.text = string.IsNullOrEmpty(r?.message) ? "couldn't set name" : r.message;
+                AudioKit.Error();
+                yield break;
+            }
+            if (!string.IsNullOrEmpty(r.handle)) _myHandle = r.handle;
+            if (status != null) status.text = "you are now " + _myHandle;
+            AudioKit.Success();
+            UpdateMainWho();
+            if (firstRun) { Show(Screen.Main); MaybeFirstRunHowTo(); }
+        }
+
+        void LogOut()
+        {
+            AuthSession.Clear();
+            _myHandle = "";
+            _myId = "";
+            if (_menuClient != null) _menuClient.CloseSocialChannel();
+            _friendsData = null;
+            UpdateFriendsBadge();
+            LeaveMatch();
+            Show(Screen.Login);
+            if (_authStatus != null) _authStatus.text = "";
+        }
+
+        void Quit() => Application.Quit();
     }
 }

@@ -260,7 +260,7 @@ namespace TorneRex.Presentation
                                 {
                                     OpenBuy(cap, co);
                                 }
-                            }, interactable: true, dim: false, text2);
+                            }, true, false, text2);
                             continue;
                         }
                         RectTransform parent2 = Row(_marketContent, 50f);
@@ -485,7 +485,7 @@ namespace TorneRex.Presentation
                 if (defs.Count != 0)
                 {
                     UIKit.SectionHeader(host, header);
-                    RectTransform parent = UIKit.GridSection(host);
+                    RectTransform parent = UIKit.GridSection(host, new Vector2(118f, 150f), new Vector2(10f, 10f));
                     foreach (PogDefData it in defs)
                     {
                         tile(parent, it);

@@ -459,7 +459,7 @@ namespace TorneRex.Sim
             if (_board == null)
             {
                 _board = new GameObject("OnlineBoard").AddComponent<BoardView>();
-                _board.Configure(playbackCenter);
+                _board.Configure(playbackCenter, 0f, 0f);
                 new GameObject("StonePlatform").AddComponent<PlatformView>().Place(playbackCenter, playbackCenter.y);
             }
             return _board;

@@ -10,6 +10,17 @@ namespace TorneRex.Presentation
 {
     public sealed partial class MenuUI : MonoBehaviour
     {
+        /// <summary>A collection tile whose render waits until it scrolls near the viewport.</summary>
+        sealed class LazyTile
+        {
+            public RectTransform Rect;
+            public PogDefData Def;
+            public UIKit.Tile Tile;
+            public bool Owned;
+            public float LastSeen;
+            public RenderTexture RT;    // pooled; null while off-screen
+        }
+
         void MakeTierNode(TierData t, float x, bool above)
         {
             float frameY = (above ? 1f : -1f) * 152f;
@@ -134,7 +145,7 @@ namespace TorneRex.Presentation
                 tile.Bg.sprite = backdrop; tile.Bg.type = Image.Type.Simple; tile.Bg.preserveAspect = false;
                 tile.Bg.color = owned ? Color.white : new Color(0.52f, 0.52f, 0.58f, 1f);
             }
-            var inset = new Vector2(0.055f, 0.148f), inset2 = new Vector2(0.945f, 0.924f);
+            Vector2 inset = new Vector2(0.055f, 0.148f), inset2 = new Vector2(0.945f, 0.924f);
             if (tile.Render3D != null)
             {
                 var pr = (RectTransform)tile.Render3D.transform;

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using TorneRex.Data;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using TorneRex.Sim;
@@ -413,6 +415,28 @@ namespace TorneRex.Presentation
                 err => { _authStatus.text = err; SetAuthBusy(false); });
         }
 
+        // POSTs a JSON body to the sign-in service on the server the player set. ok gets the
+        // parsed answer (a sign-up awaiting email confirmation has no token); fail gets the
+        // service's error text, or the transport error when it couldn't be reached.
+        IEnumerator SupaPost(string path, string body, Action<SupaAuthResp> ok, Action<string> fail)
+        {
+            using (var req = new UnityWebRequest(GameSettings.ServerUrl + path, "POST"))
+            {
+                req.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(body ?? ""));
+                req.downloadHandler = new DownloadHandlerBuffer();
+                req.SetRequestHeader("Content-Type", "application/json");
+                yield return req.SendWebRequest();
+                SupaAuthResp r = null;
+                try { r = JsonUtility.FromJson<SupaAuthResp>(req.downloadHandler.text); } catch { }
+                if (req.result == UnityWebRequest.Result.Success) { ok?.Invoke(r ?? new SupaAuthResp()); yield break; }
+                string err = r == null ? null
+                    : !string.IsNullOrEmpty(r.error_description) ? r.error_description
+                    : !string.IsNullOrEmpty(r.msg) ? r.msg : r.error;
+                if (string.IsNullOrEmpty(err)) err = string.IsNullOrEmpty(req.error) ? "couldn't reach the sign-in server" : req.error;
+                fail?.Invoke(err);
+            }
+        }
+
         void OnAuthOk(SupaAuthResp r)
         {
             if (string.IsNullOrEmpty(r.access_token)) { _authStatus.text = "registered — check your email (including spam) to confirm, then log in"; SetAuthBusy(false); return; }
@@ -449,6 +473,11 @@ namespace TorneRex.Presentation
                 if (_usernameStatus != null) _usernameStatus.text = "pick a name to start playing";
             }
             else { UpdateMainWho(); Show(Screen.Main); MaybeFirstRunHowTo(); }
+        }
+
+        void UpdateMainWho()
+        {
+            if (_mainWho != null) _mainWho.text = !string.IsNullOrEmpty(_myHandle) ? _myHandle : (AuthSession.Email ?? "");
         }
 
         void MaybeFirstRunHowTo()

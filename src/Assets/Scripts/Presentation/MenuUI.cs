@@ -192,6 +192,43 @@ namespace TorneRex.Presentation
         private GameObject _loadingGo;
         private Coroutine _loadingCo;
         private List<string> _deck;
+        private int _level = 1;
+        private long _xpToNext;
+        private string _myHandle = "", _myId = "";
+        private string _chatFriendId = "", _chatFriendHandle = "";
+        private string _collSearchText = "", _deckSearchText = "", _marketSearchText = "", _clSearchText = "";
+        private Dictionary<string, int> _owned = new Dictionary<string, int>();            // pog def id -> copies owned
+        private Dictionary<string, int> _ownedSlammers = new Dictionary<string, int>();    // slammer id -> copies owned
+        private List<string> _deckSlammers = new List<string>();
+        private int _deckMax = 20, _deckSlammerMax = 4;
+        private readonly Dictionary<string, UIKit.Tile> _deckSlammerTiles = new Dictionary<string, UIKit.Tile>();
+        private readonly List<RenderTexture> _tileRTs = new List<RenderTexture>();          // per-tile RTs, released on rebuild
+        private readonly List<LazyTile> _lazyTiles = new List<LazyTile>();
+        private readonly Stack<RenderTexture> _rtPool = new Stack<RenderTexture>();         // free lazy-tile RTs
+        private readonly Dictionary<string, RenderTexture> _pogRT = new Dictionary<string, RenderTexture>();   // pog id -> shared RT
+        private Quaternion _inspectRot = Quaternion.identity, _heroRot = Quaternion.identity;
+        private string _invitePromptId = "", _inviteSendTo = "", _inviteSendHandle = "";
+        private QuestData[] _quests = System.Array.Empty<QuestData>();
+        private NewsItem[] _newsItems = System.Array.Empty<NewsItem>();
+        private TierData[] _tiers = System.Array.Empty<TierData>();
+        private PackEntry[] _packs = System.Array.Empty<PackEntry>();
+        private readonly List<(string defId, int price)> _offerDraft = new List<(string defId, int price)>();
+        private readonly List<string> _wantDraft = new List<string>();
+        private readonly List<string> _buyPicks = new List<string>();
+        private string[] _buyWish = System.Array.Empty<string>();
+        private readonly List<string> _tradeMyDraft = new List<string>();
+        private long _resultCoinDelta = -1;                  // coins the last match earned (-1 = not known yet)
+        private readonly Dictionary<string, int> _commitQty = new Dictionary<string, int>();      // def id -> copies fielded
+        private readonly Dictionary<string, Text> _commitQtyLabels = new Dictionary<string, Text>();
+        private readonly List<string> _practiceLogLines = new List<string>();
+        private readonly List<string> _chatLines = new List<string>();
+        private readonly List<(Button btn, string id)> _hudSlammerBtns = new List<(Button btn, string id)>();
+        private int _commitCasualN = 3;
+        private int _clockAnchorTurn = -1, _clockAnchorSec = -1;
+        private int _commitClockAnchorRound = -1;
+        private int _commitBuiltRound = -1;
+        private int _bannerRound = -1;
+        private string _hudSelectedSlammer = "standard";
 
         private int DeckCount(string def) { int n = 0; foreach (var c in _deck) if (c == def) n++; return n; }
 

@@ -6,6 +6,7 @@ using TorneRex.Core;
 using TorneRex.Data;
 using UnityEngine;
 using UnityEngine.Networking;
+using Debug = UnityEngine.Debug;
 
 namespace TorneRex.Sim
 {
@@ -297,7 +298,7 @@ namespace TorneRex.Sim
             };
             var comp = ResolveComposition(job);
             var slammer = _catalog.GetSlammer(job.slammerDefId);
-            var r = _sim.RunTurn(job.seed, spec, job.count, composition: comp, slammerDef: slammer);
+            var r = _sim.RunTurn(job.seed, spec, job.count, composition: comp, slammerOverride: slammer);
 
             if (logJobs)
                 Debug.Log($"[TorneRex][Worker] job {job.jobId.Substring(0, 8)} count={job.count} comp={(comp != null ? comp.Count : 0)} slammer={(slammer != null ? job.slammerDefId : "default")} -> won {r.wonCount} commits {r.commits} hash {r.finalHash:X8}");

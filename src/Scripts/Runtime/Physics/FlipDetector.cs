@@ -31,4 +31,28 @@ namespace TorneRex.Gameplay
             return new FlipDecision { commit = commit, flipScore = flipScore, threshold = threshold, flipAxis = flipAxis, omegaFlip = omega };
         }
     }
+
+    /// <summary>One step's accumulated contact on a pog, as <see cref="FlipDetector"/> reads it.</summary>
+    public struct FlipInput
+    {
+        public Vector3 impulse;
+        public Vector3 contactPoint;
+        public Vector3 worldCenterOfMass;
+        public Vector3 up;
+        public float mass;
+        public float radius;
+        public float baseStability;
+        public float comNorm;
+        public int coveringPogs;
+    }
+
+    /// <summary>The outcome of one flip evaluation.</summary>
+    public struct FlipDecision
+    {
+        public bool commit;
+        public float flipScore;
+        public float threshold;
+        public Vector3 flipAxis;
+        public float omegaFlip;
+    }
 }

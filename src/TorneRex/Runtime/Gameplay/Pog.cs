@@ -105,6 +105,27 @@ namespace TorneRex.Gameplay
             ApplyFrontVisual();
         }
 
+        /// <summary>
+        /// Contact relay handler: adds the impact to this step's accumulators (net impulse vector, contact
+        /// point weighted by impulse magnitude) and lets the definition's modifiers react to it.
+        /// </summary>
+        private void OnImpact(ImpactEvent e)
+        {
+            var j = e.Impulse.magnitude;
+            _accImpulse += e.Impulse;
+            _accPointWeighted += e.Point * j;
+            _accImpulseSum += j;
+            _accCount++;
+
+            if (Definition.modifiers != null)
+            {
+                for (var i = 0; i < Definition.modifiers.Count; i++)
+                {
+                    Definition.modifiers[i]?.OnImpact(in e, _body);
+                }
+            }
+        }
+
         public void SimStep(int step)
         {
             if (_rightUntilStep >= 0)

@@ -12,6 +12,8 @@ namespace TorneRex.Presentation
     /// <summary>Main menu and HUD, built in code on a Screen Space Overlay canvas.</summary>
     public sealed partial class MenuUI : MonoBehaviour
     {
+        private enum Screen { Login, Main, Username, Settings, Lobby, Hud, Commit, RoundSummary, News, Results, Collection, Deck, Shop, Quests, Progression, Market, CreateListing }
+
         private void Show(Screen s)
         {
             // (re)arm the lobby wait-hint timer when Showing the lobby (entering a wager queue).

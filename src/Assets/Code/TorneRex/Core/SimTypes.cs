@@ -43,4 +43,12 @@ namespace TorneRex.Core
             timeoutSeconds = 4f,
         };
     }
+
+    /// <summary>Which face of a pog points up (Side = on edge, inside the dead zone).</summary>
+    public enum PogFaceState
+    {
+        FaceUp,
+        FaceDown,
+        Side,
+    }
 }

@@ -142,4 +142,17 @@ namespace TorneRex.Sim
         public int hz = 30;
         public List<BodyTrack> bodies = new List<BodyTrack>();
     }
+
+    public enum SlamEventKind { Launch, Impact, Flip, Settle }
+
+    /// <summary>One presentation cue: what happened, when (s from launch), how hard (0..1), to which body and
+    /// where (relative to the arena center).</summary>
+    public struct SlamEvent
+    {
+        public SlamEventKind kind;
+        public float time;
+        public float intensity;
+        public int body;
+        public Vector3 pos;
+    }
 }

@@ -26,5 +26,6 @@ namespace TorneRex.Sim
     [Serializable] public class SupaAuthResp { public string access_token, refresh_token; public SupaUser user; public string error_description, msg, error; }
     [Serializable] public class SupaUser { public string id, email; }
     [Serializable] public class SupaCred { public string email, password; }
+    [Serializable] public class SupaRecover { public string email; }
     [Serializable] public class SupaRefresh { public string refresh_token; }
 }

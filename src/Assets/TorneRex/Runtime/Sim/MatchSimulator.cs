@@ -42,7 +42,7 @@ namespace TorneRex.Sim
         /// without it both build the plain pool pile so "10 @ seed S" is byte-identical to
         /// <see cref="StackGenerator.Generate(GameConfig, IPhysicsWorld, int, Transform, Vector3, Material, Material, int)"/>.
         /// </summary>
-        public TurnResult RunTurn(int seed, ThrowSpec spec, int count, Vector3 center,
+        public TurnResult RunTurn(int seed, ThrowSpec spec, int count, Vector3 center = default,
             IReadOnlyList<PogDefinition> composition = null, SlammerDefinition slammerOverride = null)
         {
             bool composed = composition != null && composition.Count > 0;
@@ -67,7 +67,7 @@ namespace TorneRex.Sim
                     ? StackGenerator.Generate(_config, composition, world, seed, root, center, null, null)
                     : StackGenerator.Generate(_config, world, seed, root, center, null, null, count);
                 var slammerDef = slammerOverride != null ? slammerOverride : _config.slammer;
-                slammer = Slammer.Create(slammerDef, world, root);
+                slammer = Slammer.Create(slammerDef, world, root, null);
                 Vector3 launchVel = ThrowMath.ResolveLaunchVelocity(spec, _config.throwTuning);
                 slammer.ResetTo(spec.launchPoint, ThrowMath.LaunchRotation(spec));
                 slammer.Launch(launchVel, ThrowMath.ComputeSpin(spec, launchVel, _config.spinTuning, slammerDef));
@@ -200,5 +200,18 @@ namespace TorneRex.Sim
 
         private static int Q(float f) => Mathf.RoundToInt(f * 1000f);
         private static uint Mix(uint h, int v) { unchecked { h ^= (uint)v; h *= 16777619u; } return h; }
+    }
+
+    /// <summary>The outcome of one simulated turn: who ended face-down, the flip commits, the settle step
+    /// count, a hash of the final poses and the 30 Hz recording.</summary>
+    public sealed class TurnResult
+    {
+        public int totalPogs;
+        public int wonCount;
+        public int commits;
+        public int settleSteps;
+        public uint finalHash;
+        public List<int> wonIndices;
+        public SlamRecording recording;
     }
 }

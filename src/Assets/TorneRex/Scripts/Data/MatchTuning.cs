@@ -11,4 +11,10 @@ namespace TorneRex.Data
         [Min(1), Tooltip("Used only when endMode == FixedTurns.")]
         public int fixedTurnsPerPlayer = 3;
     }
+
+    /// <summary>How a match ends.</summary>
+    public enum MatchEndMode
+    {
+        FixedTurns,
+    }
 }

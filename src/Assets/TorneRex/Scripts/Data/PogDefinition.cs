@@ -92,4 +92,15 @@ namespace TorneRex.Data
             };
         }
     }
+
+    /// <summary>Cosmetic rarity tier, lowest first.</summary>
+    public enum PogRarity
+    {
+        Common,
+        Uncommon,
+        Rare,
+        Epic,
+        Legendary,
+        Exotic,
+    }
 }

@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using TorneRex.Net;
-using TorneRex.Shared;
 using TorneRex.Sim;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -158,21 +156,21 @@ namespace TorneRex.Presentation
         IEnumerator DoRespond(string id, bool accept)
         {
             if (_menuClient == null) yield break;
-            yield return _menuClient.RespondFriend(id, accept);
+            yield return _menuClient.RespondFriend(id, accept, null);
             yield return RefreshFriendsState();
         }
 
         IEnumerator DoRemoveFriend(string id)
         {
             if (_menuClient == null) yield break;
-            yield return _menuClient.RemoveFriend(id);
+            yield return _menuClient.RemoveFriend(id, null);
             yield return RefreshFriendsState();
         }
 
         IEnumerator DoDeclineInvite(string id)
         {
             if (_menuClient == null) yield break;
-            yield return _menuClient.DeclineInvite(id);
+            yield return _menuClient.DeclineInvite(id, null);
             yield return RefreshFriendsState();
         }
 
@@ -264,15 +262,15 @@ namespace TorneRex.Presentation
         // ---------------- Fullscreen toggle ----------------
         void ToggleFullscreen()
         {
-            bool go = !Screen.fullScreen;
+            bool go = !UnityEngine.Screen.fullScreen;
             if (go)
             {
-                var res = Screen.currentResolution;
-                Screen.SetResolution(res.width, res.height, FullScreenMode.FullScreenWindow);
+                var res = UnityEngine.Screen.currentResolution;
+                UnityEngine.Screen.SetResolution(res.width, res.height, FullScreenMode.FullScreenWindow);
             }
             else
             {
-                Screen.SetResolution(1280, 720, FullScreenMode.Windowed);
+                UnityEngine.Screen.SetResolution(1280, 720, FullScreenMode.Windowed);
             }
             // Update label
             if (_fullscreenBtn != null)
@@ -286,7 +284,7 @@ namespace TorneRex.Presentation
         {
             if (_fullscreenBtn == null) return;
             var t = _fullscreenBtn.GetComponentInChildren<Text>();
-            if (t != null) t.text = Screen.fullScreen ? "FULLSCREEN: ON" : "FULLSCREEN: OFF";
+            if (t != null) t.text = UnityEngine.Screen.fullScreen ? "FULLSCREEN: ON" : "FULLSCREEN: OFF";
         }
 
         // ---------------- Invis toggle ----------------

@@ -100,7 +100,7 @@ namespace TorneRex.Presentation
             var slammers = (_catalogData?.slammers ?? Array.Empty<SlammerDefData>())
                 .Where(s => _ownedSlammers.TryGetValue(s.id, out int c) && c > 0).ToList();
             foreach (var s in slammers)
-                MakeSlammerTile(_deckSlammerStrip, s, selected: true);
+                MakeSlammerTile(_deckSlammerStrip, s, selectable: true);
 
             BuildDeckCollection();
 
@@ -144,7 +144,7 @@ namespace TorneRex.Presentation
                 tile.Render3D.color = full ? new Color(0.34f, 0.34f, 0.4f, 1f) : Color.white;
             tile.SetCount(left);
             tile.SetDim(full);
-            ApplyRarityFrame(tile, d.rarity, owned: !full);
+            ApplyRarityFrame(tile, d.rarity, owned: !full, withLabel: true);
         }
 
         /// <summary>A pog currently IN the deck: shows the actual pog, tap to remove —
