@@ -212,7 +212,7 @@ namespace UnityEngine.StandIn
             var list = new List<RigidBodyShape>();
             foreach (var (c, s) in b.shapes) { list.Add(s); c.owner = b; }
             if (list.Count > 0) j.AddShapes(list, MassInertiaUpdateMode.Preserve);
-            foreach (var (c, s) in b.shapes) w.ShapeColliders[s.ShapeId] = c;
+            foreach (var (c, s) in b.shapes) { w.ShapeColliders[s.ShapeId] = c; w.Shapes[s.ShapeId] = s; }
             j.BeginCollide += w.OnBeginCollide;
             j.DeactivationTime = TimeSpan.FromSeconds(0.5);
 
@@ -318,6 +318,7 @@ namespace UnityEngine.StandIn
             foreach (var (c, s) in shapes)
             {
                 world.ShapeColliders.Remove(s.ShapeId);
+                world.Shapes.Remove(s.ShapeId);
                 if (c.owner == this) c.owner = null;
             }
             if (!world.J.IsDisposed) world.J.Remove(j);
@@ -333,6 +334,8 @@ namespace UnityEngine.StandIn
         public readonly World J = new World();
         public readonly List<PhysBody> Bodies = new List<PhysBody>();
         public readonly Dictionary<ulong, Collider> ShapeColliders = new Dictionary<ulong, Collider>();
+        public readonly Dictionary<ulong, RigidBodyShape> Shapes = new Dictionary<ulong, RigidBodyShape>();
+        readonly Dictionary<long, (ulong, ulong)> _pairShapes = new Dictionary<long, (ulong, ulong)>();
         HashSet<long> _touching = new HashSet<long>(), _touchingNext = new HashSet<long>();
         readonly List<(Collider, Collider, ArbiterKey, Collision, Collision)> _entered = new List<(Collider, Collider, ArbiterKey, Collision, Collision)>();
         readonly Dictionary<ArbiterKey, float> _impulses = new Dictionary<ArbiterKey, float>();
@@ -454,6 +457,7 @@ namespace UnityEngine.StandIn
                         if ((valid & (1u << i)) != 0) minSep = Math.Min(minSep, Separation(a, Contact(ref cd, i)));
                     if (minSep > ContactOffset && impulse <= 0f) continue;
                     _touchingNext.Add(key);
+                    _pairShapes[key] = (cd.Key.Key1, cd.Key.Key2);
                     if (_touching.Contains(key)) { cd.Restitution = 0f; continue; }
                     _entered.Add((c1, c2, cd.Key, MakeCollision(a, ref cd, c1, c2, false), MakeCollision(a, ref cd, c2, c1, true)));
                 }
@@ -462,6 +466,13 @@ namespace UnityEngine.StandIn
 
         void DeliverCollisions()
         {
+            // Like Unity's contact offset: a pair whose contacts broke but that is still within ContactOffset stays in touch.
+            foreach (var key in _touching)
+            {
+                if (_touchingNext.Contains(key) || !_pairShapes.TryGetValue(key, out var ids)) continue;
+                if (Shapes.TryGetValue(ids.Item1, out var s1) && Shapes.TryGetValue(ids.Item2, out var s2) && Near(s1, s2)) _touchingNext.Add(key);
+            }
+            foreach (var key in _touching) if (!_touchingNext.Contains(key)) _pairShapes.Remove(key);
             (_touching, _touchingNext) = (_touchingNext, _touching);
             _touchingNext.Clear();
             if (_entered.Count == 0) return;
@@ -475,6 +486,15 @@ namespace UnityEngine.StandIn
                 Send(c1, col1);
                 Send(c2, col2);
             }
+        }
+
+        static bool Near(RigidBodyShape s1, RigidBodyShape s2)
+        {
+            RigidBody b1 = s1.RigidBody, b2 = s2.RigidBody;
+            if (b1 == null || b2 == null) return false;
+            JQuaternion o1 = b1.Orientation, o2 = b2.Orientation;
+            JVector p1 = b1.Position, p2 = b2.Position;
+            return !NarrowPhase.Distance(in s1, in s2, in o1, in o2, in p1, in p2, out _, out _, out _, out float d) || d <= ContactOffset;
         }
 
         static ref ContactData.Contact Contact(ref ContactData cd, int i)
