@@ -464,6 +464,7 @@ namespace TorneRex.Presentation
         {
             HashSet<string> shown = new HashSet<string>();
             int count = 0;
+            if (!string.IsNullOrEmpty(search)) { Func<PogDefData, bool> inc = include; include = x => inc(x) && (x.displayName ?? "").IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0; }
             SetData[] array = _catalogData.sets ?? Array.Empty<SetData>();
             foreach (SetData set in array)
             {

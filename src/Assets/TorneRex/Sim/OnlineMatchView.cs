@@ -199,7 +199,7 @@ namespace TorneRex.Sim
                 client.useBuiltinPlayback = false;                         // we play ourselves
                 client.RecordingReady += OnRecordingReady;
             }
-            if (practiceMode) { _sim = new MatchSimulator(config); _practiceCount = config.stackTuning != null ? config.stackTuning.count : 12; _practiceSeed = Random.Range(1, int.MaxValue); }
+            if (practiceMode) { _sim = new MatchSimulator(config); if (_practiceCount <= 0) _practiceCount = config.stackTuning != null ? config.stackTuning.count : 12; _practiceSeed = Random.Range(1, int.MaxValue); }
         }
 
         private void OnDestroy()

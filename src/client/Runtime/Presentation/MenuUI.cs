@@ -36,8 +36,8 @@ namespace TorneRex.Presentation
             }
             _pMain.SetActive(s == Screen.Main);
             if (_pUsername) _pUsername.SetActive(s == Screen.Username);
-            if (s == Screen.Settings) { UpdateInvisibleLabel(); UpdateFullscreenLabel(); }
             _pSettings.SetActive(s == Screen.Settings);
+            if (s == Screen.Settings) { UpdateInvisibleLabel(); UpdateFullscreenLabel(); }
             _pLobby.SetActive(s == Screen.Lobby);
             _pHud.SetActive(s == Screen.Hud);
             if (_pCommit) _pCommit.SetActive(s == Screen.Commit);

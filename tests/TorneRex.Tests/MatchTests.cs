@@ -1,0 +1,266 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using TorneRex.Server;
+using TorneRex.Sim;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace TorneRex.Tests
+{
+    /// <summary>Online matches: the client (MenuUI) against a second player speaking the server's paths, the stand-in
+    /// and (where a throw runs) a WorkerClient in the same scene.</summary>
+    public class MatchTests : EngineTest, IDisposable
+    {
+        static readonly HttpClient Http = new HttpClient();
+        readonly WebApplication _app;
+        readonly State _st;
+        readonly string _url;
+
+        public MatchTests()
+        {
+            _app = ServerHost.Build(Array.Empty<string>(), "http://127.0.0.1:0");
+            _app.StartAsync().GetAwaiter().GetResult();
+            _url = _app.Urls.First().TrimEnd('/');
+            _st = _app.Services.GetRequiredService<State>();
+        }
+
+        public new void Dispose() { base.Dispose(); _app.StopAsync().GetAwaiter().GetResult(); }
+
+        /// <summary>The other player: an account that calls the paths itself.</summary>
+        sealed class Opp
+        {
+            public string Token, Id, Handle;
+            readonly string _url;
+            public Opp(string url, string name, string token = null)
+            {
+                _url = url;
+                Token = token;
+                if (token != null) return;
+                Token = JsonUtility.FromJson<SupaAuthResp>(Call(HttpMethod.Post, "/auth/v1/signup", $"{{\"email\":\"{name}@x.com\",\"password\":\"secret1\"}}")).access_token;
+                Call(HttpMethod.Post, "/username", $"{{\"username\":\"{name}\"}}");
+                var me = JsonUtility.FromJson<MeResp>(Call(HttpMethod.Get, "/me"));
+                Id = me.accountId; Handle = me.handle;
+            }
+            public Task<HttpResponseMessage> Start(HttpMethod m, string path, string body = null)
+            {
+                var req = new HttpRequestMessage(m, _url + path);
+                if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
+                if (Token != null) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token);
+                return Http.SendAsync(req);
+            }
+            public string Call(HttpMethod m, string path, string body = null) => Start(m, path, body).Result.Content.ReadAsStringAsync().Result;
+            public StateResp StateOf(string match) => JsonUtility.FromJson<StateResp>(Call(HttpMethod.Get, $"/matches/{match}/state"));
+        }
+
+        static string Screen()
+        {
+            var w = new StringWriter();
+            var old = DeviceConsole.Output;
+            DeviceConsole.Output = w;
+            try { DeviceConsole.Execute("screen"); } finally { DeviceConsole.Output = old; }
+            return w.ToString();
+        }
+
+        static void Do(string command) { DeviceConsole.Execute(command); Engine.Frame(1f / 60f); }
+        static bool Wait(Func<bool> done, int frames = 4000) => RunUntil(() => { Thread.Sleep(1); return done(); }, frames);
+        static void WaitFor(string text) => Assert.True(Wait(() => Screen().Contains(text)), $"never showed \"{text}\":\n{Screen()}");
+        static OnlineClient Client => GameObject.Find("TorneRex_OnlineClient")?.GetComponent<OnlineClient>();
+
+        /// <summary>The client as the start builds it, registered and named, on the main menu.</summary>
+        Account SignIn()
+        {
+            PlayerPrefs.SetString("tornerex.serverUrl", _url);
+            Assert.True(Player.Build("menu"));
+            WaitFor("[REGISTER]");
+            Do("type Email = me@x.com"); Do("type Password = secret1"); Do("click REGISTER");
+            WaitFor("CHOOSE A USERNAME");
+            Do("type 3–16 = Ace"); Do("click CONFIRM");
+            WaitFor("[PLAY");
+            if (Screen().Contains("[GOT IT]")) Do("click GOT IT");
+            lock (_st.Gate) return _st.FindByEmail("me@x.com");
+        }
+
+        void AddWorker() => new GameObject("Worker").AddComponent<WorkerClient>().serverUrl = _url;
+
+        /// <summary>Queues the client for a quick match, pairs the other player with it and has both field pogs.</summary>
+        (Opp opp, string match) QuickMatchToHud()
+        {
+            Do("click PLAY"); Do("click QUICKMATCH");
+            WaitFor("searching for a match…");
+            Assert.True(Wait(() => Client?.MatchId != null), "never queued");
+            var opp = new Opp(_url, "Rival");
+            var q = JsonUtility.FromJson<QuickResp>(opp.Call(HttpMethod.Post, "/quickmatch?stake=4"));
+            Assert.Equal(("B", "COMMIT"), (q.role, q.status));
+            WaitFor("[FIELD 3 POGS]");
+            Assert.Contains("Rival#2 is picking…", Screen());
+            opp.Call(HttpMethod.Post, $"/matches/{q.matchId}/commit", "{\"count\":2}");
+            WaitFor("✓ Rival#2 is ready");
+            Do("click +"); Do("click +");
+            Assert.Contains("[FIELD 4 POGS]", Screen()); // the cap is the stake
+            Do("click FIELD");
+            WaitFor("YOUR TURN");
+            return (opp, q.matchId);
+        }
+
+        [Fact]
+        public void QuickMatch_ThrowRunsOnWorker_ChatReaches_ForfeitShowsResults_Rematch()
+        {
+            SignIn();
+            AddWorker();
+            var (opp, match) = QuickMatchToHud();
+            Assert.Contains("Round 1/4  ·  You 0 : 0 Rival#2  ·  pile 6", Screen());
+            Do("type  = good luck");
+            WaitFor("Ace#1: good luck");
+            Do("mouse 960 540"); Do("press");
+            for (int i = 0; i < 30; i++) Engine.Frame(1f / 60f);
+            Do("release");
+            WaitFor("slamming…");
+            var view = UnityEngine.Object.FindAnyObjectByType<OnlineMatchView>();
+            Assert.True(Wait(() => view.IsPlaying), "the recording never played");
+            var s = opp.StateOf(match);
+            Assert.Equal((1, 0, s.scoreA), (s.turnIndex, s.lastCommittedTurn, 6 - s.pile));
+            // the pile not yet cleared: the other's turn; cleared: the round's summary
+            WaitFor(s.pile > 0 ? $"You {s.scoreA} : 0 Rival#2  ·  pile {s.pile}" : "ROUND 1 COMPLETE");
+            if (s.pile > 0) WaitFor("Rival#2 is up");
+
+            opp.Call(HttpMethod.Post, $"/matches/{match}/leave");
+            WaitFor("YOU WIN!");
+            foreach (var line in new[] { "Rival#2 left the match", "Round 1:  You", "+50 coins", "[ADD Rival#2]" }) WaitFor(line);
+            Do("click REMATCH");
+            WaitFor("searching for a match…");
+            Assert.True(Wait(() => Client?.MatchId != null && Client.MatchId != match), "REMATCH never queued");
+            Assert.Equal("COMMIT", JsonUtility.FromJson<QuickResp>(opp.Call(HttpMethod.Post, "/quickmatch?stake=4")).status);
+            WaitFor("[FIELD 3 POGS]");
+        }
+
+        [Fact]
+        public void MenuDuringMatch_LeaveAndForfeit_OtherWins()
+        {
+            SignIn();
+            var (opp, match) = QuickMatchToHud();
+            Do("click MENU");
+            WaitFor("Leaving now forfeits the match to your opponent.");
+            Do("click LEAVE & FORFEIT");
+            WaitFor("[PLAY");
+            Assert.True(Wait(() => opp.StateOf(match).status == "DONE"));
+            var s = opp.StateOf(match);
+            Assert.Equal((opp.Id, "FORFEIT"), (s.winner, s.endReason));
+        }
+
+        [Fact]
+        public void WagerMatch_FieldChosenPogs_ForfeitMovesThemAndCollectionsAgree()
+        {
+            var me = SignIn();
+            var opp = new Opp(_url, "Rival");
+            int total; lock (_st.Gate) total = me.Pogs.Values.Sum() + _st.Find(opp.Id).Pogs.Values.Sum();
+            Do("click PLAY"); Do("click WAGER MATCH");
+            WaitFor("You own 12 pogs");
+            Do("click WAGER & PLAY");
+            WaitFor("searching for a match…");
+            Assert.True(Wait(() => Client?.MatchId != null), "never queued");
+            var q = JsonUtility.FromJson<QuickResp>(opp.Call(HttpMethod.Post, "/wager"));
+            WaitFor("Skull Crusher");
+            // − 0 + per row; the + after Skull Crusher's row three times: its cap is the 3 owned
+            var items = DeviceScreen.Sources.SelectMany(f => f()).ToList();
+            var plus = items.Skip(items.FindIndex(i => (i.Label ?? "").Contains("Skull Crusher"))).First(i => i.Kind == "button" && i.Label == "+");
+            for (int i = 0; i < 4; i++) { plus.Click(); Engine.Frame(1f / 60f); }
+            WaitFor("[FIELD 3 POGS]");
+            Do("click FIELD");
+            var s = opp.StateOf(q.matchId);
+            Assert.Equal("BAD_COMMIT", JsonUtility.FromJson<MatchPaths.MatchError>(opp.Call(HttpMethod.Post, $"/matches/{q.matchId}/commit", "{\"items\":[\"vault_crown\"]}")).error);
+            opp.Call(HttpMethod.Post, $"/matches/{q.matchId}/commit", $"{{\"items\":[\"{s.yourRemainingDefs[0]}\",\"{s.yourRemainingDefs[0]}\"]}}");
+            WaitFor("WAGER");
+            lock (_st.Gate) Assert.Equal(total - 5, me.Pogs.Values.Sum() + _st.Find(opp.Id).Pogs.Values.Sum()); // staked in the pile
+            opp.Call(HttpMethod.Post, $"/matches/{q.matchId}/leave");
+            WaitFor("YOU WIN!");
+            WaitFor("+2 pogs");
+            lock (_st.Gate)
+            {
+                Assert.Equal(14, me.Pogs.Values.Sum());
+                Assert.Equal(3, me.Pogs["street_skull"]);
+                Assert.Equal(total, me.Pogs.Values.Sum() + _st.Find(opp.Id).Pogs.Values.Sum());
+            }
+        }
+
+        [Fact]
+        public void InviteAcceptedFromDock_StartsTheMatchOnBoth()
+        {
+            var me = SignIn();
+            var opp = new Opp(_url, "Rival");
+            var mine = new Opp(_url, null, AuthSession.AccessToken);
+            opp.Call(HttpMethod.Post, "/friends/request", "{\"handle\":\"Ace#1\"}");
+            var f = JsonUtility.FromJson<FriendsResp>(mine.Call(HttpMethod.Get, "/friends"));
+            var link = f.incoming[0].id;
+            mine.Call(HttpMethod.Post, $"/friends/{link}/respond", "{\"accept\":true}");
+            Assert.True(Wait(() => me != null && _st.Online(me)), "the client's social socket never opened");
+            opp.Call(HttpMethod.Post, "/invites", $"{{\"toId\":\"{me.Id}\",\"mode\":\"CASUAL\"}}");
+            WaitFor("Rival#2 invites you to a match. Accept?");
+            Do("click ACCEPT");
+            WaitFor("[FIELD 3 POGS]");
+            var s = opp.StateOf(Client.MatchId);
+            Assert.Equal(("COMMIT", 1, opp.Id), (s.status, s.round, s.playerA));
+        }
+
+        [Fact]
+        public void SlammerPicker_SendsTheChosenSlammer()
+        {
+            var me = SignIn();
+            lock (_st.Gate) { me.Slammers["brick"] = 1; me.DeckSlammers = new[] { "standard", "brick" }; }
+            var (opp, match) = QuickMatchToHud();
+            WaitFor("[Brick]");
+            Do("click Brick");
+            Client.RequestThrow(1f);
+            WireJob job = null;
+            Assert.True(Wait(() => (job = _st.TakeJob()) != null), "no job queued");
+            Assert.Equal("brick", job.slammerDefId);
+        }
+
+        /// <summary>The rules the client rests on: the commit caps, rounds ending with their piles, scores, the
+        /// automatic final round, and the winner's rewards — a stand-in worker flips what it is told.</summary>
+        [Fact]
+        public void Rules_CommitCaps_RoundsScoresAndResult()
+        {
+            var a = new Opp(_url, "Ann");
+            var b = new Opp(_url, "Bob");
+            var m = JsonUtility.FromJson<QuickResp>(a.Call(HttpMethod.Post, "/quickmatch?stake=2")).matchId;
+            b.Call(HttpMethod.Post, "/quickmatch?stake=2");
+            foreach (var n in new[] { 0, 3 })
+                Assert.Equal("BAD_COMMIT", JsonUtility.FromJson<MatchPaths.MatchError>(a.Call(HttpMethod.Post, $"/matches/{m}/commit", $"{{\"count\":{n}}}")).error);
+            long coins = _st.Find(a.Id).Coins;
+            for (int round = 1; round <= 4; round++)
+            {
+                var s = a.StateOf(m);
+                Assert.Equal((round, 4, round == 4), (s.round, s.roundsTotal, s.roundAuto));
+                if (round < 4)
+                {
+                    Assert.Equal("COMMIT", s.status);
+                    a.Call(HttpMethod.Post, $"/matches/{m}/commit", "{\"count\":2}");
+                    b.Call(HttpMethod.Post, $"/matches/{m}/commit", "{\"count\":1}");
+                }
+                s = a.StateOf(m);
+                Assert.Equal(("ACTIVE", 3), (s.status, s.pileDefIds.Length));
+                // the shooter flips one pog, then the other the remaining two
+                foreach (var flip in new[] { new[] { 0 }, new[] { 0, 1 } })
+                {
+                    var shooter = a.StateOf(m).isYourTurn ? a : b;
+                    var t = shooter.Start(HttpMethod.Post, $"/matches/{m}/throw", $"{{\"turnIndex\":{a.StateOf(m).turnIndex}}}");
+                    WireJob job = null;
+                    Assert.True(SpinWait.SpinUntil(() => (job = _st.TakeJob()) != null, 5000));
+                    _st.CompleteJob(new WireResult { jobId = job.jobId, wonIndices = flip, recordingJson = "{}" });
+                    Assert.Equal(flip.Length, JsonUtility.FromJson<ThrowResp>(t.Result.Content.ReadAsStringAsync().Result).won);
+                }
+            }
+            var end = a.StateOf(m);
+            Assert.Equal(("DONE", 4, 8, b.Id), (end.status, end.scoreA, end.scoreB, end.winner));
+            Assert.Equal(coins + _st.Seed.matchLossCoins, _st.Find(a.Id).Coins);
+        }
+    }
+}
