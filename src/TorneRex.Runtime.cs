@@ -834,14 +834,7 @@ namespace TorneRex.Presentation
 
         void LogOut()
         {
-            AuthSession.Clear();
-            _myHandle = "";
-            _myId = "";
-            if (_menuClient != null) _menuClient.CloseSocialChannel();
-            _friendsData = null;
-            UpdateFriendsBadge();
-            LeaveMatch();
-            Show(Screen.Login);
+            OnSessionExpired(); // the same sign-out, without the expiry note
             if (_authStatus != null) _authStatus.text = "";
         }
 

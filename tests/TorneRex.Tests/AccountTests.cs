@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using TorneRex.Server;
@@ -31,9 +30,7 @@ namespace TorneRex.Tests
         /// <summary>A fresh start of the client on the same PlayerPrefs (the process statics a real restart loses, gone).</summary>
         static void Restart()
         {
-            Engine.Reset();
-            typeof(AuthSession).GetProperty(nameof(AuthSession.AccessToken)).SetValue(null, null);
-            typeof(OnlineClient).GetField(nameof(OnlineClient.SessionExpired), BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            NewProcess();
             Assert.True(Player.Build("menu"));
             Engine.Frame(1f / 60f);
             _firstView = View();

@@ -129,7 +129,7 @@ namespace TorneRex.Tests
             Do("click SAVE");
             Until("saved ✓");
 
-            Engine.Reset();
+            NewProcess();
             Assert.True(Player.Build("menu"));
             Until("[SHOP");
             Do("click DECK");

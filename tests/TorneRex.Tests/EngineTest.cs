@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using TorneRex.Sim;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -7,13 +9,22 @@ using Xunit;
 
 namespace TorneRex.Tests
 {
-    /// <summary>Each test starts on a fresh engine, with PlayerPrefs in a file of its own.</summary>
+    /// <summary>Each test starts as a fresh process would: a fresh engine, no session, PlayerPrefs in a file of its own.</summary>
     public abstract class EngineTest : IDisposable
     {
         protected EngineTest()
         {
             Environment.SetEnvironmentVariable("TORNEREX_PREFS", Path.Combine(Path.GetTempPath(), "tornerex-test-" + Guid.NewGuid() + ".json"));
+            NewProcess();
+        }
+
+        /// <summary>What a restart of the program loses: the engine's objects and the game's process-wide statics.</summary>
+        protected static void NewProcess()
+        {
             Engine.Reset();
+            typeof(AuthSession).GetProperty(nameof(AuthSession.AccessToken)).SetValue(null, null);
+            typeof(AuthSession).GetProperty(nameof(AuthSession.Email)).SetValue(null, null);
+            typeof(OnlineClient).GetField(nameof(OnlineClient.SessionExpired), BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         /// <summary>Runs frames of <paramref name="dt"/> seconds until <paramref name="done"/> or the frame budget runs out.</summary>

@@ -21,7 +21,7 @@ namespace TorneRex.Tests
     {
         readonly Action _stop;
         readonly string _url;
-        string _annToken, _bobToken, _annId, _bobId;
+        string _annToken, _bobToken, _annId;
         OnlineClient _bob;
 
         public MarketTests()
@@ -89,7 +89,6 @@ namespace TorneRex.Tests
             _annToken = SignUp("ann@x.com", "Ann");
             _bobToken = SignUp("bob@x.com", "Bob");
             _annId = JsonUtility.FromJson<MeResp>(Http(_annToken, HttpMethod.Get, "/me")).accountId;
-            _bobId = JsonUtility.FromJson<MeResp>(Http(_bobToken, HttpMethod.Get, "/me")).accountId;
             for (int i = 0; i < 7; i++)
             {
                 Http(_annToken, HttpMethod.Post, "/quickmatch");
@@ -166,7 +165,7 @@ namespace TorneRex.Tests
             var buy = new BuyBody { offerId = listing.offers[0].offerId, payDefs = new[] { "arcade_joy" } };
             Assert.True(Bob<BuyResp>(k => _bob.BuyOffer(listing.id, buy, k)).bought);
             See("You have no active listings");
-            Assert.Equal((0, 3, 1), (Owned(_annToken, "arcade_ghost"), Owned(_annToken, "arcade_joy"), Owned(_bobToken, "arcade_ghost") - 1));
+            Assert.Equal((0, 3, 2), (Owned(_annToken, "arcade_ghost"), Owned(_annToken, "arcade_joy"), Owned(_bobToken, "arcade_ghost")));
             Assert.Equal("ALREADY_SOLD", Bob<BuyResp>(k => _bob.BuyOffer(listing.id, buy, k)).error);
         }
 
@@ -195,7 +194,7 @@ namespace TorneRex.Tests
                 if (pog == "Joystick") Do("click CANCEL");
             }
             Until(() => _bobSold, "Bob never heard his listing sold");
-            Assert.Equal((2, 3, 0, 5), (Owned(_annToken, "arcade_ghost"), Owned(_annToken, "common"), Owned(_bobToken, "arcade_ghost"), Owned(_bobToken, "common") - 1));
+            Assert.Equal((2, 3, 0, 6), (Owned(_annToken, "arcade_ghost"), Owned(_annToken, "common"), Owned(_bobToken, "arcade_ghost"), Owned(_bobToken, "common")));
         }
 
         /// <summary>A buy is refused unless paid with owned pogs from the seller's wishlist, by someone else.</summary>
@@ -253,6 +252,7 @@ namespace TorneRex.Tests
             Assert.Equal((1, 3, 3, 1), (Owned(_annToken, "arcade_joy"), Owned(_annToken, "street_flame"), Owned(_bobToken, "arcade_joy"), Owned(_bobToken, "street_flame")));
 
             var third = Bob<TradeInviteResp>(k => _bob.TradeInvite(_annId, k));
+            See("Bob#2 wants to trade with you");
             Do("click ACCEPT");
             See("TRADE — Bob#2");
             Do("click CANCEL");

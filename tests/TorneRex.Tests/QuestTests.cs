@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -162,9 +161,7 @@ namespace TorneRex.Tests
             Do("click BACK");
             Until("[NEWS TAP TO VIEW]");
 
-            Engine.Reset();
-            typeof(AuthSession).GetProperty(nameof(AuthSession.AccessToken)).SetValue(null, null);
-            typeof(OnlineClient).GetField(nameof(OnlineClient.SessionExpired), BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            NewProcess();
             Assert.True(Player.Build("menu"));
             Until("[DAILY QUESTS");
             Until("[NEWS TAP TO VIEW]");
