@@ -114,24 +114,37 @@ namespace TorneRex.Tests
             Assert.Contains("[PRACTICE (offline)]", Screen());
         }
 
-        /// <summary>Reduce: the next pile leaves out this throw's winners (a full deal when none is left); off: full.</summary>
+        /// <summary>Signed in: a saved deck of Flame Kid + Pixel Ghost, PLAY → PRACTICE deals the deck (cycled to the
+        /// slider's 12); reduce on, the next pile leaves out this throw's winners (a full deal when none is left); off: full.</summary>
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void Reduce_NextPileWithoutWinners(bool reduce)
+        public void SignedIn_PlayPractice_DeckPile_Reduce(bool reduce)
         {
-            OpenPractice();
-            // Signed in, StartPractice has a catalog and the saved deck (cycled to the slider's 12).
-            View.catalog = PogCatalog.FromGameConfig(View.config);
-            View.SetPracticeComposition(new[] { "common", "common", "common" });
-            if (reduce) Do("click REDUCE");
-            Assert.Contains(reduce ? "REDUCE: ON" : "REDUCE: OFF", Screen());
-            Engine.Frame(1f / 60f);
-            Assert.Equal(12, PileSize);
-            int won = Throw(1);
-            var pile = Pile;
-            Assert.True(RunUntil(() => !View.IsPlaying && Pile != pile), "no next pile");
-            Assert.Equal(reduce && won < 12 ? 12 - won : 12, PileSize);
+            var (url, stop) = TorneRex.Server.ServerHost.Start();
+            try
+            {
+                PlayerPrefs.SetString("tornerex.serverUrl", url);
+                Assert.True(Player.Build("menu"));
+                foreach (var c in new[] { "[REGISTER]", "type Email = p@example.com", "type Password = secret1", "click REGISTER",
+                    "pick a name", "type 3–16 = Tester", "click CONFIRM", "[GOT IT]", "click GOT IT", "click DECK", "Pogs 0/10",
+                    "click Flame Kid  ·  2/2", "click Pixel Ghost  ·  1/1", "click SAVE", "saved ✓", "click BACK", "click PLAY", "click PRACTICE" })
+                    if (c.StartsWith("click ") || c.StartsWith("type ")) Do(c);
+                    else Assert.True(RunUntil(() => { Thread.Sleep(2); return Screen().Contains(c); }, 3000), "never showed: " + c);
+                Assert.True(RunUntil(() => { Thread.Sleep(2); return Pile != null; }, 3000), "no pile dealt");
+                Assert.Contains("practicing with your deck (2 pogs)", Screen());
+                if (reduce) Do("click REDUCE");
+                Assert.Contains(reduce ? "REDUCE: ON" : "REDUCE: OFF", Screen());
+                Engine.Frame(1f / 60f);
+                var names = Pile.GetComponentsInChildren<Pog>().Select(p => p.Definition.displayName).ToArray();
+                Assert.Equal(Enumerable.Range(0, 12).Select(i => i % 2 == 0 ? "Flame Kid" : "Pixel Ghost"), names);
+                int won = Throw(1);
+                var pile = Pile;
+                Assert.True(RunUntil(() => !View.IsPlaying && Pile != pile), "no next pile");
+                Assert.Equal(reduce && won < 12 ? 12 - won : 12, PileSize);
+                Assert.All(Pile.GetComponentsInChildren<Pog>(), p => Assert.Contains(p.Definition.displayName, names));
+            }
+            finally { stop(); }
         }
     }
 }
