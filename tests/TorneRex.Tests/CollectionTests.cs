@@ -1,12 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Threading;
-using TorneRex.Server;
-using UnityEngine;
-using UnityEngine.StandIn;
 using Xunit;
 
 namespace TorneRex.Tests
@@ -14,76 +8,36 @@ namespace TorneRex.Tests
     /// <summary>Collection, deck, redeem codes and shop, run as a new player through MenuUI against the stand-in
     /// (a new account starts with 4 Common Pog, 3 Skull Crusher, 2 Flame Kid, 2 Joystick, 1 Pixel Ghost, the
     /// Standard Slammer and 500 coins; decks hold 10 pogs).</summary>
-    public class CollectionTests : EngineTest, IDisposable
+    public class CollectionTests : EngineTest
     {
-        readonly string _url;
-        readonly Action _stopServer;
+        public CollectionTests() => StartServer();
 
-        public CollectionTests()
-        {
-            (_url, _stopServer) = ServerHost.Start();
-            PlayerPrefs.SetString("tornerex.serverUrl", _url);
-        }
-
-        void IDisposable.Dispose() { _stopServer(); Dispose(); }
-
-        static string Screen()
-        {
-            var w = new StringWriter();
-            var old = DeviceConsole.Output;
-            DeviceConsole.Output = w;
-            try { DeviceConsole.Execute("screen"); } finally { DeviceConsole.Output = old; }
-            return w.ToString();
-        }
-
-        static void Do(string command) { DeviceConsole.Execute(command); Engine.Frame(1f / 60f); }
-
-        /// <summary>Frames (the server answers meanwhile) until the screen shows <paramref name="text"/>.</summary>
-        static string Until(string text)
-        {
-            Assert.True(RunUntil(() => { Thread.Sleep(2); return Screen().Contains(text); }, 3000), "never showed: " + text + "\n" + Screen());
-            return Screen();
-        }
-
-        /// <summary>The client as the start builds it, a new account registered and named, on the main menu.</summary>
-        static void NewPlayer()
-        {
-            Assert.True(Player.Build("menu"));
-            Until("[REGISTER]");
-            Do("type Email = p" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com");
-            Do("type Password = secret1");
-            Do("click REGISTER");
-            Until("pick a name");
-            Do("type 3–16 = Tester");
-            Do("click CONFIRM");
-            Until("Tester#");
-            Do("click GOT IT");
-        }
+        static void NewPlayer() => Register("p" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com", "Tester");
 
         [Fact]
         public void Collection_SetsFilterInspectSlammersBack()
         {
             NewPlayer();
             Do("click COLLECTION");
-            var s = Until("[The Vault 0 / 3]");
+            var s = See("[The Vault 0 / 3]");
             Assert.Contains("[Street Slam 3 / 4]", s);
             Assert.Contains("[Arcade Zone 2 / 4]", s);
             Do("click Street Slam");
-            Until("3 / 4 owned");
+            See("3 / 4 owned");
             Do("click Skull Crusher");
-            Assert.Contains("owned x3", Until("drag to rotate"));
+            Assert.Contains("owned x3", See("drag to rotate"));
             Do("click CLOSE");
             Assert.DoesNotContain("drag to rotate", Screen());
             Do("click BACK");
-            Until("[Street Slam 3 / 4]");
+            See("[Street Slam 3 / 4]");
             Do("click SLAMMERS");
-            Until("Slammers   (1/3)");
+            See("Slammers   (1/3)");
             Do("click Standard Slammer");
-            Assert.Contains("steel", Until("drag to rotate"));
+            Assert.Contains("steel", See("drag to rotate"));
             Do("key escape");
             Assert.DoesNotContain("drag to rotate", Screen());
             Do("click BACK");
-            Until("[SHOP");
+            See("[SHOP");
         }
 
         // The set detail's chips and name search (case aside) narrow the Street Slam set together.
@@ -97,12 +51,12 @@ namespace TorneRex.Tests
         {
             NewPlayer();
             Do("click COLLECTION");
-            Until("[Street Slam");
+            See("[Street Slam");
             Do("click Street Slam");
             Do("click " + chip);
             if (search != "") Do("type search pogs = " + search);
             RunUntil(() => false, 30);   // the search rebuilds after a short pause
-            var s = Until("3 / 4 owned");
+            var s = See("3 / 4 owned");
             foreach (var name in shown.Split(',')) Assert.Contains(name, s);
             foreach (var name in hidden.Split(',', StringSplitOptions.RemoveEmptyEntries)) Assert.DoesNotContain("[" + name, s);
         }
@@ -112,28 +66,28 @@ namespace TorneRex.Tests
         {
             NewPlayer();
             Do("click DECK");
-            Until("Pogs 0/10    ·    Slammers 0/4");
+            See("Pogs 0/10    ·    Slammers 0/4");
             Do("click Common Pog  ·  4/4");
             Do("click Flame Kid  ·  2/2");
             Do("click Flame Kid  ·  1/2");
-            Assert.Contains("[Common Pog  ×1]", Until("Pogs 3/10"));
+            Assert.Contains("[Common Pog  ×1]", See("Pogs 3/10"));
             Do("click Common Pog  ×1");
-            Assert.DoesNotContain("Common Pog  ×", Until("Pogs 2/10"));
+            Assert.DoesNotContain("Common Pog  ×", See("Pogs 2/10"));
             Do("type search pogs = GHO");
             var s = Screen();
             Assert.Contains("[Pixel Ghost  ·  1/1", s);
             Assert.DoesNotContain("[Joystick", s);
             Assert.Contains("[Flame Kid  ×2", s);
             Do("click Standard Slammer");
-            Until("Slammers 1/4");
+            See("Slammers 1/4");
             Do("click SAVE");
-            Until("saved ✓");
+            See("saved ✓");
 
             NewProcess();
             Assert.True(Player.Build("menu"));
-            Until("[SHOP");
+            See("[SHOP");
             Do("click DECK");
-            s = Until("Pogs 2/10    ·    Slammers 1/4");
+            s = See("Pogs 2/10    ·    Slammers 1/4");
             Assert.Contains("[Flame Kid  ×2", s);
         }
 
@@ -143,17 +97,17 @@ namespace TorneRex.Tests
         {
             NewPlayer();
             Do("click DECK");
-            Until("Pogs 0/10");
+            See("Pogs 0/10");
             Do("click Pixel Ghost  ·  1/1");
             Do("click Pixel Ghost  ·  in deck");
-            Assert.Contains("you only own 1 of that", Until("Pogs 1/10"));
+            Assert.Contains("you only own 1 of that", See("Pogs 1/10"));
             for (int i = 4; i > 0; i--) Do($"click Common Pog  ·  {i}/4");
             for (int i = 3; i > 0; i--) Do($"click Skull Crusher  ·  {i}/3");
             Do("click Joystick  ·  2/2");
             Do("click Joystick  ·  1/2");
-            Until("Pogs 10/10");
+            See("Pogs 10/10");
             Do("click Flame Kid  ·  2/2");
-            Assert.Contains("deck is full (10)", Until("Pogs 10/10"));
+            Assert.Contains("deck is full (10)", See("Pogs 10/10"));
         }
 
         [Fact]
@@ -161,20 +115,20 @@ namespace TorneRex.Tests
         {
             NewPlayer();
             Do("click COLLECTION");
-            Until("[The Vault 0 / 3]");
+            See("[The Vault 0 / 3]");
             Do("click REDEEM CODE");
             Do("click REDEEM");
-            Until("enter a code");
+            See("enter a code");
             Do("type enter code = welcome");
-            var s = Until("got 2 pog(s)!");
-            Assert.Contains("[Street Slam 4 / 4]", Until("[The Vault 1 / 3]"));
+            var s = See("got 2 pog(s)!");
+            Assert.Contains("[Street Slam 4 / 4]", See("[The Vault 1 / 3]"));
             Do("type enter code = WELCOME");
-            Until("you already redeemed this code");
+            See("you already redeemed this code");
             Do("type enter code = NOPE");
-            Until("that code isn't valid");
+            See("that code isn't valid");
             Do("type enter code = VAULTKEY");
-            Until("unlocked set: The Vault!");
-            Until("[The Vault 3 / 3]");
+            See("unlocked set: The Vault!");
+            See("[The Vault 3 / 3]");
         }
 
         [Fact]
@@ -182,9 +136,9 @@ namespace TorneRex.Tests
         {
             NewPlayer();
             Do("click SHOP");
-            Until("500 coins");
+            See("500 coins");
             Do("click Vault Pack");
-            var s = Until("NICE!");
+            var s = See("NICE!");
             Assert.Contains("NEW pog", s);
             Assert.Contains(" NEW]", s);
             Assert.Contains("100 coins", s);
@@ -193,16 +147,12 @@ namespace TorneRex.Tests
             Assert.DoesNotContain("(disabled)", lines.SkipWhile(l => !l.Contains("[Street Pack")).Skip(1).First());
             // The same account spends its last 100 elsewhere: NICE! refreshes the coins, and the pack the
             // screen still offers is refused.
-            using (var http = new HttpClient())
-            {
-                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", TorneRex.Sim.AuthSession.AccessToken);
-                Assert.Contains("\"coins\":0", http.PostAsync(_url + "/openpack", new StringContent("{\"packId\":\"street_pack\"}")).Result.Content.ReadAsStringAsync().Result);
-            }
+            Assert.Contains("\"coins\":0", Http(TorneRex.Sim.AuthSession.AccessToken, HttpMethod.Post, "/openpack", "{\"packId\":\"street_pack\"}"));
             Do("click NICE!");
             Do("click Street Pack");
-            Until("not enough coins");
+            See("not enough coins");
             Do("click BACK");
-            Assert.Contains("\n0\n", Until("[SHOP"));
+            Assert.Contains("\n0\n", See("[SHOP"));
         }
     }
 }

@@ -1,11 +1,8 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
-using TorneRex.Server;
 using TorneRex.Sim;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -16,42 +13,14 @@ namespace TorneRex.Tests
 {
     /// <summary>Two new players against the stand-in: Ann on the client (MenuUI, typed commands), Bob through
     /// OnlineClient directly (the sign-in session is process-wide, so Bob's calls are made under his token).</summary>
-    public class FriendsTests : EngineTest, IDisposable
+    public class FriendsTests : EngineTest
     {
-        readonly Action _stop;
-        readonly string _url;
-        string _annToken, _bobToken, _annId, _annHandle, _bobHandle;
-        OnlineClient _bob;
+        string _annId, _annHandle, _bobHandle;
 
-        public FriendsTests()
-        {
-            AuthSession.Clear();
-            (_url, _stop) = ServerHost.Start();
-            PlayerPrefs.SetString("tornerex.serverUrl", _url);
-        }
+        public FriendsTests() => StartServer();
 
-        public new void Dispose() { AuthSession.Clear(); base.Dispose(); _stop(); }
-
-        static string Screen()
-        {
-            var w = new StringWriter();
-            var old = DeviceConsole.Output;
-            DeviceConsole.Output = w;
-            try { DeviceConsole.Execute("screen"); } finally { DeviceConsole.Output = old; }
-            return w.ToString();
-        }
-
-        /// <summary>Frames (in real time: the server answers over sockets) until the condition holds.</summary>
-        static void Until(Func<bool> done, string what)
-        {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!done() && DateTime.UtcNow < end) { Engine.Frame(1f / 60f); Thread.Sleep(5); }
-            Assert.True(done(), what + "\n" + Screen());
-        }
-
-        static void See(string text) => Until(() => Screen().Contains(text), "the screen never showed " + text);
         /// <summary>A command, then frames until the refreshes it starts are in (one refresh landing after a later one would show stale data).</summary>
-        static void Do(string command) { DeviceConsole.Execute(command); Settle(); }
+        static new void Do(string command) { DeviceConsole.Execute(command); Settle(); }
         static void Settle()
         {
             var end = DateTime.UtcNow.AddMilliseconds(150);
@@ -71,47 +40,17 @@ namespace TorneRex.Tests
         static void ToggleDock() { Pod.GetComponent<Button>().onClick.Invoke(); Settle(); }
         static string Badge() { var b = Pod.transform.Find("Badge"); return b.gameObject.activeSelf ? b.GetComponentInChildren<Text>().text : ""; }
 
-        /// <summary>Runs one of Bob's OnlineClient calls under his token and waits for its answer.</summary>
-        T Bob<T>(Func<Action<T>, IEnumerator> call)
-        {
-            T result = default; bool done = false;
-            AuthSession.Set(_bobToken, null, "bob@x.com");
-            _bob.StartCoroutine(Then(call(r => result = r), () => done = true));
-            AuthSession.Set(_annToken, null, "ann@x.com");
-            Until(() => done, "Bob's call never answered");
-            return result;
-        }
-
-        static IEnumerator Then(IEnumerator e, Action after) { yield return e; after(); }
-
         /// <summary>Ann registers on the client, picks her name and opens the dock; Bob registers and opens his social socket.</summary>
         void TwoPlayers()
         {
-            Assert.True(Player.Build("menu"));
-            See("[REGISTER]");
-            Do("type you@example = ann@x.com");
-            Do("type password = secret1");
-            Do("click REGISTER");
-            See("CHOOSE A USERNAME");
-            Do("type 3–16 = Ann");
-            See("[GOT IT]");
-            Do("click GOT IT");
+            Register("ann@x.com", "Ann");
             _annToken = AuthSession.AccessToken;
-
-            using var http = new HttpClient();
-            var signup = http.PostAsync(_url + "/auth/v1/signup", new StringContent("{\"email\":\"bob@x.com\",\"password\":\"secret1\"}", Encoding.UTF8, "application/json")).Result;
-            _bobToken = JsonUtility.FromJson<SupaAuthResp>(signup.Content.ReadAsStringAsync().Result).access_token;
-            _bob = new GameObject("Bob").AddComponent<OnlineClient>();
-            _bob.autoConnect = false;
-            _bob.serverUrl = _url;
+            _bobToken = SignUp("bob@x.com", null);
+            BobClient();
             _bobHandle = Bob<UsernameResp>(k => _bob.SetUsername("Bob", k)).handle;
-            http.DefaultRequestHeaders.Add("Authorization", "Bearer " + _annToken);
-            var ann = JsonUtility.FromJson<MeResp>(http.GetStringAsync(_url + "/me").Result);
+            var ann = JsonUtility.FromJson<MeResp>(Http(_annToken, HttpMethod.Get, "/me"));
             _annId = ann.accountId; _annHandle = ann.handle;
-            AuthSession.Set(_bobToken, null, "bob@x.com");
-            _bob.EnsureSocialChannel();
-            AuthSession.Set(_annToken, null, "ann@x.com");
-            Until(() => _bob.SocialConnected, "Bob's socket never opened");
+            BobSocial();
             ToggleDock();
             See("Add a friend by their Name#tag");
         }

@@ -1,11 +1,7 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
-using System.Threading;
-using TorneRex.Server;
 using TorneRex.Sim;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -17,70 +13,13 @@ namespace TorneRex.Tests
     /// <summary>The market and trade jobs against the stand-in: Ann on the client (MenuUI, typed commands), Bob through
     /// OnlineClient (the sign-in session is process-wide, so his calls run under his token). Ann reaches level 5 as
     /// the game gives XP: Bob forfeits seven matches to her.</summary>
-    public class MarketTests : EngineTest, IDisposable
+    public class MarketTests : EngineTest
     {
-        readonly Action _stop;
-        readonly string _url;
-        string _annToken, _bobToken, _annId;
-        OnlineClient _bob;
+        string _annId;
 
-        public MarketTests()
-        {
-            AuthSession.Clear();
-            (_url, _stop) = ServerHost.Start();
-            PlayerPrefs.SetString("tornerex.serverUrl", _url);
-        }
-
-        public new void Dispose() { AuthSession.Clear(); base.Dispose(); _stop(); }
-
-        static string Screen()
-        {
-            var w = new StringWriter();
-            var old = DeviceConsole.Output;
-            DeviceConsole.Output = w;
-            try { DeviceConsole.Execute("screen"); } finally { DeviceConsole.Output = old; }
-            return w.ToString();
-        }
-
-        static void Until(Func<bool> done, string what)
-        {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!done() && DateTime.UtcNow < end) { Engine.Frame(1f / 60f); Thread.Sleep(5); }
-            Assert.True(done(), what + "\n" + Screen());
-        }
-
-        static void See(string text) => Until(() => Screen().Contains(text), "the screen never showed " + text);
-        static void Do(string command) { DeviceConsole.Execute(command); Engine.Frame(1f / 60f); }
-
-        string Http(string token, HttpMethod method, string path, string body = null)
-        {
-            using var http = new HttpClient();
-            var req = new HttpRequestMessage(method, _url + path) { Content = body == null ? null : new StringContent(body, Encoding.UTF8, "application/json") };
-            if (token != null) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            return http.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
-        }
-
-        string SignUp(string email, string name)
-        {
-            var token = JsonUtility.FromJson<SupaAuthResp>(Http(null, HttpMethod.Post, "/auth/v1/signup", $"{{\"email\":\"{email}\",\"password\":\"secret1\"}}")).access_token;
-            Http(token, HttpMethod.Post, "/username", $"{{\"username\":\"{name}\"}}");
-            return token;
-        }
+        public MarketTests() => StartServer();
 
         int Owned(string token, string def) => JsonUtility.FromJson<CollectionResp>(Http(token, HttpMethod.Get, "/collection")).items.FirstOrDefault(e => e.pogId == def)?.count ?? 0;
-
-        /// <summary>Runs one of Bob's OnlineClient calls under his token and waits for its answer.</summary>
-        T Bob<T>(Func<Action<T>, IEnumerator> call)
-        {
-            T result = default; bool done = false;
-            AuthSession.Set(_bobToken, null, "bob@x.com");
-            _bob.StartCoroutine(Then(call(r => result = r), () => done = true));
-            AuthSession.Set(_annToken, null, "ann@x.com");
-            Until(() => done, "Bob's call never answered");
-            return result;
-        }
-
-        static IEnumerator Then(IEnumerator e, Action after) { yield return e; after(); }
 
         /// <summary>Two named friends; Ann wins seven matches Bob forfeits (level 5), then signs in on the client and
         /// opens TRADE; Bob's client opens his social socket.</summary>
@@ -104,13 +43,8 @@ namespace TorneRex.Tests
             Do("type password = secret1");
             Do("click LOG IN");
             See("LV 5");
-            _bob = new GameObject("Bob").AddComponent<OnlineClient>();
-            _bob.autoConnect = false;
-            _bob.serverUrl = _url;
-            AuthSession.Set(_bobToken, null, "bob@x.com");
-            _bob.EnsureSocialChannel();
-            AuthSession.Set(_annToken, null, "ann@x.com");
-            Until(() => _bob.SocialConnected, "Bob's socket never opened");
+            BobClient();
+            BobSocial();
         }
 
         string _bobInvite, _bobTrade, _bobEnded;

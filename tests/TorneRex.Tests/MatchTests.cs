@@ -1,12 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using TorneRex.Server;
 using TorneRex.Sim;
 using UnityEngine;
@@ -17,74 +13,35 @@ namespace TorneRex.Tests
 {
     /// <summary>Online matches: the client (MenuUI) against a second player speaking the server's paths, the stand-in
     /// and (where a throw runs) a WorkerClient in the same scene.</summary>
-    public class MatchTests : EngineTest, IDisposable
+    public class MatchTests : EngineTest
     {
-        static readonly HttpClient Http = new HttpClient();
-        readonly WebApplication _app;
-        readonly State _st;
-        readonly string _url;
-
-        public MatchTests()
-        {
-            _app = ServerHost.Build(Array.Empty<string>(), "http://127.0.0.1:0");
-            _app.StartAsync().GetAwaiter().GetResult();
-            _url = _app.Urls.First().TrimEnd('/');
-            _st = _app.Services.GetRequiredService<State>();
-        }
-
-        public new void Dispose() { base.Dispose(); _app.StopAsync().GetAwaiter().GetResult(); }
+        public MatchTests() => StartServer();
 
         /// <summary>The other player: an account that calls the paths itself.</summary>
         sealed class Opp
         {
             public string Token, Id, Handle;
-            readonly string _url;
-            public Opp(string url, string name, string token = null)
+            readonly MatchTests _t;
+            public Opp(MatchTests t, string name, string token = null)
             {
-                _url = url;
+                _t = t;
                 Token = token;
                 if (token != null) return;
-                Token = JsonUtility.FromJson<SupaAuthResp>(Call(HttpMethod.Post, "/auth/v1/signup", $"{{\"email\":\"{name}@x.com\",\"password\":\"secret1\"}}")).access_token;
-                Call(HttpMethod.Post, "/username", $"{{\"username\":\"{name}\"}}");
+                Token = t.SignUp(name + "@x.com", name);
                 var me = JsonUtility.FromJson<MeResp>(Call(HttpMethod.Get, "/me"));
                 Id = me.accountId; Handle = me.handle;
             }
-            public Task<HttpResponseMessage> Start(HttpMethod m, string path, string body = null)
-            {
-                var req = new HttpRequestMessage(m, _url + path);
-                if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
-                if (Token != null) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token);
-                return Http.SendAsync(req);
-            }
-            public string Call(HttpMethod m, string path, string body = null) => Start(m, path, body).Result.Content.ReadAsStringAsync().Result;
+            public Task<HttpResponseMessage> Start(HttpMethod m, string path, string body = null) => _t.Send(Token, m, path, body);
+            public string Call(HttpMethod m, string path, string body = null) => _t.Http(Token, m, path, body);
             public StateResp StateOf(string match) => JsonUtility.FromJson<StateResp>(Call(HttpMethod.Get, $"/matches/{match}/state"));
         }
 
-        static string Screen()
-        {
-            var w = new StringWriter();
-            var old = DeviceConsole.Output;
-            DeviceConsole.Output = w;
-            try { DeviceConsole.Execute("screen"); } finally { DeviceConsole.Output = old; }
-            return w.ToString();
-        }
-
-        static void Do(string command) { DeviceConsole.Execute(command); Engine.Frame(1f / 60f); }
-        static bool Wait(Func<bool> done, int frames = 4000) => RunUntil(() => { Thread.Sleep(1); return done(); }, frames);
-        static void WaitFor(string text) => Assert.True(Wait(() => Screen().Contains(text)), $"never showed \"{text}\":\n{Screen()}");
         static OnlineClient Client => GameObject.Find("TorneRex_OnlineClient")?.GetComponent<OnlineClient>();
 
         /// <summary>The client as the start builds it, registered and named, on the main menu.</summary>
         Account SignIn()
         {
-            PlayerPrefs.SetString("tornerex.serverUrl", _url);
-            Assert.True(Player.Build("menu"));
-            WaitFor("[REGISTER]");
-            Do("type Email = me@x.com"); Do("type Password = secret1"); Do("click REGISTER");
-            WaitFor("CHOOSE A USERNAME");
-            Do("type 3–16 = Ace"); Do("click CONFIRM");
-            WaitFor("[PLAY");
-            if (Screen().Contains("[GOT IT]")) Do("click GOT IT");
+            Register("me@x.com", "Ace");
             lock (_st.Gate) return _st.FindByEmail("me@x.com");
         }
 
@@ -94,19 +51,19 @@ namespace TorneRex.Tests
         (Opp opp, string match) QuickMatchToHud()
         {
             Do("click PLAY"); Do("click QUICKMATCH");
-            WaitFor("searching for a match…");
-            Assert.True(Wait(() => Client?.MatchId != null), "never queued");
-            var opp = new Opp(_url, "Rival");
+            See("searching for a match…");
+            Until(() => Client?.MatchId != null, "never queued");
+            var opp = new Opp(this, "Rival");
             var q = JsonUtility.FromJson<QuickResp>(opp.Call(HttpMethod.Post, "/quickmatch?stake=4"));
             Assert.Equal(("B", "COMMIT"), (q.role, q.status));
-            WaitFor("[FIELD 3 POGS]");
+            See("[FIELD 3 POGS]");
             Assert.Contains("Rival#2 is picking…", Screen());
             opp.Call(HttpMethod.Post, $"/matches/{q.matchId}/commit", "{\"count\":2}");
-            WaitFor("✓ Rival#2 is ready");
+            See("✓ Rival#2 is ready");
             Do("click +"); Do("click +");
             Assert.Contains("[FIELD 4 POGS]", Screen()); // the cap is the stake
             Do("click FIELD");
-            WaitFor("YOUR TURN");
+            See("YOUR TURN");
             return (opp, q.matchId);
         }
 
@@ -118,27 +75,27 @@ namespace TorneRex.Tests
             var (opp, match) = QuickMatchToHud();
             Assert.Contains("Round 1/4  ·  You 0 : 0 Rival#2  ·  pile 6", Screen());
             Do("type  = good luck");
-            WaitFor("Ace#1: good luck");
+            See("Ace#1: good luck");
             Do("mouse 960 540"); Do("press");
             for (int i = 0; i < 30; i++) Engine.Frame(1f / 60f);
             Do("release");
-            WaitFor("slamming…");
+            See("slamming…");
             var view = UnityEngine.Object.FindAnyObjectByType<OnlineMatchView>();
-            Assert.True(Wait(() => view.IsPlaying), "the recording never played");
+            Until(() => view.IsPlaying, "the recording never played");
             var s = opp.StateOf(match);
             Assert.Equal((1, 0, s.scoreA), (s.turnIndex, s.lastCommittedTurn, 6 - s.pile));
             // the pile not yet cleared: the other's turn; cleared: the round's summary
-            WaitFor(s.pile > 0 ? $"You {s.scoreA} : 0 Rival#2  ·  pile {s.pile}" : "ROUND 1 COMPLETE");
-            if (s.pile > 0) WaitFor("Rival#2 is up");
+            See(s.pile > 0 ? $"You {s.scoreA} : 0 Rival#2  ·  pile {s.pile}" : "ROUND 1 COMPLETE");
+            if (s.pile > 0) See("Rival#2 is up");
 
             opp.Call(HttpMethod.Post, $"/matches/{match}/leave");
-            WaitFor("YOU WIN!");
-            foreach (var line in new[] { "Rival#2 left the match", "Round 1:  You", "+50 coins", "[ADD Rival#2]" }) WaitFor(line);
+            See("YOU WIN!");
+            foreach (var line in new[] { "Rival#2 left the match", "Round 1:  You", "+50 coins", "[ADD Rival#2]" }) See(line);
             Do("click REMATCH");
-            WaitFor("searching for a match…");
-            Assert.True(Wait(() => Client?.MatchId != null && Client.MatchId != match), "REMATCH never queued");
+            See("searching for a match…");
+            Until(() => Client?.MatchId != null && Client.MatchId != match, "REMATCH never queued");
             Assert.Equal("COMMIT", JsonUtility.FromJson<QuickResp>(opp.Call(HttpMethod.Post, "/quickmatch?stake=4")).status);
-            WaitFor("[FIELD 3 POGS]");
+            See("[FIELD 3 POGS]");
         }
 
         [Fact]
@@ -147,10 +104,10 @@ namespace TorneRex.Tests
             SignIn();
             var (opp, match) = QuickMatchToHud();
             Do("click MENU");
-            WaitFor("Leaving now forfeits the match to your opponent.");
+            See("Leaving now forfeits the match to your opponent.");
             Do("click LEAVE & FORFEIT");
-            WaitFor("[PLAY");
-            Assert.True(Wait(() => opp.StateOf(match).status == "DONE"));
+            See("[PLAY");
+            Until(() => opp.StateOf(match).status == "DONE", "the match never ended");
             var s = opp.StateOf(match);
             Assert.Equal((opp.Id, "FORFEIT"), (s.winner, s.endReason));
         }
@@ -159,29 +116,29 @@ namespace TorneRex.Tests
         public void WagerMatch_FieldChosenPogs_ForfeitMovesThemAndCollectionsAgree()
         {
             var me = SignIn();
-            var opp = new Opp(_url, "Rival");
+            var opp = new Opp(this, "Rival");
             int total; lock (_st.Gate) total = me.Pogs.Values.Sum() + _st.Find(opp.Id).Pogs.Values.Sum();
             Do("click PLAY"); Do("click WAGER MATCH");
-            WaitFor("You own 12 pogs");
+            See("You own 12 pogs");
             Do("click WAGER & PLAY");
-            WaitFor("searching for a match…");
-            Assert.True(Wait(() => Client?.MatchId != null), "never queued");
+            See("searching for a match…");
+            Until(() => Client?.MatchId != null, "never queued");
             var q = JsonUtility.FromJson<QuickResp>(opp.Call(HttpMethod.Post, "/wager"));
-            WaitFor("Skull Crusher");
+            See("Skull Crusher");
             // − 0 + per row; the + after Skull Crusher's row three times: its cap is the 3 owned
             var items = DeviceScreen.Sources.SelectMany(f => f()).ToList();
             var plus = items.Skip(items.FindIndex(i => (i.Label ?? "").Contains("Skull Crusher"))).First(i => i.Kind == "button" && i.Label == "+");
             for (int i = 0; i < 4; i++) { plus.Click(); Engine.Frame(1f / 60f); }
-            WaitFor("[FIELD 3 POGS]");
+            See("[FIELD 3 POGS]");
             Do("click FIELD");
             var s = opp.StateOf(q.matchId);
             Assert.Equal("BAD_COMMIT", JsonUtility.FromJson<MatchPaths.MatchError>(opp.Call(HttpMethod.Post, $"/matches/{q.matchId}/commit", "{\"items\":[\"vault_crown\"]}")).error);
             opp.Call(HttpMethod.Post, $"/matches/{q.matchId}/commit", $"{{\"items\":[\"{s.yourRemainingDefs[0]}\",\"{s.yourRemainingDefs[0]}\"]}}");
-            WaitFor("WAGER");
+            See("WAGER");
             lock (_st.Gate) Assert.Equal(total - 5, me.Pogs.Values.Sum() + _st.Find(opp.Id).Pogs.Values.Sum()); // staked in the pile
             opp.Call(HttpMethod.Post, $"/matches/{q.matchId}/leave");
-            WaitFor("YOU WIN!");
-            WaitFor("+2 pogs");
+            See("YOU WIN!");
+            See("+2 pogs");
             lock (_st.Gate)
             {
                 Assert.Equal(14, me.Pogs.Values.Sum());
@@ -194,17 +151,17 @@ namespace TorneRex.Tests
         public void InviteAcceptedFromDock_StartsTheMatchOnBoth()
         {
             var me = SignIn();
-            var opp = new Opp(_url, "Rival");
-            var mine = new Opp(_url, null, AuthSession.AccessToken);
+            var opp = new Opp(this, "Rival");
+            var mine = new Opp(this, null, AuthSession.AccessToken);
             opp.Call(HttpMethod.Post, "/friends/request", "{\"handle\":\"Ace#1\"}");
             var f = JsonUtility.FromJson<FriendsResp>(mine.Call(HttpMethod.Get, "/friends"));
             var link = f.incoming[0].id;
             mine.Call(HttpMethod.Post, $"/friends/{link}/respond", "{\"accept\":true}");
-            Assert.True(Wait(() => me != null && _st.Online(me)), "the client's social socket never opened");
+            Until(() => me != null && _st.Online(me), "the client's social socket never opened");
             opp.Call(HttpMethod.Post, "/invites", $"{{\"toId\":\"{me.Id}\",\"mode\":\"CASUAL\"}}");
-            WaitFor("Rival#2 invites you to a match. Accept?");
+            See("Rival#2 invites you to a match. Accept?");
             Do("click ACCEPT");
-            WaitFor("[FIELD 3 POGS]");
+            See("[FIELD 3 POGS]");
             var s = opp.StateOf(Client.MatchId);
             Assert.Equal(("COMMIT", 1, opp.Id), (s.status, s.round, s.playerA));
         }
@@ -215,11 +172,11 @@ namespace TorneRex.Tests
             var me = SignIn();
             lock (_st.Gate) { me.Slammers["brick"] = 1; me.DeckSlammers = new[] { "standard", "brick" }; }
             var (opp, match) = QuickMatchToHud();
-            WaitFor("[Brick]");
+            See("[Brick]");
             Do("click Brick");
             Client.RequestThrow(1f);
             WireJob job = null;
-            Assert.True(Wait(() => (job = _st.TakeJob()) != null), "no job queued");
+            Until(() => (job = _st.TakeJob()) != null, "no job queued");
             Assert.Equal("brick", job.slammerDefId);
         }
 
@@ -228,8 +185,8 @@ namespace TorneRex.Tests
         [Fact]
         public void Rules_CommitCaps_RoundsScoresAndResult()
         {
-            var a = new Opp(_url, "Ann");
-            var b = new Opp(_url, "Bob");
+            var a = new Opp(this, "Ann");
+            var b = new Opp(this, "Bob");
             var m = JsonUtility.FromJson<QuickResp>(a.Call(HttpMethod.Post, "/quickmatch?stake=2")).matchId;
             b.Call(HttpMethod.Post, "/quickmatch?stake=2");
             foreach (var n in new[] { 0, 3 })

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -14,16 +13,6 @@ namespace TorneRex.Tests
     /// <summary>Practice, signed out with no server: PRACTICE on the sign-in card, then throws against the local pile.</summary>
     public class PracticeTests : EngineTest
     {
-        static string Screen()
-        {
-            var w = new StringWriter();
-            var old = DeviceConsole.Output;
-            DeviceConsole.Output = w;
-            try { DeviceConsole.Execute("screen"); } finally { DeviceConsole.Output = old; }
-            return w.ToString();
-        }
-
-        static void Do(string command) { DeviceConsole.Execute(command); Engine.Frame(1f / 60f); }
         static OnlineMatchView View => Object.FindAnyObjectByType<OnlineMatchView>();
         static GameObject Pile => GameObject.Find("OnlinePile");
         static int PileSize => Pile.GetComponentsInChildren<Pog>().Length;
@@ -121,30 +110,23 @@ namespace TorneRex.Tests
         [InlineData(false)]
         public void SignedIn_PlayPractice_DeckPile_Reduce(bool reduce)
         {
-            var (url, stop) = TorneRex.Server.ServerHost.Start();
-            try
-            {
-                PlayerPrefs.SetString("tornerex.serverUrl", url);
-                Assert.True(Player.Build("menu"));
-                foreach (var c in new[] { "[REGISTER]", "type Email = p@example.com", "type Password = secret1", "click REGISTER",
-                    "pick a name", "type 3–16 = Tester", "click CONFIRM", "[GOT IT]", "click GOT IT", "click DECK", "Pogs 0/10",
-                    "click Flame Kid  ·  2/2", "click Pixel Ghost  ·  1/1", "click SAVE", "saved ✓", "click BACK", "click PLAY", "click PRACTICE" })
-                    if (c.StartsWith("click ") || c.StartsWith("type ")) Do(c);
-                    else Assert.True(RunUntil(() => { Thread.Sleep(2); return Screen().Contains(c); }, 3000), "never showed: " + c);
-                Assert.True(RunUntil(() => { Thread.Sleep(2); return Pile != null; }, 3000), "no pile dealt");
-                Assert.Contains("practicing with your deck (2 pogs)", Screen());
-                if (reduce) Do("click REDUCE");
-                Assert.Contains(reduce ? "REDUCE: ON" : "REDUCE: OFF", Screen());
-                Engine.Frame(1f / 60f);
-                var names = Pile.GetComponentsInChildren<Pog>().Select(p => p.Definition.displayName).ToArray();
-                Assert.Equal(Enumerable.Range(0, 12).Select(i => i % 2 == 0 ? "Flame Kid" : "Pixel Ghost"), names);
-                int won = Throw(1);
-                var pile = Pile;
-                Assert.True(RunUntil(() => !View.IsPlaying && Pile != pile), "no next pile");
-                Assert.Equal(reduce && won < 12 ? 12 - won : 12, PileSize);
-                Assert.All(Pile.GetComponentsInChildren<Pog>(), p => Assert.Contains(p.Definition.displayName, names));
-            }
-            finally { stop(); }
+            StartServer();
+            Register("p@example.com", "Tester");
+            foreach (var c in new[] { "click DECK", "Pogs 0/10", "click Flame Kid  ·  2/2", "click Pixel Ghost  ·  1/1", "click SAVE",
+                "saved ✓", "click BACK", "click PLAY", "click PRACTICE" })
+                if (c.StartsWith("click ")) Do(c); else See(c);
+            Assert.True(RunUntil(() => { Thread.Sleep(2); return Pile != null; }, 3000), "no pile dealt");
+            Assert.Contains("practicing with your deck (2 pogs)", Screen());
+            if (reduce) Do("click REDUCE");
+            Assert.Contains(reduce ? "REDUCE: ON" : "REDUCE: OFF", Screen());
+            Engine.Frame(1f / 60f);
+            var names = Pile.GetComponentsInChildren<Pog>().Select(p => p.Definition.displayName).ToArray();
+            Assert.Equal(Enumerable.Range(0, 12).Select(i => i % 2 == 0 ? "Flame Kid" : "Pixel Ghost"), names);
+            int won = Throw(1);
+            var pile = Pile;
+            Assert.True(RunUntil(() => !View.IsPlaying && Pile != pile), "no next pile");
+            Assert.Equal(reduce && won < 12 ? 12 - won : 12, PileSize);
+            Assert.All(Pile.GetComponentsInChildren<Pog>(), p => Assert.Contains(p.Definition.displayName, names));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using TorneRex.Data;
 using TorneRex.Gameplay;
 using TorneRex.Input;
@@ -11,17 +10,6 @@ namespace TorneRex.Tests
     /// <summary>The sandbox start: a charged throw at the seeded pile, and the throw, spin and aim rules it rests on.</summary>
     public class SandboxTests : EngineTest
     {
-        static string Screen()
-        {
-            var w = new StringWriter();
-            var old = DeviceConsole.Output;
-            DeviceConsole.Output = w;
-            try { DeviceConsole.Execute("screen"); } finally { DeviceConsole.Output = old; }
-            return w.ToString();
-        }
-
-        static void Do(string command) { DeviceConsole.Execute(command); Engine.Frame(1f / 60f); }
-
         [Fact]
         public void Throw_PileSettles_WonPogsTaken_RestRestacked()
         {

@@ -1,9 +1,6 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -12,19 +9,8 @@ namespace TorneRex.Tests
 {
     public class SignInCardTests : EngineTest
     {
-        static string Screen()
-        {
-            var w = new StringWriter();
-            var old = DeviceConsole.Output;
-            DeviceConsole.Output = w;
-            try { DeviceConsole.Execute("screen"); } finally { DeviceConsole.Output = old; }
-            return w.ToString();
-        }
-
         // The line under the card's buttons: the sign-in status.
         static string Status() => Screen().Split('\n').Select(l => l.Trim()).SkipWhile(l => !l.Contains("Forgot password?")).Skip(1).FirstOrDefault() ?? "";
-
-        static void Do(string command) { DeviceConsole.Execute(command); Engine.Frame(1f / 60f); }
 
         /// <summary>The client as the start builds it, once the boot cover has faded.</summary>
         static void Open()
@@ -60,10 +46,10 @@ namespace TorneRex.Tests
             Do("type Password = secret1");
             Do("type Email = someone@example.com");
             Do("click LOG IN");
-            Assert.True(RunUntil(() => { Thread.Sleep(2); return !Status().EndsWith("…"); }, 3000), "still signing in");
+            Until(() => !Status().EndsWith("…"), "still signing in");
             Assert.NotEqual("", Status());
             Do("click Forgot password?"); // the card still answers
-            Assert.True(RunUntil(() => { Thread.Sleep(2); return !Status().EndsWith("…"); }, 3000), "still sending");
+            Until(() => !Status().EndsWith("…"), "still sending");
             Assert.DoesNotContain("reset email sent", Status());
             Assert.Contains("[LOG IN]", Screen());
         }
