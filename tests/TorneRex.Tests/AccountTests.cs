@@ -127,7 +127,7 @@ namespace TorneRex.Tests
             See("Slam_King#1");
             Gear();
             var s = See("[x]  Invisible");   // as the server keeps it
-            foreach (var kept in new[] { "Volume = 0.35", "= 2.2", "Server address>: " + local, "new username>: Slam_King" }) Assert.Contains(kept, s);
+            foreach (var kept in new[] { "Volume = 0.35", "= 2.2", "Server address>: " + local, "new username>: Slam_King", full ? "FULLSCREEN: OFF" : "FULLSCREEN: ON" }) Assert.Contains(kept, s);
             Do("click QUIT");
             Assert.True(Engine.QuitRequested);
             Do("click LOG OUT");

@@ -60,7 +60,12 @@ namespace UnityEngine
 
         public static int width { get; private set; } = DisplayWidth;
         public static int height { get; private set; } = DisplayHeight;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        // The player keeps the window mode between runs, as Unity's player does.
+        public static FullScreenMode fullScreenMode
+        {
+            get => (FullScreenMode)PlayerPrefs.GetInt("Screenmanager Fullscreen mode", (int)FullScreenMode.Windowed);
+            set => PlayerPrefs.SetInt("Screenmanager Fullscreen mode", (int)value);
+        }
         public static bool fullScreen
         {
             get => fullScreenMode != FullScreenMode.Windowed;
