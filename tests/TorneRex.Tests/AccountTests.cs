@@ -35,8 +35,8 @@ namespace TorneRex.Tests
         static void LogIn(string email, string password)
         {
             See("[LOG IN]");
+            Do("type password = " + password);   // typed first: its submit finds no email and sends nothing
             Do("type you@example = " + email);
-            Do("type password = " + password);
             Do("click LOG IN");
         }
 

@@ -85,6 +85,7 @@ namespace TorneRex.Tests
             See("[REGISTER]");
             Do("type Email = " + email);
             Do("type Password = secret1");
+            See("Invalid login credentials");   // typing submits the field: a sign-in, which the new email fails
             Do("click REGISTER");
             See("CHOOSE A USERNAME");
             Do("type 3–16 = " + name);
