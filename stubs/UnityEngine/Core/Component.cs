@@ -10,7 +10,6 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?._transform;
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
 
         internal override string StandInGetName() => _gameObject != null ? _gameObject.name : base.StandInGetName();
         internal override void StandInSetName(string value)
@@ -19,8 +18,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(System.Type type) => _gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);

@@ -6,7 +6,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Cube = 3 }
 
     public sealed class GameObject : Object
     {
@@ -17,8 +17,6 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -35,7 +33,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeInHierarchy;
         public Scene scene => new Scene(_transform.root.gameObject._sceneHandle);

@@ -4,7 +4,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
 
     public class Object
     {

@@ -6,7 +6,7 @@ using UnityEngine.StandIn;
 namespace UnityEngine.SceneManagement
 {
     [Flags]
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
+    public enum LocalPhysicsMode { None = 0, Physics3D = 2 }
 
     public struct CreateSceneParameters
     {
@@ -21,17 +21,12 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { m_Handle = handle; }
 
         public int handle => m_Handle;
-        public string name => SceneManager.Data(m_Handle)?.Name;
         public bool isLoaded => SceneManager.Data(m_Handle) != null;
         public bool IsValid() => SceneManager.Data(m_Handle) != null;
-        // The physics mode the scene was created with (Physics/ gives Physics3D scenes a world of their own).
-        internal LocalPhysicsMode StandInPhysicsMode => SceneManager.Data(m_Handle)?.Mode ?? LocalPhysicsMode.None;
 
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
     }
 
     public static class SceneManager

@@ -16,9 +16,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float time => s_inFixedStep ? s_fixedTime : s_time;
         public static float unscaledTime => s_unscaledTime;
-        public static float fixedTime => s_fixedTime;
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static int frameCount => s_frameCount;
         public static float fixedDeltaTime { get => s_fixedDeltaTime; set => s_fixedDeltaTime = Math.Max(0.0001f, value); }
         public static float maximumDeltaTime { get => s_maximumDeltaTime; set => s_maximumDeltaTime = value; }
         public static float timeScale { get => s_timeScale; set => s_timeScale = Math.Max(0f, value); }

@@ -46,7 +46,6 @@ namespace UnityEngine
 
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 forward => rotation * Vector3.forward;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
 
@@ -72,9 +71,6 @@ namespace UnityEngine
             return DivideScale(Quaternion.Inverse(_localRotation) * (q - _localPosition), _localScale);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         internal Vector3 TransformVector(Vector3 v)
         {
             var w = _localRotation * Vector3.Scale(_localScale, v);
@@ -89,8 +85,6 @@ namespace UnityEngine
             this.rotation = rotation;
             this.position = position;
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -136,7 +130,6 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 

@@ -105,9 +105,7 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
         public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
-        public static bool HasKey(string key) { lock (Gate) return Values.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (Gate) { if (Values.Remove(key)) Write(); } }
-        public static void DeleteAll() { lock (Gate) { Values.Clear(); Write(); } }
         public static void Save() { lock (Gate) { _ = Values; Write(); } }
     }
 }

@@ -55,8 +55,6 @@ namespace UnityEngine.StandIn
             return null;
         }
 
-        public static bool IsKeyPressed(string name) => KeyName(name) is string k && keys[k].Pressed;
-
         // down: true = hold, false = release, null = tap (pressed this frame, released the next).
         public static void Key(string name, bool? down)
         {

@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public string text { get; set; }
 
-        public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text; }
     }
 

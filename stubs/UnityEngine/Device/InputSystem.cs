@@ -19,7 +19,7 @@ namespace UnityEngine.InputSystem
 
     public class InputDevice : InputControl { }
 
-    public enum TouchPhase { None, Began, Moved, Ended, Canceled, Stationary }
+    public enum TouchPhase { None, Began, Moved, Stationary }
 
     public class Keyboard : InputDevice
     {
@@ -29,8 +29,6 @@ namespace UnityEngine.InputSystem
         static KeyControl K(string name) => new KeyControl(DeviceInput.KeyState(name));
 
         public KeyControl escapeKey { get; } = K("escape");
-        public KeyControl spaceKey { get; } = K("space");
-        public KeyControl enterKey { get; } = K("enter");
         public KeyControl tabKey { get; } = K("tab");
         public KeyControl f11Key { get; } = K("f11");
         public KeyControl rKey { get; } = K("r");

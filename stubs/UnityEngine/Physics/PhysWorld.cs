@@ -359,7 +359,7 @@ namespace UnityEngine.StandIn
         {
             foreach (ref var cd in J.RawData.ActiveContacts)
             {
-                uint m = (cd.UsageMask | (cd.UsageMask >> 4)) & 0xF;
+                uint m = cd.UsageMask & 0xF; // points solved in this step (the others keep a stale impulse)
                 float s = 0f;
                 if ((m & 1) != 0) s += cd.Contact0.Impulse;
                 if ((m & 2) != 0) s += cd.Contact1.Impulse;

@@ -91,8 +91,6 @@ namespace UnityEngine
         public bool Equals(PhysicsScene other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is PhysicsScene o && Equals(o);
         public override int GetHashCode() => m_Handle;
-        public static bool operator ==(PhysicsScene a, PhysicsScene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(PhysicsScene a, PhysicsScene b) => a.m_Handle != b.m_Handle;
     }
 
     public static class PhysicsSceneExtensions

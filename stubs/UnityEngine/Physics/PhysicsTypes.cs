@@ -5,9 +5,9 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1 }
     public enum SimulationMode { FixedUpdate = 0, Update = 1, Script = 2 }
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
     public enum PhysicsMaterialCombine { Average = 0, Multiply = 1, Minimum = 2, Maximum = 3 }
 
     public class PhysicsMaterial : Object
@@ -50,8 +50,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
     }
 
     public struct ContactPoint
@@ -61,9 +59,6 @@ namespace UnityEngine
         internal Collider m_This, m_Other;
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public float separation => m_Separation;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
     }
 
     public class Collision
@@ -73,9 +68,6 @@ namespace UnityEngine
         internal List<ContactPoint> m_Contacts = new List<ContactPoint>(4);
 
         public Collider collider => m_Collider;
-        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Vector3 relativeVelocity => m_RelativeVelocity;
         public Vector3 impulse => m_Impulse;
         public int contactCount => m_Contacts.Count;

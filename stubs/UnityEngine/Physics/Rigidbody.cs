@@ -138,9 +138,6 @@ namespace UnityEngine
 
         public Vector3 worldCenterOfMass => body != null ? PhysConv.U(J.Position) : transform.position + transform.rotation * _centerOfMass;
 
-        public void MovePosition(Vector3 position) => this.position = position;
-        public void MoveRotation(Quaternion rotation) => this.rotation = rotation;
-
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (_kinematic) return;

@@ -3,9 +3,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
+    public enum FogMode { Linear = 1, ExponentialSquared = 3 }
 
     public class Light : Behaviour
     {

@@ -1,9 +1,9 @@
 // Engine stand-in (Unity): particle systems, their modules and renderer (values only; nothing is simulated).
 namespace UnityEngine
 {
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
     public class ParticleSystemRenderer : Renderer
@@ -19,7 +19,6 @@ namespace UnityEngine
         bool _playOnAwake = true;
         int _maxParticles = 1000;
         ParticleSystemSimulationSpace _simulationSpace;
-        bool _emissionEnabled = true;
         MinMaxCurve _rateOverTime = 10f;
         bool _shapeEnabled = true;
         ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
@@ -45,13 +44,11 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
 
-        public void Play(bool withChildren = true) => isPlaying = true;
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
         }
-        public void Clear(bool withChildren = true) => particleCount = 0;
         public void Emit(int count) => particleCount = Mathf.Min(_maxParticles, particleCount + Mathf.Max(0, count));
 
         public struct MainModule
@@ -73,7 +70,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem _ps;
             internal EmissionModule(ParticleSystem ps) { _ps = ps; }
-            public bool enabled { get => _ps._emissionEnabled; set => _ps._emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => _ps._rateOverTime; set => _ps._rateOverTime = value; }
         }
 

@@ -1,8 +1,8 @@
 // Engine stand-in (Unity): UnityEngine.Rendering and the URP types the game names (values only).
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum AmbientMode { Skybox = 0, Flat = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 
     public abstract class RenderPipeline
     {

@@ -11,7 +11,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
 
         public Material sharedMaterial
@@ -21,9 +20,7 @@ namespace UnityEngine
         }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value != null ? (Material[])value.Clone() : new Material[0]; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
             if (properties == null) { _blocks.Remove(materialIndex); return; }
@@ -31,7 +28,6 @@ namespace UnityEngine
             foreach (var kv in properties.values) copy.values[kv.Key] = kv.Value;
             _blocks[materialIndex] = copy;
         }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => GetPropertyBlock(dest, -1);
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
         {
             dest.Clear();
@@ -44,10 +40,9 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
+    public enum LineTextureMode { Stretch = 0 }
 
     public class LineRenderer : Renderer
     {
@@ -59,15 +54,8 @@ namespace UnityEngine
             set { var p = new Vector3[Mathf.Max(0, value)]; System.Array.Copy(_positions, p, Mathf.Min(p.Length, _positions.Length)); _positions = p; }
         }
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
-        public void SetPositions(Vector3[] positions) => System.Array.Copy(positions, _positions, Mathf.Min(positions.Length, _positions.Length));
 
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public bool useWorldSpace { get; set; } = true;
         public int numCapVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
     }

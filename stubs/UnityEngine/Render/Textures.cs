@@ -1,24 +1,20 @@
 // Engine stand-in (Unity): textures, render textures, sprites and fonts (values only; Texture2D keeps its pixels).
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
     {
         Color[] _pixels;
-        static Texture2D _white, _black;
+        static Texture2D _white;
 
         public TextureFormat format { get; private set; }
 
@@ -30,7 +26,6 @@ namespace UnityEngine
         }
 
         public static Texture2D whiteTexture => _white ??= Filled(Color.white, "white");
-        public static Texture2D blackTexture => _black ??= Filled(Color.black, "black");
         static Texture2D Filled(Color c, string n)
         {
             var t = new Texture2D(4, 4) { name = n };
@@ -38,19 +33,12 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
-        }
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length < _pixels.Length) throw new System.ArgumentException("Texture2D.SetPixels: array size does not match the texture");
             System.Array.Copy(colors, _pixels, _pixels.Length);
         }
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
         internal void Resize(int w, int h)
         {
@@ -100,7 +88,6 @@ namespace UnityEngine
     {
         bool _created;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width; this.height = height; this.depth = depth; this.format = format;
@@ -111,7 +98,6 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool Create() { _created = true; return true; }
         public void Release() => _created = false;
-        public bool IsCreated() => _created;
     }
 
     public class Sprite : Object
@@ -138,7 +124,5 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; }
     }
 }

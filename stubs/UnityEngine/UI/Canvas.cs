@@ -4,9 +4,9 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
@@ -22,7 +22,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
         public bool pixelPerfect { get; set; }
-        public bool overrideSorting { get; set; }
 
         public static void ForceUpdateCanvases() { }
 

@@ -12,8 +12,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _calls = new();
         public void AddListener(UnityAction call) { if (call != null) _calls.Add(call); }
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
 
@@ -21,8 +19,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> _calls = new();
         public void AddListener(UnityAction<T0> call) { if (call != null) _calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg0) { foreach (var c in _calls.ToArray()) c(arg0); }
     }
 }

@@ -38,7 +38,7 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
 
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
@@ -46,7 +46,7 @@ namespace UnityEngine.UI
 
     public class AspectRatioFitter : UIBehaviour
     {
-        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+        public enum AspectMode { None, EnvelopeParent }
 
         public AspectMode aspectMode { get; set; }
         public float aspectRatio { get; set; } = 1f;
@@ -54,7 +54,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -67,7 +67,7 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic, Clamped }
 
         readonly float[] _normalized = { 0f, 1f };
 

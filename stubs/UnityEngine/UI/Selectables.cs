@@ -32,12 +32,11 @@ namespace UnityEngine.UI
         public Sprite highlightedSprite { get; set; }
         public Sprite pressedSprite { get; set; }
         public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
     }
 
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint, SpriteSwap }
 
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
@@ -148,8 +147,6 @@ namespace UnityEngine.UI
         public float maxValue { get => _max; set { _max = value; Set(_value, true); } }
         public bool wholeNumbers { get => _whole; set { _whole = value; Set(_value, true); } }
         public float value { get => _value; set => Set(value, true); }
-
-        public void SetValueWithoutNotify(float input) => Set(input, false);
 
         void Set(float input, bool notify)
         {
