@@ -17,6 +17,7 @@ namespace TorneRex.Server
     {
         public int matchRounds;                  // rounds in a match (a wager: at most the fewest pogs either side holds)
         public int matchThrowWaitSeconds;        // how long a throw waits for a worker
+        public int matchTurnSeconds, matchCommitSeconds; // the turn clock and the commit clock
         public long matchWinCoins, matchLossCoins, matchWinXp, matchLossXp;
     }
 
@@ -26,6 +27,8 @@ namespace TorneRex.Server
         public string Queue, Status = "OPEN", Winner, EndReason = "";
         public int Round, RoundsTotal, MaxCasual, PileSeed, TurnIndex, LastTurn = -1, ScoreA, ScoreB, AnteA, AnteB, LastCountA, LastCountB;
         public bool Throwing, RoundAuto;
+        public DateTime Deadline;                                 // when the running clock (commit or turn) hits zero
+        public TimeSpan Left;                                     // the turn clock's time left while a throw is simulated
         public string[] CommitA, CommitB;                         // what each side fields this round (null: not yet)
         public Dictionary<string, int> RemA, RemB;                // wager: pogs each side has left to field
         public readonly List<string> Pile = new List<string>();   // def ids in the pile, in stack order
@@ -85,6 +88,7 @@ namespace TorneRex.Server
             }
             m.Round = 0;
             NextRound(m);
+            Clock(st, m);
             st.Quests.Advance(m.PlayerA, "match_start", 1);
             st.Quests.Advance(m.PlayerB, "match_start", 1);
         }
@@ -131,6 +135,27 @@ namespace TorneRex.Server
             m.Pile.Clear(); m.PileOwner.Clear();
             foreach (var (def, owner) in items) { m.Pile.Add(def); m.PileOwner.Add(owner); }
             m.Status = "ACTIVE";
+            Clock(st, m);
+        }
+
+        /// <summary>Starts the clock of the phase the match is in: the commit clock, or the turn clock.</summary>
+        static void Clock(State st, Match m) => m.Deadline = DateTime.UtcNow.AddSeconds(m.Status == "COMMIT" ? st.Seed.matchCommitSeconds : st.Seed.matchTurnSeconds);
+
+        /// <summary>A clock at zero: the player on turn loses; a casual side that hasn't fielded fields a random
+        /// count, a wager side that hasn't loses (neither fielded: no winner). Call under Gate.</summary>
+        static void Expire(State st, Match m)
+        {
+            if ((m.Status != "COMMIT" && m.Status != "ACTIVE") || m.Throwing || DateTime.UtcNow < m.Deadline) return;
+            if (m.Status == "ACTIVE") Finish(st, m, m.Other(m.Shooter), "TIMEOUT");
+            else if (m.Mode == "STAKES") Finish(st, m, m.CommitA == null ? (m.CommitB == null ? null : m.PlayerB) : m.PlayerA, "COMMIT_TIMEOUT");
+            else
+            {
+                var rng = new System.Random(m.PileSeed);
+                m.CommitA ??= new string[rng.Next(1, m.MaxCasual + 1)];
+                m.CommitB ??= new string[rng.Next(1, m.MaxCasual + 1)];
+                BuildPile(st, m);
+            }
+            PushState(st, m);
         }
 
         /// <summary>Ends the match: the winner (null on a tie), the reason, and each side's coins, XP and quests.</summary>
@@ -167,6 +192,8 @@ namespace TorneRex.Server
                 turnIndex = m.TurnIndex, pile = m.Pile.Count, pileCount = m.Pile.Count, pileDefIds = m.Pile.ToArray(),
                 scoreA = m.ScoreA, scoreB = m.ScoreB, lastCommittedTurn = m.LastTurn, pileSeed = m.PileSeed,
                 wagerAnte = isA ? m.AnteA : m.AnteB,
+                turnSecondsRemaining = m.Status != "COMMIT" && m.Status != "ACTIVE" ? 0
+                    : Math.Max(0, (int)Math.Ceiling((m.Throwing ? m.Left : m.Deadline - DateTime.UtcNow).TotalSeconds)),
                 maxCasual = m.Mode == "STAKES" ? 0 : m.MaxCasual,
                 round = m.Round, roundsTotal = m.RoundsTotal,
                 phase = m.Status == "COMMIT" ? "commit" : m.Status == "ACTIVE" ? "throw" : "",
@@ -191,7 +218,9 @@ namespace TorneRex.Server
         static Match Mine(State st, HttpContext ctx, string id, out Account me)
         {
             me = ctx.Account();
-            return st.Matches.TryGetValue(id, out var m) && (m.PlayerA == me.Id || m.PlayerB == me.Id) ? m : null;
+            if (!st.Matches.TryGetValue(id, out var m) || (m.PlayerA != me.Id && m.PlayerB != me.Id)) return null;
+            Expire(st, m); // the clocks are checked on each request of the match, and by the timer (Map)
+            return m;
         }
 
         static IResult Queue(State st, Account me, string queue, string mode, int maxCasual)
@@ -220,6 +249,9 @@ namespace TorneRex.Server
         public static void Map(WebApplication app)
         {
             var state = app.Services.GetRequiredService<State>();
+            // A light timer ends idle matches whose clock ran out (and pushes their state).
+            var clock = new System.Threading.Timer(_ => { lock (state.Gate) foreach (var m in state.Matches.Values) Expire(state, m); }, null, 1000, 1000);
+            app.Lifetime.ApplicationStopping.Register(() => clock.Dispose());
 
             // Casual queue: players asking with the same stake meet; the stake is the most pogs each fields a round.
             app.MapPost("/quickmatch", (HttpContext ctx, State st) =>
@@ -286,6 +318,7 @@ namespace TorneRex.Server
                     if (m.Status != "ACTIVE" || m.Shooter != me.Id || m.Throwing || req.turnIndex != m.TurnIndex)
                         return Error(409, "NOT_YOUR_TURN", "not your turn");
                     m.Throwing = true;
+                    m.Left = m.Deadline - DateTime.UtcNow; // the turn clock stops while the throw is simulated
                     job = new WireJob
                     {
                         jobId = Guid.NewGuid().ToString(), seed = m.PileSeed, count = m.Pile.Count, input = req.input ?? new WireThrowInput(),
@@ -297,6 +330,7 @@ namespace TorneRex.Server
                 lock (st.Gate)
                 {
                     m.Throwing = false;
+                    m.Deadline = DateTime.UtcNow + m.Left;
                     if (r == null) return Error(503, "NO_WORKER", "no sim worker ran the throw — try again");
                     if (m.Status != "ACTIVE" || m.TurnIndex != req.turnIndex) return Error(409, "MATCH_MOVED", "the match moved on");
                     int ti = m.TurnIndex;
@@ -319,6 +353,7 @@ namespace TorneRex.Server
                         if (m.Round < m.RoundsTotal) { NextRound(m); if (m.RoundAuto) BuildPile(st, m); }
                         else Finish(st, m, m.ScoreA == m.ScoreB ? null : m.ScoreA > m.ScoreB ? m.PlayerA : m.PlayerB, "SCORE");
                     }
+                    Clock(st, m);
                     foreach (var p in new[] { m.PlayerA, m.PlayerB }) _ = st.Push(p, Typed("recording", rec));
                     PushState(st, m);
                     return State.Json(new ThrowResp

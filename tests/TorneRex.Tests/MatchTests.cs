@@ -180,6 +180,49 @@ namespace TorneRex.Tests
             Assert.Equal("brick", job.slammerDefId);
         }
 
+        /// <summary>The clocks: the player on turn who doesn't slam loses (Results says so); a simulated throw stops
+        /// the clock; at the commit clock's end a casual side is fielded a random count, a wager side that didn't field loses.</summary>
+        [Fact]
+        public void Clocks_TurnTimeoutLoses_ThrowStopsTheClock_CommitTimeouts()
+        {
+            _st.Seed.matchTurnSeconds = 3;
+            var me = SignIn();
+            var (opp, match) = QuickMatchToHud();
+            See("s — your turn to slam");
+            See("you ran out of time");
+            var s = opp.StateOf(match);
+            Assert.Equal((opp.Id, "TIMEOUT"), (s.winner, s.endReason));
+            Assert.Equal(_st.Seed.startingCoins + _st.Seed.matchLossCoins, me.Coins); // as a forfeit
+
+            _st.Seed.matchCommitSeconds = _st.Seed.matchTurnSeconds = 2;
+            var a = new Opp(this, "Ann");
+            var b = new Opp(this, "Bob");
+            var m = JsonUtility.FromJson<QuickResp>(a.Call(HttpMethod.Post, "/quickmatch?stake=3")).matchId;
+            b.Call(HttpMethod.Post, "/quickmatch?stake=3");
+            Assert.Equal(("COMMIT", 2), (a.StateOf(m).status, a.StateOf(m).turnSecondsRemaining));
+            Until(() => a.StateOf(m).status == "ACTIVE", "nobody was fielded");
+            s = a.StateOf(m);
+            Assert.InRange(s.pile, 2, 6);
+            var t = (s.isYourTurn ? a : b).Start(HttpMethod.Post, $"/matches/{m}/throw", $"{{\"turnIndex\":{s.turnIndex}}}");
+            WireJob job = null;
+            Assert.True(SpinWait.SpinUntil(() => (job = _st.TakeJob()) != null, 5000));
+            Thread.Sleep(2500);
+            Assert.Equal("ACTIVE", a.StateOf(m).status);
+            _st.CompleteJob(new WireResult { jobId = job.jobId, wonIndices = new int[0], recordingJson = "{}" });
+            Assert.Equal("ACTIVE", JsonUtility.FromJson<ThrowResp>(t.Result.Content.ReadAsStringAsync().Result).status);
+            Assert.Equal((1, 2), (a.StateOf(m).turnIndex, a.StateOf(m).turnSecondsRemaining));
+
+            foreach (var annFields in new[] { true, false })
+            {
+                m = JsonUtility.FromJson<QuickResp>(a.Call(HttpMethod.Post, "/wager")).matchId;
+                b.Call(HttpMethod.Post, "/wager");
+                if (annFields) a.Call(HttpMethod.Post, $"/matches/{m}/commit", $"{{\"items\":[\"{a.StateOf(m).yourRemainingDefs[0]}\"]}}");
+                Until(() => a.StateOf(m).status == "DONE", "the wager never timed out");
+                s = a.StateOf(m);
+                Assert.Equal((annFields ? a.Id : "", "COMMIT_TIMEOUT"), (s.winner, s.endReason));
+            }
+        }
+
         /// <summary>The rules the client rests on: the commit caps, rounds ending with their piles, scores, the
         /// automatic final round, and the winner's rewards — a stand-in worker flips what it is told.</summary>
         [Fact]
