@@ -101,11 +101,11 @@ namespace TorneRex.Tests
         {
             TwoPlayers();
             BeFriends();
-            See("<color=#3ad36a>●</color> " + _bobHandle);
+            See("● " + _bobHandle);
             Assert.True(Bob<bool>(k => _bob.SetInvisible(true, k)));
-            See("<color=#6b7280>○</color> " + _bobHandle);
+            See("○ " + _bobHandle);
             Bob<bool>(k => _bob.SetInvisible(false, k));
-            See("<color=#3ad36a>●</color> " + _bobHandle);
+            See("● " + _bobHandle);
 
             Do("click CHAT"); Do("click REMOVE");
             See("FRIENDS (0/0)");
@@ -131,7 +131,7 @@ namespace TorneRex.Tests
             string got = null;
             _bob.DirectMessageReceived += (from, handle, text) => got = text;
             Assert.True(Bob<bool>(k => _bob.SendDirectMessage(_annId, "first from bob", k)));
-            See(_bobHandle + "  <color=#f2d933>(1)</color>");
+            See(_bobHandle + "  (1)");
             Assert.Equal("1", Badge());
             Do("click CHAT");
             See("first from bob");
@@ -161,7 +161,7 @@ namespace TorneRex.Tests
             // Ann challenges Bob, who turns invisible before she picks the kind.
             Do("click CHALLENGE");
             Bob<bool>(k => _bob.SetInvisible(true, k));
-            See("<color=#6b7280>○</color> " + _bobHandle);
+            See("○ " + _bobHandle);
             Do("click CASUAL MATCH");
             See(_bobHandle + " is offline");
             Bob<bool>(k => _bob.SetInvisible(false, k));

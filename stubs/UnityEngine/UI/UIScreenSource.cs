@@ -136,8 +136,10 @@ namespace UnityEngine.StandIn
         {
             var txt = go.GetComponent<Text>();
             if (txt == null || !txt.enabled || txt.color.a <= 0.001f || string.IsNullOrWhiteSpace(txt.text)) return null;
-            return txt.text;
+            return RichTag.Replace(txt.text, "");   // rich text shows without its tags
         }
+
+        static readonly System.Text.RegularExpressions.Regex RichTag = new(@"</?(b|i|size|color)(=[^>]*)?>");
 
         // Visible texts in a control's subtree (its label), in hierarchy order.
         static void CollectTexts(Transform t, List<string> into)
