@@ -361,10 +361,8 @@ namespace UnityEngine.StandIn
             {
                 uint m = cd.UsageMask & 0xF; // points solved in this step (the others keep a stale impulse)
                 float s = 0f;
-                if ((m & 1) != 0) s += cd.Contact0.Impulse;
-                if ((m & 2) != 0) s += cd.Contact1.Impulse;
-                if ((m & 4) != 0) s += cd.Contact2.Impulse;
-                if ((m & 8) != 0) s += cd.Contact3.Impulse;
+                for (int i = 0; i < 4; i++)
+                    if ((m & (1u << i)) != 0) s += Contact(ref cd, i).Impulse;
                 if (s != 0f) _impulses[cd.Key] = _impulses.TryGetValue(cd.Key, out var o) ? o + s : s;
             }
         }
@@ -445,7 +443,7 @@ namespace UnityEngine.StandIn
                 foreach (var a in b.j.Contacts)
                 {
                     ref var cd = ref a.Handle.Data;
-                    uint valid = (cd.UsageMask | (cd.UsageMask >> 4)) & 0xF; // current contacts and those the solver used
+                    uint valid = Touching(ref cd);
                     if (valid == 0) continue;
                     if (!ShapeColliders.TryGetValue(cd.Key.Key1, out var c1) || !ShapeColliders.TryGetValue(cd.Key.Key2, out var c2)) continue;
                     if (c1.owner?.j != a.Body1) (c1, c2) = (c2, c1);
@@ -497,6 +495,9 @@ namespace UnityEngine.StandIn
             return !NarrowPhase.Distance(in s1, in s2, in o1, in o2, in p1, in p2, out _, out _, out _, out float d) || d <= ContactOffset;
         }
 
+        // Contact points that are current or that the solver used this step.
+        static uint Touching(ref ContactData cd) => (cd.UsageMask | (cd.UsageMask >> 4)) & 0xF;
+
         static ref ContactData.Contact Contact(ref ContactData cd, int i)
         {
             switch (i)
@@ -519,7 +520,7 @@ namespace UnityEngine.StandIn
         Collision MakeCollision(Arbiter a, ref ContactData cd, Collider self, Collider other, bool selfIsBody2)
         {
             var col = new Collision { m_Collider = other };
-            uint valid = (cd.UsageMask | (cd.UsageMask >> 4)) & 0xF; // current contacts and those the solver used
+            uint valid = Touching(ref cd);
             var mean = Vector3.zero; var n = Vector3.zero;
             for (int i = 0; i < 4; i++)
             {
@@ -529,7 +530,7 @@ namespace UnityEngine.StandIn
                 var p2 = a.Body2.Position + c.RelativePosition2;
                 var normal = PhysConv.U(c.Normal) * (selfIsBody2 ? 1f : -1f);
                 var point = PhysConv.U((p1 + p2) * 0.5f);
-                col.m_Contacts.Add(new ContactPoint { m_Point = point, m_Normal = normal, m_Separation = JVector.Dot(p2 - p1, c.Normal), m_This = self, m_Other = other });
+                col.m_Contacts.Add(new ContactPoint { m_Point = point, m_Normal = normal });
                 mean += point; n += normal;
             }
             mean /= col.m_Contacts.Count;

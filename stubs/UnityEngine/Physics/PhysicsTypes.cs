@@ -55,8 +55,6 @@ namespace UnityEngine
     public struct ContactPoint
     {
         internal Vector3 m_Point, m_Normal;
-        internal float m_Separation;
-        internal Collider m_This, m_Other;
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
     }

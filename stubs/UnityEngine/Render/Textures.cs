@@ -86,8 +86,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        bool _created;
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width; this.height = height; this.depth = depth; this.format = format;
@@ -96,8 +94,8 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool Create() { _created = true; return true; }
-        public void Release() => _created = false;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public class Sprite : Object
