@@ -41,9 +41,8 @@ namespace TorneRex.Tests
         public void BottomBar_ShowsPodsLevelAndGate()
         {
             NewPlayer();
-            var s = Screen();
             foreach (var item in new[] { "[NEWS NEW POSTS!]", "[RANKED SEASON COMING SOON]", "[FRIENDS 0 ONLINE]", "[LV 1]", "[TRADE Level 5 required] (disabled)" })
-                Assert.Contains(item, s);
+                See(item);   // the pods fill in as their fetches answer
             Do("click RANKED");
             See("Ranked season — coming soon");
             Do("click FRIENDS 0");
