@@ -189,7 +189,7 @@ namespace TorneRex.Sim
         public int ScoreYou => _state != null ? (Role == "A" ? _state.scoreA : _state.scoreB) : 0;
         public int ScoreOpp => _state != null ? (Role == "A" ? _state.scoreB : _state.scoreA) : 0;
         public string OpponentName => _state != null ? (Role == "A" ? _state.playerBName : _state.playerAName) ?? "" : "";
-        public bool? WonMatch => IsOver ? _state.winner == AccountId : null;
+        public bool? WonMatch => IsOver && !string.IsNullOrEmpty(_state.winner) ? _state.winner == AccountId : null;
         public string EndReason => _state?.endReason ?? "";
         public bool StakesMatch => _state != null && _state.mode == "STAKES";
         public int WagerAnte => _state?.wagerAnte ?? 0;

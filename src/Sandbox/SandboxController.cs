@@ -102,6 +102,7 @@ namespace TorneRex.Gameplay
             _input.ChargeStarted += OnChargeStarted;
             _input.ChargeReleased += OnChargeReleased;
             _input.ResetRequested += OnResetRequested;
+            _input.ThrowCancelled += OnThrowCancelled;
             _throw.Thrown += OnThrown;
 
             DebugTuningHUD hud = gameObject.AddComponent<DebugTuningHUD>();
@@ -114,6 +115,7 @@ namespace TorneRex.Gameplay
         private void OnChargeStarted() { _throw.BeginCharge(); }
         private void OnChargeReleased() { _throw.Release(); _spin?.ResetSpin(); }
         private void OnResetRequested() { seed++; Generate(); }
+        private void OnThrowCancelled() { _throw.CancelCharge(); }
 
         private void OnThrown(Slammer s, ThrowSpec spec)
         {

@@ -1,4 +1,4 @@
-// Server stand-in: daily quests — each account gets the seed's quests fresh every (Central-clock) day; their progress
+// Server stand-in: daily quests — each account gets the seed's quests fresh every UTC day (the day the client counts down to); their progress
 // advances on the events their buckets name (match_start, flip, slammer, level) through Quests.Advance, and a
 // completed quest is claimed once for its XP (through the ladder) and coins.
 using System;
@@ -31,8 +31,7 @@ namespace TorneRex.Server
         readonly State _st;
         public Quests(State st) { _st = st; }
 
-        static readonly TimeZoneInfo Central = TimeZoneInfo.FindSystemTimeZoneById("America/Chicago");
-        public static string Today() => TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, Central).ToString("yyyy-MM-dd");
+        public static string Today() => DateTime.UtcNow.ToString("yyyy-MM-dd");
 
         /// <summary>The account's quests for today (fresh ones once the day has turned).</summary>
         public QuestData[] Of(Account a)

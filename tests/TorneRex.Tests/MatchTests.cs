@@ -181,7 +181,8 @@ namespace TorneRex.Tests
         }
 
         /// <summary>The clocks: the player on turn who doesn't slam loses (Results says so); a simulated throw stops
-        /// the clock; at the commit clock's end a casual side is fielded a random count, a wager side that didn't field loses.</summary>
+        /// the clock; at the commit clock's end a casual side is fielded a random count, a wager side that didn't field loses, and
+        /// with neither fielded nobody wins.</summary>
         [Fact]
         public void Clocks_TurnTimeoutLoses_ThrowStopsTheClock_CommitTimeouts()
         {
@@ -221,6 +222,14 @@ namespace TorneRex.Tests
                 s = a.StateOf(m);
                 Assert.Equal((annFields ? a.Id : "", "COMMIT_TIMEOUT"), (s.winner, s.endReason));
             }
+            // the client in a wager nobody fields: no winner, so no side is told it lost
+            Do("click MAIN MENU"); Do("click PLAY"); Do("click WAGER MATCH");
+            See("You own 12 pogs");
+            Do("click WAGER & PLAY");
+            Until(() => Client?.MatchId != null, "never queued");
+            b.Call(HttpMethod.Post, "/wager");
+            See("match over");
+            Assert.Null(Client.WonMatch);
         }
 
         /// <summary>The rules the client rests on: the commit caps, rounds ending with their piles, scores, the

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TorneRex.Tests
 {
-    /// <summary>The sandbox start: a charged throw at the seeded pile, and the throw, spin and aim rules it rests on.</summary>
+    /// <summary>The sandbox start: a charged throw (Esc cancels one) at the seeded pile, and the throw, spin and aim rules it rests on.</summary>
     public class SandboxTests : EngineTest
     {
         [Fact]
@@ -19,6 +19,15 @@ namespace TorneRex.Tests
             int n = sb.Pogs.Count;
             Assert.Equal(sb.config.stackTuning.count, n);
             Do("mouse 960 500");
+            Do("press");
+            for (int i = 0; i < 18; i++) Engine.Frame(1f / 60f);
+            Do("key esc");                                           // Esc cancels the charge: the release throws nothing
+            Engine.Frame(1f / 60f);
+            Assert.Contains("Charging False", Screen());
+            Do("release");
+            for (int i = 0; i < 60; i++) Engine.Frame(1f / 60f);
+            Assert.Null(sb.Throw.Slammer);
+            Assert.Equal((0, n), (sb.LastTotal, sb.Pogs.Count));
             Do("press");
             for (int i = 0; i < 36; i++) Engine.Frame(1f / 60f);
             Assert.Contains("Charging True", Screen());

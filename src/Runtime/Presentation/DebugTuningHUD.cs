@@ -71,6 +71,7 @@ namespace TorneRex.Presentation
             if (GUILayout.Button("Auto Throw")) { sandbox.DebugAutoThrow(); }
             if (GUILayout.Button("Regenerate")) { sandbox.RegenerateNewSeed(); }
             if (GUILayout.Button("Run Battery")) { sandbox.RunScenarioBattery(); }
+            if (GUILayout.Button("Stack Battery")) { sandbox.RunStackSizeBattery(); }
             GUILayout.EndHorizontal();
 
             // --- Time scale ---
