@@ -82,18 +82,21 @@ namespace UnityEngine.StandIn
             {
                 case "screen": PrintScreen(); break;
                 case "click":
-                    Find(rest, "button", "buttons", "button")?.Click?.Invoke();
+                {
+                    var nth = System.Text.RegularExpressions.Regex.Match(rest, @"^(.+?)\s+#(\d+)$");   // `click <label> #N`: the Nth match
+                    Find(nth.Success ? nth.Groups[1].Value : rest, "button", "buttons", nth.Success ? int.Parse(nth.Groups[2].Value) : 0, "button")?.Click?.Invoke();
                     break;
+                }
                 case "type":
                 {
                     var (target, text) = SplitAssign(rest, "type <placeholder or label> = <text>");
-                    Find(target, "input field", "input fields", "input")?.Set?.Invoke(text);
+                    Find(target, "input field", "input fields", 0, "input")?.Set?.Invoke(text);
                     break;
                 }
                 case "set":
                 {
                     var (target, value) = SplitAssign(rest, "set <label> = <value>");
-                    Find(target, "slider or toggle", "sliders or toggles", "slider", "toggle")?.Set?.Invoke(value);
+                    Find(target, "slider or toggle", "sliders or toggles", 0, "slider", "toggle")?.Set?.Invoke(value);
                     break;
                 }
                 case "key":
@@ -162,10 +165,12 @@ namespace UnityEngine.StandIn
 
         static bool IsOn(string v) => v != null && (v.Equals("true", StringComparison.OrdinalIgnoreCase) || v == "1" || v == "x");
 
-        // The one interactable item of these kinds whose label contains the text (an exact label wins among several).
-        static ScreenItem Find(string text, string noun, string nouns, params string[] kinds)
+        // The one interactable item of these kinds whose label contains the text (an exact label wins among several);
+        // with nth > 0, the nth of those items in screen order.
+        static ScreenItem Find(string text, string noun, string nouns, int nth, params string[] kinds)
         {
             var all = Items().Where(i => kinds.Contains(i.Kind) && (i.Label ?? "").Contains(text, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (nth > 0) { all = all.Skip(nth - 1).Take(1).ToList(); text += $" #{nth}"; }
             var usable = all.Where(i => i.Interactable).ToList();
             if (usable.Count == 1) return usable[0];
             if (usable.Count == 0)

@@ -86,7 +86,7 @@ namespace UnityEngine.StandIn
             {
                 var texts = new List<string>();
                 CollectTexts(t, texts);
-                if (texts.Count == 0) foreach (var over in TextsOver(t)) texts.Add(ShownText(over.gameObject).Trim());
+                foreach (var over in TextsOver(t)) texts.Add(ShownText(over.gameObject).Trim());
                 var b = button;
                 w.Report(new ScreenItem
                 {
@@ -122,7 +122,7 @@ namespace UnityEngine.StandIn
                 });
                 inControl = true;
             }
-            else if (!inControl && ShownText(go) is string text && !LabelsNextControl(t) && !OverTextlessButton(t))
+            else if (!inControl && ShownText(go) is string text && !LabelsNextControl(t) && !OverButton(t))
             {
                 w.Report(new ScreenItem { Kind = "text", Label = text });
             }
@@ -155,29 +155,30 @@ namespace UnityEngine.StandIn
             }
         }
 
-        // A button with no text of its own is labelled by the plain texts drawn over it: later siblings whose centre lies inside it.
+        // A button is labelled by its own texts, then the plain texts drawn over it: later siblings whose centre lies inside it
+        // (a layout group sets its children side by side, so there only one that ignores the layout lies over another).
         static IEnumerable<Transform> TextsOver(Transform button)
         {
             if (!(button is RectTransform br) || button.parent == null) yield break;
             var r = br.StandInScreenRect();
+            var layout = button.parent.gameObject.GetComponent<LayoutGroup>();
             for (int i = SiblingIndex(button) + 1; i < button.parent.childCount; i++)
             {
                 var c = button.parent.GetChild(i);
                 if (c.gameObject.activeSelf && c.gameObject.GetComponent<Selectable>() == null && ShownText(c.gameObject) != null
+                    && (layout == null || !layout.enabled || c.gameObject.GetComponent<LayoutElement>() is LayoutElement e && e.ignoreLayout)
                     && c is RectTransform cr && r.Contains(cr.StandInScreenRect().center)) yield return c;
             }
         }
 
         // Whether this text is part of such a button's label (so it isn't reported twice).
-        static bool OverTextlessButton(Transform t)
+        static bool OverButton(Transform t)
         {
             for (int i = SiblingIndex(t) - 1; i >= 0; i--)
             {
                 var b = t.parent.GetChild(i);
                 if (!b.gameObject.activeSelf || b.gameObject.GetComponent<Button>() == null) continue;
-                var own = new List<string>();
-                CollectTexts(b, own);
-                if (own.Count == 0 && TextsOver(b).Contains(t)) return true;
+                if (TextsOver(b).Contains(t)) return true;
             }
             return false;
         }
