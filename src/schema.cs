@@ -292,13 +292,16 @@ namespace TorneRex.Presentation
 
         private IEnumerator DoCancelListing(string id)
         {
-            yield return _menuClient.CancelListing(id, delegate
+            bool cancelled = false;
+            yield return _menuClient.CancelListing(id, delegate(bool ok)
             {
+                cancelled = ok;
             });
             yield return _menuClient.FetchCollection(ApplyCollection, delegate
             {
             });
             yield return RefreshMarket();
+            if (!cancelled) _marketStatus.text = "couldn't cancel that listing";
         }
 
         private void OpenBuy(ListingData listing, OfferData offer)

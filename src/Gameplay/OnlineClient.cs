@@ -603,7 +603,9 @@ namespace TorneRex.Sim
             yield return Send(HttpMethod.Post, "/listings", JsonUtility.ToJson(body), (sub, json) =>
             {
                 // Fall back to a failure message when the body isn't a response.
-                done?.Invoke(TryJson<CreateListingResp>(json) ?? new CreateListingResp { message = "create failed" });
+                var r = TryJson<CreateListingResp>(json) ?? new CreateListingResp { message = "create failed" };
+                if (!sub) r.id = null; // HTTP failure must not read as success
+                done?.Invoke(r);
             });
         }
 
@@ -619,9 +621,9 @@ namespace TorneRex.Sim
         }
 
         /// <summary>cancel your own listing</summary>
-        public IEnumerator CancelListing(string listingId, Action done)
+        public IEnumerator CancelListing(string listingId, Action<bool> done)
         {
-            yield return Send(HttpMethod.Post, $"/listings/{listingId}/cancel", null, (sub, json) => done?.Invoke());
+            yield return Send(HttpMethod.Post, $"/listings/{listingId}/cancel", null, (sub, json) => done?.Invoke(sub));
         }
 
         // ---- Trades ----------------------------------------------------------

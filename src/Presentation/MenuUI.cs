@@ -322,7 +322,7 @@ namespace TorneRex.Presentation
         {
             if (lt.RT != null) return true;
             if (_rtPool.Count > 0) lt.RT = _rtPool.Pop();
-            else if (_liveRT < MaxLiveRT) { lt.RT = PogStudio.NewRT(MaxLiveRT); _liveRT++; }
+            else if (_liveRT < MaxLiveRT) { lt.RT = PogStudio.NewRT(220); _liveRT++; }
             else
             {
                 // At cap: recycle the tile off-screen for longest.

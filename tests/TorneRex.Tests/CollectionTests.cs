@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Net.Http;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace TorneRex.Tests
@@ -24,6 +26,10 @@ namespace TorneRex.Tests
             Assert.Contains("[Arcade Zone 2 / 4]", s);
             Do("click Street Slam");
             See("3 / 4 owned");
+            RunUntil(() => false, 10);   // the set's tiles take their render textures as they come into view
+            var rts = UnityEngine.Object.FindObjectsByType<RawImage>(FindObjectsSortMode.None).Select(r => r.texture).OfType<RenderTexture>().ToList();
+            Assert.Equal(4, rts.Count);
+            Assert.All(rts, rt => Assert.Equal(220, rt.width));
             Do("click Skull Crusher");
             Assert.Contains("owned x3", See("drag to rotate"));
             Do("click CLOSE");
@@ -38,6 +44,9 @@ namespace TorneRex.Tests
             Assert.DoesNotContain("drag to rotate", Screen());
             Do("click BACK");
             See("[SHOP");
+            StopServer();   // the connection drops: the collection says so
+            Do("click COLLECTION");
+            See("couldn't load collection");
         }
 
         // The set detail's chips and name search (case aside) narrow the Street Slam set together.

@@ -464,9 +464,10 @@ namespace TorneRex.Presentation
         IEnumerator LoadCollectionThen()
         {
             yield return LoadCatalog();
-            yield return _menuClient.FetchCollection(ApplyCollection, e => _collectionStatus.text = e);
+            bool loaded = false;
+            yield return _menuClient.FetchCollection(c => { loaded = true; ApplyCollection(c); }, e => _collectionStatus.text = e);
             HideLoading();
-            BuildCollectionUI();
+            if (loaded) BuildCollectionUI();
         }
 
         /// <summary>Two-level Collection: set list → set detail. Rebuilt from the local

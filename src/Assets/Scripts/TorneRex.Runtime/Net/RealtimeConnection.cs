@@ -58,6 +58,8 @@ namespace TorneRex.Sim
             {
                 try
                 {
+                    sb.Clear();      // a message cut off by the drop is not glued to the next one
+                    _ws?.Dispose();
                     _ws = new ClientWebSocket();
                     await _ws.ConnectAsync(new Uri(_url), _cts.Token);
                     Debug.Log("[TorneRex][WS] connected " + _url.Split('?')[0]);

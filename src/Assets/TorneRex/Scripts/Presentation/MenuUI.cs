@@ -129,8 +129,10 @@ namespace TorneRex.Presentation
         IEnumerator LoadShopThen()
         {
             yield return LoadCatalog();
-            yield return _menuClient.FetchShop(s => { _coins = s.coins; _packs = s.packs ?? Array.Empty<PackEntry>(); }, e => _shopStatus.text = e);
+            bool loaded = false;
+            yield return _menuClient.FetchShop(s => { loaded = true; _coins = s.coins; _packs = s.packs ?? Array.Empty<PackEntry>(); }, e => _shopStatus.text = e);
             HideLoading();
+            if (!loaded) yield break;
             if (_coinLabel != null) _coinLabel.text = _coins.ToString();
             BuildShopUI();
         }

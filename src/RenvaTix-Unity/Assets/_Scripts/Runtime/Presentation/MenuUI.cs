@@ -254,7 +254,7 @@ namespace TorneRex.Presentation
             AddDmBubble(text, true);
             ScrollDmToBottom();
             StartCoroutine(_menuClient.SendDirectMessage(_chatFriendId, text,
-                ok => { if (!ok) Debug.LogWarning("[TorneRex][Menu] DM send failed"); }));
+                ok => { if (!ok) { Debug.LogWarning("[TorneRex][Menu] DM send failed"); AddDmBubble("(not sent)", true); ScrollDmToBottom(); } }));
             // keep focus for quick successive messages
             if (_dmInput != null) _dmInput.ActivateInputField();
         }

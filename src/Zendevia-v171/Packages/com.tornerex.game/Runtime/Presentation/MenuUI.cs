@@ -45,17 +45,20 @@ namespace TorneRex.Presentation
             _questsStatus.text = "claiming…";
             bool leveled = false;
             int level = 0;
+            string failed = null;
             foreach (var q in _quests)
             {
                 if (!q.completed || q.claimed || string.IsNullOrEmpty(q.id)) continue;
                 QuestClaimResp resp = null;
                 yield return _menuClient.ClaimQuest(q.id, r => resp = r);
                 if (resp != null && resp.leveledUp) { leveled = true; level = resp.level; }
+                if (resp == null || !resp.claimed) failed = resp?.message ?? "claim failed";
             }
-            AudioKit.Success();
+            if (failed != null) AudioKit.Error(); else AudioKit.Success();
             yield return LoadQuestsThen();
             yield return RefreshCoins();
             if (leveled) _questsStatus.text = $"Level up! You're now level {level}.";
+            if (failed != null) _questsStatus.text = failed;
         }
 
         private void MakeQuestRow(QuestData q)

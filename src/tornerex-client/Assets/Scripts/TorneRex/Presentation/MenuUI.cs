@@ -167,7 +167,7 @@ namespace TorneRex.Presentation
         {
             var mat = !string.IsNullOrEmpty(d.faceUpColor) && ColorUtility.TryParseHtmlString(d.faceUpColor, out var c) ? c : Color.gray;
             tile.SetArt(null, mat);
-            var rt = PogStudio.NewRT(MaxLiveRT);
+            var rt = PogStudio.NewRT(220);
             _tileRTs.Add(rt);
             tile.SetRenderTexture(rt);
             if (tile.Render3D != null) tile.Render3D.color = Color.white;
@@ -244,15 +244,16 @@ namespace TorneRex.Presentation
         private IEnumerator LoadWagerEligibility()
         {
             int owned = 0;
+            string error = null;
             yield return _menuClient.FetchCollection(c =>
             {
                 if (c?.items != null) foreach (var e in c.items) owned += e.count;
-            }, _ => { });
+            }, e => error = e);
             bool eligible = owned >= 1;
             if (_wagerStatus != null)
-                _wagerStatus.text = eligible
+                _wagerStatus.text = error ?? (eligible
                     ? $"You own {owned} pog{(owned == 1 ? "" : "s")} — what you field each round is what's at risk."
-                    : "You need at least 1 pog to wager. Win casual matches or open packs first.";
+                    : "You need at least 1 pog to wager. Win casual matches or open packs first.");
             if (_wagerGoBtn != null) _wagerGoBtn.interactable = eligible;
         }
 
