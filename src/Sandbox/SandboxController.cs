@@ -141,7 +141,7 @@ namespace TorneRex.Gameplay
         {
             if (config == null || config.stackTuning == null || config.pogPool == null || config.pogPool.Count == 0)
                 return 1f;
-            return config.stackTuning.count * (config.pogPool[0].thickness + config.stackTuning.gap);
+            return (_countOverride > 0 ? _countOverride : config.stackTuning.count) * (config.pogPool[0].thickness + config.stackTuning.gap);
         }
 
         // ---------- test hooks (eval harness) ----------

@@ -324,6 +324,8 @@ namespace TorneRex.Sim
                 req.SetRequestHeader("Content-Type", "application/json");
                 if (!string.IsNullOrEmpty(workerSecret)) req.SetRequestHeader("X-Worker-Secret", workerSecret);
                 yield return req.SendWebRequest();
+                if (req.result != UnityWebRequest.Result.Success || req.responseCode >= 300)
+                    Debug.LogWarning($"[TorneRex][Worker] result post failed ({req.responseCode}) for job {r.jobId}");
             }
         }
     }

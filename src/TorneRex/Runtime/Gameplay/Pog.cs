@@ -338,6 +338,7 @@ namespace TorneRex.Gameplay
             }
             else if (Definition != null)
             {
+                _mpb.SetTexture("_BaseMap", Texture2D.whiteTexture);
                 _mpb.SetColor("_BaseColor", Definition.faceUpColor);
             }
 

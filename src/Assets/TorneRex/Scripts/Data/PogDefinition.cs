@@ -27,7 +27,7 @@ namespace TorneRex.Data
         public Vector3 centerOfMassOffset = Vector3.zero;
         [Tooltip("Override inertia to avoid degenerate thin-disc inertia (jitter / over-eager flips).")]
         public bool overrideInertiaTensor = true;
-        public Vector3 inertiaTensor = new Vector3(0.0015f, 0.0015f, 0.0025f);
+        public Vector3 inertiaTensor = new Vector3(0.0015f, 0.0025f, 0.0015f);
 
         [Header("Damping / solver")]
         public float linearDamping = 0.05f;

@@ -64,7 +64,8 @@ namespace TorneRex.Gameplay
             for (int i = 0; i < composition.Count; i++)
             {
                 PogDefinition def = composition[i];
-                if (def == null) continue; // a missing/unknown def id on the client: skip this pog.
+                if (def == null) // a missing/unknown def id on the client: skip this pog, but take its draws (disc, yaw, tilt, axis).
+                { GaussianDisc(rng, t.jitterRadius); rng.NextDouble(); rng.NextDouble(); rng.NextDouble(); continue; }
                 float half = def.thickness * 0.5f;
                 y += half;
 

@@ -140,7 +140,7 @@ namespace TorneRex.Gameplay
             // Single source of truth: preview geometry/direction and shot velocity use the same launch state.
             Vector3 lp = LaunchPoint;
             Vector3 vel = Vector3.down;
-            PreviewVelocity(power, out lp, out vel);
+            if (PreviewVelocity(power, out var plp, out var pvel)) { lp = plp; vel = pvel; }
 
             var dir = new Vector3(vel.x, 0f, vel.z);
             dir = dir.sqrMagnitude > 1e-4f ? dir.normalized : Vector3.forward;

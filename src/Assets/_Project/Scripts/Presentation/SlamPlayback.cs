@@ -24,7 +24,10 @@ namespace TorneRex.Presentation
         {
             // Clear the previous replay's body objects so a new one doesn't stack on top.
             for (int i = transform.childCount - 1; i >= 0; i--)
+            {
+                foreach (var m in transform.GetChild(i).GetComponent<MeshRenderer>().sharedMaterials) Destroy(m);
                 Destroy(transform.GetChild(i).gameObject);
+            }
 
             _rec = rec; _center = worldCenter; _t = 0f;
             _playing = rec != null && rec.frameCount > 0 && rec.bodies != null && rec.bodies.Count > 0;
