@@ -35,10 +35,10 @@ namespace TorneRex.Presentation
             _marketStatus = UIKit.Label(_pMarket.transform, "", 20, new Color(0.8f, 0.85f, 0.9f), TextAnchor.UpperCenter);
             _marketStatus.rectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, 118f, 28f);
             _marketSearch = UIKit.Input(_pMarket.transform, "", 38, "search pogs by name…");
-            RectTransform rectTransform = (RectTransform)_marketSearch.transform;
-            rectTransform.pivot = (rectTransform.anchorMin = (rectTransform.anchorMax = new Vector2(1f, 1f)));
-            rectTransform.anchoredPosition = new Vector2(-16f, -70f);
-            rectTransform.sizeDelta = new Vector2(260f, 38f);
+            RectTransform marketSearchRt = (RectTransform)_marketSearch.transform;
+            marketSearchRt.pivot = (marketSearchRt.anchorMin = (marketSearchRt.anchorMax = new Vector2(1f, 1f)));
+            marketSearchRt.anchoredPosition = new Vector2(-16f, -70f);
+            marketSearchRt.sizeDelta = new Vector2(260f, 38f);
             if (_marketSearch.textComponent != null)
             {
                 _marketSearch.textComponent.fontSize = 17;
@@ -75,10 +75,10 @@ namespace TorneRex.Presentation
             StyleTab(_clTabOffer, active: true);
             StyleTab(_clTabWish, active: false);
             _clSearch = UIKit.Input(_pCreateListing.transform, "", 42, "search pogs by name…");
-            RectTransform rectTransform2 = (RectTransform)_clSearch.transform;
-            rectTransform2.pivot = (rectTransform2.anchorMin = (rectTransform2.anchorMax = new Vector2(0.5f, 1f)));
-            rectTransform2.anchoredPosition = new Vector2(0f, -150f);
-            rectTransform2.sizeDelta = new Vector2(560f, 42f);
+            RectTransform clSearchRt = (RectTransform)_clSearch.transform;
+            clSearchRt.pivot = (clSearchRt.anchorMin = (clSearchRt.anchorMax = new Vector2(0.5f, 1f)));
+            clSearchRt.anchoredPosition = new Vector2(0f, -150f);
+            clSearchRt.sizeDelta = new Vector2(560f, 42f);
             _clSearch.onValueChanged.AddListener(delegate(string s)
             {
                 _clSearchText = (s ?? "").Trim();
@@ -86,59 +86,59 @@ namespace TorneRex.Presentation
             });
             _clContent = UIKit.ScrollColumn(Body(_pCreateListing.transform, 202f, 24f), 10f, 12);
             _pBuy = UIKit.FullPanel(_root, "Buy", new Color(0f, 0f, 0f, 0.82f)).gameObject;
-            RectTransform rectTransform3 = UIKit.Card(_pBuy.transform, 700f, 14f);
-            UIKit.Label(rectTransform3, "BUY POG", 30, UIKit.Accent, TextAnchor.MiddleCenter);
-            _buyStatus = UIKit.Label(rectTransform3, "", 19, Color.white, TextAnchor.MiddleCenter);
-            GameObject gameObject = new GameObject("BuyGridHost", typeof(RectTransform));
-            RectTransform rectTransform4 = (RectTransform)gameObject.transform;
-            rectTransform4.SetParent(rectTransform3, worldPositionStays: false);
-            gameObject.AddComponent<LayoutElement>().preferredHeight = 320f;
-            _buyGrid = UIKit.ScrollColumn(rectTransform4, 6f, 8);
-            RectTransform parent = Row(rectTransform3, 52f);
-            _buyConfirm = RowButton(parent, "CONFIRM BUY", 240f, delegate
+            RectTransform buyCard = UIKit.Card(_pBuy.transform, 700f, 14f);
+            UIKit.Label(buyCard, "BUY POG", 30, UIKit.Accent, TextAnchor.MiddleCenter);
+            _buyStatus = UIKit.Label(buyCard, "", 19, Color.white, TextAnchor.MiddleCenter);
+            GameObject buyGridHost = new GameObject("BuyGridHost", typeof(RectTransform));
+            RectTransform buyGridHostRt = (RectTransform)buyGridHost.transform;
+            buyGridHostRt.SetParent(buyCard, worldPositionStays: false);
+            buyGridHost.AddComponent<LayoutElement>().preferredHeight = 320f;
+            _buyGrid = UIKit.ScrollColumn(buyGridHostRt, 6f, 8);
+            RectTransform buyButtons = Row(buyCard, 52f);
+            _buyConfirm = RowButton(buyButtons, "CONFIRM BUY", 240f, delegate
             {
                 StartCoroutine(DoBuy());
             });
-            RowButton(parent, "CANCEL", 150f, delegate
+            RowButton(buyButtons, "CANCEL", 150f, delegate
             {
                 _pBuy.SetActive(false);
             });
             _pBuy.SetActive(false);
             _pTrade = UIKit.FullPanel(_root, "Trade", new Color(0f, 0f, 0f, 0.86f)).gameObject;
-            GameObject gameObject2 = new GameObject("TradeBox", typeof(RectTransform), typeof(Image));
-            RectTransform rectTransform5 = (RectTransform)gameObject2.transform;
-            rectTransform5.SetParent(_pTrade.transform, worldPositionStays: false);
-            rectTransform5.pivot = (rectTransform5.anchorMin = (rectTransform5.anchorMax = new Vector2(0.5f, 0.5f)));
-            rectTransform5.sizeDelta = new Vector2(1060f, 680f);
-            Image component = gameObject2.GetComponent<Image>();
-            component.sprite = UISkin.RoundedFrame(22, 3);
-            component.type = Image.Type.Sliced;
-            component.color = UISkin.Panel;
-            _tradeHeading = AnchoredLabel(gameObject2.transform, "TRADE", 32, UIKit.Accent, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(24f, -58f), new Vector2(-24f, -14f), TextAnchor.MiddleCenter);
-            _tradeLockState = AnchoredLabel(gameObject2.transform, "", 20, Color.white, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(24f, -94f), new Vector2(-24f, -60f), TextAnchor.MiddleCenter);
-            AnchoredLabel(gameObject2.transform, "YOUR OFFER", 20, new Color(0.72f, 0.78f, 0.85f), new Vector2(0f, 1f), new Vector2(0.5f, 1f), new Vector2(24f, -124f), new Vector2(-12f, -96f), TextAnchor.UpperLeft);
-            _tradeMineCol = UIKit.ScrollColumn(SubRect(gameObject2.transform, new Vector2(0f, 0.46f), new Vector2(0.5f, 1f), new Vector2(24f, 6f), new Vector2(-12f, -126f)), 6f, 8);
-            AnchoredLabel(gameObject2.transform, "TAP TO ADD FROM YOUR COLLECTION", 16, new Color(0.66f, 0.72f, 0.8f), new Vector2(0f, 0.46f), new Vector2(0.5f, 0.46f), new Vector2(24f, -28f), new Vector2(-12f, -2f), TextAnchor.UpperLeft);
-            _tradeAddGrid = UIKit.ScrollColumn(SubRect(gameObject2.transform, new Vector2(0f, 0f), new Vector2(0.5f, 0.46f), new Vector2(24f, 64f), new Vector2(-12f, -30f)), 6f, 8);
-            AnchoredLabel(gameObject2.transform, "THEIR OFFER", 20, new Color(0.72f, 0.78f, 0.85f), new Vector2(0.5f, 1f), new Vector2(1f, 1f), new Vector2(12f, -124f), new Vector2(-24f, -96f), TextAnchor.UpperLeft);
-            _tradeTheirsCol = UIKit.ScrollColumn(SubRect(gameObject2.transform, new Vector2(0.5f, 0f), new Vector2(1f, 1f), new Vector2(12f, 64f), new Vector2(-24f, -126f)), 6f, 8);
-            _tradeLockBtn = CornerButton(gameObject2.transform, "LOCK", new Vector2(0.5f, 0f), new Vector2(0f, 16f), new Vector2(260f, 48f), delegate
+            GameObject tradeBox = new GameObject("TradeBox", typeof(RectTransform), typeof(Image));
+            RectTransform tradeBoxRt = (RectTransform)tradeBox.transform;
+            tradeBoxRt.SetParent(_pTrade.transform, worldPositionStays: false);
+            tradeBoxRt.pivot = (tradeBoxRt.anchorMin = (tradeBoxRt.anchorMax = new Vector2(0.5f, 0.5f)));
+            tradeBoxRt.sizeDelta = new Vector2(1060f, 680f);
+            Image tradeBoxImg = tradeBox.GetComponent<Image>();
+            tradeBoxImg.sprite = UISkin.RoundedFrame(22, 3);
+            tradeBoxImg.type = Image.Type.Sliced;
+            tradeBoxImg.color = UISkin.Panel;
+            _tradeHeading = AnchoredLabel(tradeBox.transform, "TRADE", 32, UIKit.Accent, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(24f, -58f), new Vector2(-24f, -14f), TextAnchor.MiddleCenter);
+            _tradeLockState = AnchoredLabel(tradeBox.transform, "", 20, Color.white, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(24f, -94f), new Vector2(-24f, -60f), TextAnchor.MiddleCenter);
+            AnchoredLabel(tradeBox.transform, "YOUR OFFER", 20, new Color(0.72f, 0.78f, 0.85f), new Vector2(0f, 1f), new Vector2(0.5f, 1f), new Vector2(24f, -124f), new Vector2(-12f, -96f), TextAnchor.UpperLeft);
+            _tradeMineCol = UIKit.ScrollColumn(SubRect(tradeBox.transform, new Vector2(0f, 0.46f), new Vector2(0.5f, 1f), new Vector2(24f, 6f), new Vector2(-12f, -126f)), 6f, 8);
+            AnchoredLabel(tradeBox.transform, "TAP TO ADD FROM YOUR COLLECTION", 16, new Color(0.66f, 0.72f, 0.8f), new Vector2(0f, 0.46f), new Vector2(0.5f, 0.46f), new Vector2(24f, -28f), new Vector2(-12f, -2f), TextAnchor.UpperLeft);
+            _tradeAddGrid = UIKit.ScrollColumn(SubRect(tradeBox.transform, new Vector2(0f, 0f), new Vector2(0.5f, 0.46f), new Vector2(24f, 64f), new Vector2(-12f, -30f)), 6f, 8);
+            AnchoredLabel(tradeBox.transform, "THEIR OFFER", 20, new Color(0.72f, 0.78f, 0.85f), new Vector2(0.5f, 1f), new Vector2(1f, 1f), new Vector2(12f, -124f), new Vector2(-24f, -96f), TextAnchor.UpperLeft);
+            _tradeTheirsCol = UIKit.ScrollColumn(SubRect(tradeBox.transform, new Vector2(0.5f, 0f), new Vector2(1f, 1f), new Vector2(12f, 64f), new Vector2(-24f, -126f)), 6f, 8);
+            _tradeLockBtn = CornerButton(tradeBox.transform, "LOCK", new Vector2(0.5f, 0f), new Vector2(0f, 16f), new Vector2(260f, 48f), delegate
             {
                 StartCoroutine(ToggleTradeLock());
             });
-            CornerButton(gameObject2.transform, "CANCEL", new Vector2(1f, 0f), new Vector2(-20f, 16f), new Vector2(160f, 48f), CancelTradeWindow);
-            _tradeStatus = AnchoredLabel(gameObject2.transform, "", 16, new Color(0.95f, 0.8f, 0.5f), new Vector2(0f, 0f), new Vector2(0.5f, 0f), new Vector2(24f, 16f), new Vector2(-12f, 52f), TextAnchor.MiddleLeft);
+            CornerButton(tradeBox.transform, "CANCEL", new Vector2(1f, 0f), new Vector2(-20f, 16f), new Vector2(160f, 48f), CancelTradeWindow);
+            _tradeStatus = AnchoredLabel(tradeBox.transform, "", 16, new Color(0.95f, 0.8f, 0.5f), new Vector2(0f, 0f), new Vector2(0.5f, 0f), new Vector2(24f, 16f), new Vector2(-12f, 52f), TextAnchor.MiddleLeft);
             _pTrade.SetActive(false);
             _pTradeInvite = UIKit.FullPanel(_root, "TradeInvite", new Color(0f, 0f, 0f, 0.82f)).gameObject;
-            RectTransform rectTransform6 = UIKit.Card(_pTradeInvite.transform, 600f, 14f);
-            UIKit.Label(rectTransform6, "TRADE REQUEST", 28, UIKit.Accent, TextAnchor.MiddleCenter);
-            _tradeInviteLabel = UIKit.Label(rectTransform6, "", 22, Color.white, TextAnchor.MiddleCenter);
-            RectTransform parent2 = Row(rectTransform6, 54f);
-            RowButton(parent2, "ACCEPT", 200f, delegate
+            RectTransform inviteCard = UIKit.Card(_pTradeInvite.transform, 600f, 14f);
+            UIKit.Label(inviteCard, "TRADE REQUEST", 28, UIKit.Accent, TextAnchor.MiddleCenter);
+            _tradeInviteLabel = UIKit.Label(inviteCard, "", 22, Color.white, TextAnchor.MiddleCenter);
+            RectTransform inviteButtons = Row(inviteCard, 54f);
+            RowButton(inviteButtons, "ACCEPT", 200f, delegate
             {
                 StartCoroutine(AcceptTradeInvite());
             });
-            RowButton(parent2, "DECLINE", 160f, delegate
+            RowButton(inviteButtons, "DECLINE", 160f, delegate
             {
                 StartCoroutine(DeclineTradeInvite());
             });
@@ -214,77 +214,74 @@ namespace TorneRex.Presentation
         {
             _lastListings = resp;
             ClearChildren(_marketContent);
-            ListingData[] array = resp?.listings ?? Array.Empty<ListingData>();
-            if (array.Length == 0)
+            ListingData[] listings = resp?.listings ?? Array.Empty<ListingData>();
+            if (listings.Length == 0)
             {
                 _marketStatus.text = (mine ? "You have no active listings — tap + SELL POGS." : "No listings yet — be the first to + SELL POGS.");
                 return;
             }
             if (!string.IsNullOrEmpty(_marketSearchText))
             {
-                array = array.Where((ListingData L) => (L.offers ?? Array.Empty<OfferData>()).Any((OfferData of) => !of.sold && (DefName(of.defId) ?? "").IndexOf(_marketSearchText, StringComparison.OrdinalIgnoreCase) >= 0)).ToArray();
-                if (array.Length == 0)
+                listings = listings.Where((ListingData l) => (l.offers ?? Array.Empty<OfferData>()).Any((OfferData of) => !of.sold && (DefName(of.defId) ?? "").IndexOf(_marketSearchText, StringComparison.OrdinalIgnoreCase) >= 0)).ToArray();
+                if (listings.Length == 0)
                 {
                     _marketStatus.text = "No listings match \"" + _marketSearchText + "\".";
                     return;
                 }
             }
-            _marketStatus.text = (mine ? $"{array.Length} active listing{((array.Length == 1) ? "" : "s")}" : $"{array.Length} listing{((array.Length == 1) ? "" : "s")} on the market");
-            ListingData[] array2 = array;
-            foreach (ListingData listing in array2)
+            _marketStatus.text = (mine ? $"{listings.Length} active listing{((listings.Length == 1) ? "" : "s")}" : $"{listings.Length} listing{((listings.Length == 1) ? "" : "s")} on the market");
+            foreach (ListingData listing in listings)
             {
-                ListingData cap = listing;
-                string text = (listing.mine ? "Your listing" : ("Seller: " + listing.seller)) + "    accepts as payment: " + WishText(listing.wantDefs);
+                string header = (listing.mine ? "Your listing" : ("Seller: " + listing.seller)) + "    accepts as payment: " + WishText(listing.wantDefs);
                 if (!listing.mine)
                 {
-                    text += "    ·  tap a pog to buy";
+                    header += "    ·  tap a pog to buy";
                 }
-                UIKit.SectionHeader(_marketContent, text);
-                RectTransform parent = UIKit.GridSection(_marketContent, new Vector2(BottomBarH, 160f), new Vector2(12f, 12f));
-                bool flag = false;
-                OfferData[] array3 = listing.offers ?? Array.Empty<OfferData>();
-                for (int j = 0; j < array3.Length; j++)
+                UIKit.SectionHeader(_marketContent, header);
+                RectTransform grid = UIKit.GridSection(_marketContent, new Vector2(BottomBarH, 160f), new Vector2(12f, 12f));
+                bool anyUnsold = false;
+                OfferData[] offers = listing.offers ?? Array.Empty<OfferData>();
+                for (int j = 0; j < offers.Length; j++)
                 {
-                    OfferData of = array3[j];
+                    OfferData of = offers[j];
                     if (!of.sold)
                     {
-                        flag = true;
-                        OfferData co = of;
+                        anyUnsold = true;
                         PogDefData def = _catalogData?.defs?.FirstOrDefault((PogDefData x) => x.id == of.defId);
-                        string text2 = $"{of.price}p";
+                        string price = $"{of.price}p";
                         if (def != null)
                         {
-                            MakeTradeTile(parent, def, delegate
+                            MakeTradeTile(grid, def, delegate
                             {
-                                if (!cap.mine)
+                                if (!listing.mine)
                                 {
-                                    OpenBuy(cap, co);
+                                    OpenBuy(listing, of);
                                 }
-                            }, true, false, text2);
+                            }, true, false, price);
                             continue;
                         }
-                        RectTransform parent2 = Row(_marketContent, 50f);
-                        RowLabel(parent2, $"{DefName(of.defId)}  —  {of.price} wishlist pog{((of.price == 1) ? "" : "s")}", Color.white);
-                        if (!cap.mine)
+                        RectTransform row = Row(_marketContent, 50f);
+                        RowLabel(row, $"{DefName(of.defId)}  —  {of.price} wishlist pog{((of.price == 1) ? "" : "s")}", Color.white);
+                        if (!listing.mine)
                         {
-                            RowButton(parent2, "BUY", 90f, delegate
+                            RowButton(row, "BUY", 90f, delegate
                             {
-                                OpenBuy(cap, co);
+                                OpenBuy(listing, of);
                             });
                         }
                     }
                 }
-                if (!flag)
+                if (!anyUnsold)
                 {
                     UIKit.Label(_marketContent, "(all offers sold)", 15, new Color(0.7f, 0.72f, 0.78f), TextAnchor.MiddleCenter);
                 }
                 if (listing.mine)
                 {
-                    RectTransform parent3 = Row(_marketContent, 46f);
-                    RowLabel(parent3, "", Color.white);
-                    RowButton(parent3, "CANCEL LISTING", 200f, delegate
+                    RectTransform cancelRow = Row(_marketContent, 46f);
+                    RowLabel(cancelRow, "", Color.white);
+                    RowButton(cancelRow, "CANCEL LISTING", 200f, delegate
                     {
-                        StartCoroutine(DoCancelListing(cap.id));
+                        StartCoroutine(DoCancelListing(listing.id));
                     });
                 }
             }
@@ -318,59 +315,58 @@ namespace TorneRex.Presentation
 
         private int BuyPicked(string def)
         {
-            int num = 0;
+            int count = 0;
             foreach (string buyPick in _buyPicks)
             {
                 if (buyPick == def)
                 {
-                    num++;
+                    count++;
                 }
             }
-            return num;
+            return count;
         }
 
         private void RebuildBuyUI(OfferData offer)
         {
             ClearChildren(_buyGrid);
-            PogDefData pogDefData = _catalogData?.defs?.FirstOrDefault((PogDefData x) => x.id == offer.defId);
-            RectTransform parent = Row(_buyGrid, 56f);
-            if (pogDefData != null)
+            PogDefData offerDef = _catalogData?.defs?.FirstOrDefault((PogDefData x) => x.id == offer.defId);
+            RectTransform headerRow = Row(_buyGrid, 56f);
+            if (offerDef != null)
             {
-                AddRowThumb(parent, pogDefData, 50f);
+                AddRowThumb(headerRow, offerDef, 50f);
             }
-            RowLabel(parent, $"Buying <b>{DefName(offer.defId)}</b>  —  pay <color=#f2d933>{_buyPrice} wishlist pog{((_buyPrice == 1) ? "" : "s")}</color>, choose which:", Color.white);
-            List<string> list = (from d in _buyWish.Distinct()
+            RowLabel(headerRow, $"Buying <b>{DefName(offer.defId)}</b>  —  pay <color=#f2d933>{_buyPrice} wishlist pog{((_buyPrice == 1) ? "" : "s")}</color>, choose which:", Color.white);
+            List<string> payable = (from d in _buyWish.Distinct()
                 where _owned.TryGetValue(d, out var value) && value > 0
                 select d).ToList();
-            if (list.Count == 0)
+            if (payable.Count == 0)
             {
                 UIKit.Label(_buyGrid, "You own none of the pogs this seller wants.", 17, new Color(0.9f, 0.7f, 0.6f), TextAnchor.MiddleCenter);
             }
-            foreach (string def in list)
+            foreach (string def in payable)
             {
-                string cap = def;
                 int own = _owned[def];
-                PogDefData pogDefData2 = _catalogData?.defs?.FirstOrDefault((PogDefData x) => x.id == def);
-                RectTransform parent2 = Row(_buyGrid, 56f);
-                if (pogDefData2 != null)
+                PogDefData wantDef = _catalogData?.defs?.FirstOrDefault((PogDefData x) => x.id == def);
+                RectTransform row = Row(_buyGrid, 56f);
+                if (wantDef != null)
                 {
-                    AddRowThumb(parent2, pogDefData2, 46f);
+                    AddRowThumb(row, wantDef, 46f);
                 }
-                RowLabel(parent2, $"{DefName(def)}  <color=#9aa0aa>have {own}</color>  ·  <color=#f2d933>{BuyPicked(cap)} chosen</color>", Color.white);
-                RowButton(parent2, "−", 48f, delegate
+                RowLabel(row, $"{DefName(def)}  <color=#9aa0aa>have {own}</color>  ·  <color=#f2d933>{BuyPicked(def)} chosen</color>", Color.white);
+                RowButton(row, "−", 48f, delegate
                 {
-                    int num = _buyPicks.LastIndexOf(cap);
-                    if (num >= 0)
+                    int index = _buyPicks.LastIndexOf(def);
+                    if (index >= 0)
                     {
-                        _buyPicks.RemoveAt(num);
+                        _buyPicks.RemoveAt(index);
                         RebuildBuyUI(offer);
                     }
                 });
-                RowButton(parent2, "+", 48f, delegate
+                RowButton(row, "+", 48f, delegate
                 {
-                    if (BuyPicked(cap) < own && _buyPicks.Count < _buyPrice)
+                    if (BuyPicked(def) < own && _buyPicks.Count < _buyPrice)
                     {
-                        _buyPicks.Add(cap);
+                        _buyPicks.Add(def);
                         RebuildBuyUI(offer);
                     }
                 });
@@ -468,18 +464,18 @@ namespace TorneRex.Presentation
             HashSet<string> shown = new HashSet<string>();
             int count = 0;
             if (!string.IsNullOrEmpty(search)) { Func<PogDefData, bool> inc = include; include = x => inc(x) && (x.displayName ?? "").IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0; }
-            SetData[] array = _catalogData.sets ?? Array.Empty<SetData>();
-            foreach (SetData set in array)
+            SetData[] sets = _catalogData.sets ?? Array.Empty<SetData>();
+            foreach (SetData set in sets)
             {
-                List<PogDefData> list = _catalogData.defs.Where((PogDefData x) => x.setId == set.id && include(x) && shown.Add(x.id)).ToList();
+                List<PogDefData> setDefs = _catalogData.defs.Where((PogDefData x) => x.setId == set.id && include(x) && shown.Add(x.id)).ToList();
                 string header = set.name;
                 if (showOwnership)
                 {
-                    int num = _catalogData.defs.Count((PogDefData x) => x.setId == set.id);
-                    int num2 = _catalogData.defs.Count((PogDefData x) => x.setId == set.id && (_owned.TryGetValue(x.id, out var value) ? value : 0) > 0);
-                    header = $"{set.name}   (you own {num2}/{num})";
+                    int setTotal = _catalogData.defs.Count((PogDefData x) => x.setId == set.id);
+                    int setOwned = _catalogData.defs.Count((PogDefData x) => x.setId == set.id && (_owned.TryGetValue(x.id, out var value) ? value : 0) > 0);
+                    header = $"{set.name}   (you own {setOwned}/{setTotal})";
                 }
-                AddSetSection(header, list);
+                AddSetSection(header, setDefs);
             }
             AddSetSection("Other", _catalogData.defs.Where((PogDefData x) => !shown.Contains(x.id) && include(x)).ToList());
             return count;
