@@ -112,45 +112,45 @@ namespace TorneRex.Presentation
             if (onClick != null) btn.onClick.AddListener(() => onClick());
 
             bool hasProg = progress01 >= 0f;
-            float texDy = (hasProg ? 19f : 12f) * s;
-            float etcDy = (hasProg ? -3f : -12f) * s;
+            float titleDy = (hasProg ? 19f : 12f) * s;
+            float subDy = (hasProg ? -3f : -12f) * s;
 
-            var texLabel = UIKit.Label(bar, title, Mathf.RoundToInt(17f * s), new Color(0.97f, 0.96f, 0.92f), TextAnchor.MiddleLeft);
-            texLabel.font = UIKit.FontBold;
-            texLabel.raycastTarget = false;
-            texLabel.resizeTextForBestFit = true;
-            texLabel.resizeTextMinSize = 9;
-            texLabel.resizeTextMaxSize = Mathf.RoundToInt(17f * s);
-            var trt = texLabel.rectTransform;
+            var titleLabel = UIKit.Label(bar, title, Mathf.RoundToInt(17f * s), new Color(0.97f, 0.96f, 0.92f), TextAnchor.MiddleLeft);
+            titleLabel.font = UIKit.FontBold;
+            titleLabel.raycastTarget = false;
+            titleLabel.resizeTextForBestFit = true;
+            titleLabel.resizeTextMinSize = 9;
+            titleLabel.resizeTextMaxSize = Mathf.RoundToInt(17f * s);
+            var trt = titleLabel.rectTransform;
             trt.anchorMin = trt.anchorMax = new Vector2(0.5f, 0.5f); trt.pivot = new Vector2(0, 0.5f);
             trt.sizeDelta = new Vector2(availW, 26f * s);
-            trt.anchoredPosition = new Vector2(iconRight, texDy);
+            trt.anchoredPosition = new Vector2(iconRight, titleDy);
 
-            var etcLabel = UIKit.Label(bar, subtitle, Mathf.RoundToInt(13f * s), accent, TextAnchor.MiddleLeft);
-            etcLabel.raycastTarget = false;
-            etcLabel.resizeTextForBestFit = true;
-            etcLabel.resizeTextMinSize = 8;
-            etcLabel.resizeTextMaxSize = Mathf.RoundToInt(13f * s);
-            var ert = etcLabel.rectTransform;
+            var subLabel = UIKit.Label(bar, subtitle, Mathf.RoundToInt(13f * s), accent, TextAnchor.MiddleLeft);
+            subLabel.raycastTarget = false;
+            subLabel.resizeTextForBestFit = true;
+            subLabel.resizeTextMinSize = 8;
+            subLabel.resizeTextMaxSize = Mathf.RoundToInt(13f * s);
+            var ert = subLabel.rectTransform;
             ert.anchorMin = ert.anchorMax = new Vector2(0.5f, 0.5f); ert.pivot = new Vector2(0, 0.5f);
             ert.sizeDelta = new Vector2(availW, 22f * s);
-            ert.anchoredPosition = new Vector2(iconRight, etcDy);
+            ert.anchoredPosition = new Vector2(iconRight, subDy);
 
             if (hasProg)
             {
                 float trackW = availW;
                 var track = new GameObject("Track", typeof(RectTransform), typeof(Image));
-                var trt2 = (RectTransform)track.transform; trt2.SetParent(bar, false);
-                trt2.anchorMin = trt2.anchorMax = new Vector2(0.5f, 0.5f); trt2.pivot = new Vector2(0, 0.5f);
-                trt2.sizeDelta = new Vector2(trackW, 6f * s);
-                trt2.anchoredPosition = new Vector2(iconRight, -22f * s);
+                var trackRt = (RectTransform)track.transform; trackRt.SetParent(bar, false);
+                trackRt.anchorMin = trackRt.anchorMax = new Vector2(0.5f, 0.5f); trackRt.pivot = new Vector2(0, 0.5f);
+                trackRt.sizeDelta = new Vector2(trackW, 6f * s);
+                trackRt.anchoredPosition = new Vector2(iconRight, -22f * s);
                 var ti = track.GetComponent<Image>();
                 ti.sprite = UISkin.RoundedFrame(3, 1); ti.type = Image.Type.Sliced;
                 ti.color = new Color(1f, 1f, 1f, 0.14f);
                 ti.raycastTarget = false;
 
                 var fill = new GameObject("Fill", typeof(RectTransform), typeof(Image));
-                var frt = (RectTransform)fill.transform; frt.SetParent(trt2, false);
+                var frt = (RectTransform)fill.transform; frt.SetParent(trackRt, false);
                 frt.anchorMin = new Vector2(0, 0); frt.anchorMax = new Vector2(Mathf.Clamp01(progress01), 1);
                 frt.offsetMin = frt.offsetMax = Vector2.zero;
                 var fi = fill.GetComponent<Image>();
@@ -179,7 +179,7 @@ namespace TorneRex.Presentation
                 bt.raycastTarget = false;
             }
 
-            return etcLabel;
+            return subLabel;
         }
 
         // ---------------------------------------------------------------

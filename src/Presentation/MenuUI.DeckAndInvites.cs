@@ -151,8 +151,7 @@ namespace TorneRex.Presentation
         /// what you see here is exactly what you'll carry into the match.</summary>
         private void MakeDeckPogTile(Transform grid, PogDefData d, int count)
         {
-            UIKit.Tile tile = null;
-            tile = UIKit.MakeTile(grid, () => RemoveFromDeck(d.id));
+            var tile = UIKit.MakeTile(grid, () => RemoveFromDeck(d.id));
             tile.Key = "deck:" + d.id;
             tile.SetLabel($"{d.displayName}  ×{count}");
             tile.SetCount(count);

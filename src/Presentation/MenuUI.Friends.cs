@@ -27,14 +27,13 @@ namespace TorneRex.Presentation
                 UIKit.SectionHeader(_friendsContent, $"MATCH INVITES ({invites.Length})");
                 foreach (var iv in invites)
                 {
-                    var inv = iv;
                     var r = Row(_friendsContent, 50f);
                     string wager = iv.mode == "STAKES" ? "  <color=#f2d933>(WAGER)</color>" : "";
                     RowLabel(r, Trunc(iv.fromHandle, 17) + wager, Color.white);
                     RowButton(r, "JOIN", 64f,
-                        () => StartCoroutine(DoAcceptInvite(inv.id)));
+                        () => StartCoroutine(DoAcceptInvite(iv.id)));
                     RowButton(r, "NO", 48f,
-                        () => StartCoroutine(DoDeclineInvite(inv.id)));
+                        () => StartCoroutine(DoDeclineInvite(iv.id)));
                 }
             }
             // --- Incoming requests ---
@@ -44,11 +43,10 @@ namespace TorneRex.Presentation
                 UIKit.SectionHeader(_friendsContent, $"REQUESTS ({incoming.Length})");
                 foreach (var q in incoming)
                 {
-                    var req = q;
                     var r = Row(_friendsContent, 50f);
-                    RowLabel(r, Trunc(req.handle, 17), Color.white);
-                    RowButton(r, "OK", 52f, () => StartCoroutine(DoRespond(req.id, true)));
-                    RowButton(r, "NO", 48f, () => StartCoroutine(DoRespond(req.id, false)));
+                    RowLabel(r, Trunc(q.handle, 17), Color.white);
+                    RowButton(r, "OK", 52f, () => StartCoroutine(DoRespond(q.id, true)));
+                    RowButton(r, "NO", 48f, () => StartCoroutine(DoRespond(q.id, false)));
                 }
             }
 
@@ -61,16 +59,15 @@ namespace TorneRex.Presentation
 
             foreach (var f in friends)
             {
-                var fr = f;
                 var r = Row(_friendsContent, 50f);
                 string dot = f.online ? "<color=#3ad36a>●</color>" : "<color=#6b7280>○</color>";
                 string unread = f.unread > 0 ? $"  <color=#f2d933>({f.unread})</color>" : "";
                 RowLabel(r, $"{dot} {Trunc(f.handle, 10)}{unread}", f.online ? Color.white : dim);
                 if (f.online)
-                    RowButton(r, "CHALLENGE", 96f, () => ShowInviteSend(fr.accountId, fr.handle));
-                RowButton(r, "CHAT", 52f, () => OpenChat(fr.accountId, fr.handle));
+                    RowButton(r, "CHALLENGE", 96f, () => ShowInviteSend(f.accountId, f.handle));
+                RowButton(r, "CHAT", 52f, () => OpenChat(f.accountId, f.handle));
                 if (f.online)
-                    RowButton(r, "TRADE", 56f, () => StartCoroutine(DoTradeInvite(fr.accountId, fr.handle)));
+                    RowButton(r, "TRADE", 56f, () => StartCoroutine(DoTradeInvite(f.accountId, f.handle)));
             }
 
             var outgoing = d?.outgoing ?? System.Array.Empty<RequestEntry>();
@@ -79,10 +76,9 @@ namespace TorneRex.Presentation
                 UIKit.SectionHeader(_friendsContent, $"SENT ({outgoing.Length})");
                 foreach (var q in outgoing)
                 {
-                    var req = q;
                     var r = Row(_friendsContent, 46f);
                     RowLabel(r, Trunc(q.handle, 17) + " <color=#9aa0aa>(pending)</color>", dim);
-                    RowButton(r, "X", 44f, () => StartCoroutine(DoRemoveFriend(req.id)));
+                    RowButton(r, "X", 44f, () => StartCoroutine(DoRemoveFriend(q.id)));
                 }
             }
 
@@ -94,11 +90,10 @@ namespace TorneRex.Presentation
                 UIKit.SectionHeader(_friendsContent, "RECENT OPPONENTS");
                 foreach (var o in strangers)
                 {
-                    var opp = o;
                     var r = Row(_friendsContent, 50f);
                     string dot = o.online ? "<color=#3ad36a>●</color> " : "";
                     RowLabel(r, dot + Trunc(o.handle, 17), o.online ? Color.white : dim);
-                    RowButton(r, "ADD", 64f, () => StartCoroutine(DoAddByHandle(opp.handle)));
+                    RowButton(r, "ADD", 64f, () => StartCoroutine(DoAddByHandle(o.handle)));
                 }
             }
         }
@@ -262,8 +257,8 @@ namespace TorneRex.Presentation
         // ---------------- Fullscreen toggle ----------------
         void ToggleFullscreen()
         {
-            bool go = !UnityEngine.Screen.fullScreen;
-            if (go)
+            bool toFull = !UnityEngine.Screen.fullScreen;
+            if (toFull)
             {
                 var res = UnityEngine.Screen.currentResolution;
                 UnityEngine.Screen.SetResolution(res.width, res.height, FullScreenMode.FullScreenWindow);
@@ -276,7 +271,7 @@ namespace TorneRex.Presentation
             if (_fullscreenBtn != null)
             {
                 var t = _fullscreenBtn.GetComponentInChildren<Text>();
-                if (t != null) t.text = go ? "FULLSCREEN: ON" : "FULLSCREEN: OFF";
+                if (t != null) t.text = toFull ? "FULLSCREEN: ON" : "FULLSCREEN: OFF";
             }
         }
 

@@ -217,14 +217,14 @@ namespace TorneRex.Presentation
                 string opp = string.IsNullOrEmpty(_client.OpponentName) ? "Opponent" : _client.OpponentName;
                 _hudScore.text = $"Round {_client.Round}/{_client.RoundsTotal}  ·  You {_client.ScoreYou} : {_client.ScoreOpp} {opp}  ·  pile {_client.Pile}{(_client.StakesMatch ? "  ·  WAGER" : "")}";
                 bool playing = _view != null && _view.IsPlaying;
-                bool tilt = _client.IsYourTurn && !_client.Busy && !playing;
-                _hudTurn.text = _client.ThrowFailed && tilt ? (_client.ThrowFailedNetwork ? "couldn't reach the server — check your connection, then slam again" : "slam failed — aim & throw again")
+                bool canThrow = _client.IsYourTurn && !_client.Busy && !playing;
+                _hudTurn.text = _client.ThrowFailed && canThrow ? (_client.ThrowFailedNetwork ? "couldn't reach the server — check your connection, then slam again" : "slam failed — aim & throw again")
                     : playing ? "" : _client.Busy ? "slamming…" : (_client.IsYourTurn ? "YOUR TURN" : $"{opp} is up");
                 if (_client.ServerUnreachable) { _hudClock.gameObject.SetActive(true); _hudClock.text = "connection lost — trying to reconnect…"; _hudClock.color = new Color(0.95f, 0.35f, 0.3f); }
                 else if (_client.RealtimeReconnecting) { _hudClock.gameObject.SetActive(true); _hudClock.text = "reconnecting…"; _hudClock.color = new Color(0.97f, 0.75f, 0.3f); }
                 else UpdateTurnClock(playing || _client.Busy);
-                UpdateTiltReadout(tilt);
-                DriveThrowHud(tilt);
+                UpdateTiltReadout(canThrow);
+                DriveThrowHud(canThrow);
             }
             else if (_client.InCommit)
             {
@@ -361,10 +361,9 @@ namespace TorneRex.Presentation
             _hudSelectedSlammer = ids.Count > 0 ? ids[0] : "standard";
             foreach (var id in ids)
             {
-                var cid = id;
                 var def = _catalog?.GetSlammer(id);
                 string label = def != null ? def.displayName : id;
-                var sBtn = UIKit.Button(_hudSlammerRow, label, () => SelectHudSlammer(cid), 40);
+                var sBtn = UIKit.Button(_hudSlammerRow, label, () => SelectHudSlammer(id), 40);
                 var sTx = sBtn.GetComponentInChildren<Text>();
                 if (sTx != null) sTx.fontSize = 18;
                 _hudSlammerBtns.Add((sBtn, id));

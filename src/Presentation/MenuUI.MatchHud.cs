@@ -113,7 +113,7 @@ namespace TorneRex.Presentation
             if (delta > 0)
             {
                 int total = _client.YourMaxCommit > 0 ? _client.YourMaxCommit : max;
-                if (CommitTotal() >= total) { _deckStatusFlashRoundCap(); return; }
+                if (CommitTotal() >= total) { FlashRoundCap(); return; }
             }
             int next = Mathf.Clamp(cur + delta, 0, max);
             _commitQty[id] = next;
@@ -121,7 +121,7 @@ namespace TorneRex.Presentation
         }
 
         // Flash the commit status line when the round cap is hit but the player tries to add more.
-        void _deckStatusFlashRoundCap()
+        void FlashRoundCap()
         {
             if (_commitStatus != null && _client != null)
                 _commitStatus.text = $"<color=#f2b04a>field up to {_client.YourMaxCommit} this round — keep at least one pog for each later round.</color>";

@@ -145,13 +145,12 @@ namespace TorneRex.Presentation
             if (_packs.Length == 0) { UIKit.SectionHeader(_shopContent, "No packs available — check back soon"); return; }
             foreach (var p in _packs)
             {
-                var cap = p;
                 bool canAfford = _coins >= p.cost;
                 string setName = _catalogData?.sets?.FirstOrDefault(s => s.id == p.setId)?.name ?? p.setId;
                 string summary = p.kind == "SLAMMER"
                     ? $"{p.pulls} random slammer{(p.pulls == 1 ? "" : "s")}"
                     : $"{p.pulls} random pog{(p.pulls == 1 ? "" : "s")} from the {setName} set";
-                var b = UIKit.Button(_shopContent, $"{p.name}    —    {p.cost} coins\n<size=17><color=#aab2c0>{summary}</color></size>", () => StartCoroutine(OnOpenPack(cap)), 84);
+                var b = UIKit.Button(_shopContent, $"{p.name}    —    {p.cost} coins\n<size=17><color=#aab2c0>{summary}</color></size>", () => StartCoroutine(OnOpenPack(p)), 84);
                 b.interactable = canAfford;
             }
         }
@@ -282,7 +281,7 @@ namespace TorneRex.Presentation
         static Color RarityLabelColor(string r)
         {
             var n = NormRarity(r);
-            if (n == "legendary" || n == "exotic") return new Color(0.95f, 0.38f, 0.85f); // magenta for the top tiers
+            if (n == "legendary" || n == "exotic") return UISkin.Magenta; // magenta for the top tiers
             return RarityColor(r);
         }
 

@@ -170,8 +170,7 @@ namespace TorneRex.Presentation
             int n = _owned.TryGetValue(d.id, out var c) ? c : 0;
             bool owned = n > 0;
             if (!ColorUtility.TryParseHtmlString(d.faceUpColor ?? "", out var pog)) pog = Color.gray;
-            UIKit.Tile tile = null;
-            tile = UIKit.MakeTile(grid,
+            var tile = UIKit.MakeTile(grid,
                 owned ? (Action)(() => OpenInspect(d)) : null);   // locked = silhouette
             if (!owned && tile.Button != null) { tile.Button.transition = Selectable.Transition.None; tile.Button.interactable = false; }
             tile.Key = d.id;

@@ -52,10 +52,9 @@ namespace TorneRex.Presentation
                     d => _owned.TryGetValue(d.id, out int ownedN) && ownedN > 0 && !offeredSet.Contains(d.id),
                     (grid, d) =>
                     {
-                        var capD = d;
                         MakeTradeTile(grid, d, () =>
                         {
-                            if (_offerDraft.Count < 10) { _offerDraft.Add((capD.id, 1)); BuildCreateListingUI(); }
+                            if (_offerDraft.Count < 10) { _offerDraft.Add((d.id, 1)); BuildCreateListingUI(); }
                         }, true, false, null).SetCount(_owned[d.id]);
                     }, false) == 0)
                 {
@@ -68,13 +67,12 @@ namespace TorneRex.Presentation
                 if (RenderTilesBySet(_clContent, _clSearchText, d => true,
                     (grid, d) =>
                     {
-                        var capD = d;
                         bool owned = _owned.TryGetValue(d.id, out int ownedN) && ownedN > 0;
                         bool wanted = _wantDraft.Contains(d.id);
                         var tile = MakeTradeTile(grid, d, () =>
                         {
-                            if (_wantDraft.Contains(capD.id)) _wantDraft.Remove(capD.id);
-                            else if (_wantDraft.Count < 10) _wantDraft.Add(capD.id);
+                            if (_wantDraft.Contains(d.id)) _wantDraft.Remove(d.id);
+                            else if (_wantDraft.Count < 10) _wantDraft.Add(d.id);
                             BuildCreateListingUI();
                         }, owned, wanted, null);
                         if (owned) tile.SetCount(ownedN);
@@ -255,8 +253,7 @@ namespace TorneRex.Presentation
                 foreach (var def in _catalogData?.defs?.Where(d => _owned.TryGetValue(d.id, out int c) && c > 0) ?? Enumerable.Empty<PogDefData>())
                 {
                     int avail = _owned[def.id] - _tradeMyDraft.Count(x => x == def.id);
-                    var capD = def;
-                    MakeTradeTile(addG, def, () => { if (avail > 0) StageAdd(capD.id); }, avail > 0, false, $"{avail} free");
+                    MakeTradeTile(addG, def, () => { if (avail > 0) StageAdd(def.id); }, avail > 0, false, $"{avail} free");
                 }
             }
 
@@ -406,20 +403,20 @@ namespace TorneRex.Presentation
             if (artImg.sprite == null) artImg.color = new Color(0.06f, 0.05f, 0.10f, 0.96f);
 
             // Pod row: 3 sections tiling the art's three stat cards.
-            float podRight = -0.224f * w, podLeft = -0.136f * w;
-            float podShopLeft = 0.06800002f * w, podShopRight = 0.17199999f * w;
-            float podPlayRight = -0.065f * w, podPlayLeft = 0.14999998f * w;
-            float podWidthRatio = 0.25f * w;
+            float newsX = -0.224f * w, questsX = -0.136f * w;
+            float rankedX = 0.06800002f * w, friendsX = 0.17199999f * w;
+            float questsRight = -0.065f * w, rankedRight = 0.14999998f * w;
+            float friendsRight = 0.25f * w;
 
             // ---- NEWS plaque on the bottom band.
-            BuildNewsPlaque(rt, podRight);
+            BuildNewsPlaque(rt, newsX);
 
-            _bbQuests = BottomSection(rt, podLeft, podPlayRight, "DAILY QUESTS", "TAP TO VIEW", UISkin.Primary, null, 0f, () => { AudioKit.Click(); Show(Screen.Quests); });
+            _bbQuests = BottomSection(rt, questsX, questsRight, "DAILY QUESTS", "TAP TO VIEW", UISkin.Primary, null, 0f, () => { AudioKit.Click(); Show(Screen.Quests); });
             // _lastProgFill holds the most recently created bar's fill — the daily quests pod's bar.
             _bbQuestFill = _lastProgFill;
-            BottomSection(rt, podShopLeft, podPlayLeft, "RANKED SEASON", "COMING SOON", new Color(0.55f, 0.57f, 0.64f), null, -1f,
+            BottomSection(rt, rankedX, rankedRight, "RANKED SEASON", "COMING SOON", new Color(0.55f, 0.57f, 0.64f), null, -1f,
                 () => BottomToast("Ranked season — coming soon"));
-            _bbFriends = BottomSection(rt, podShopRight, podWidthRatio, "FRIENDS", "0 ONLINE", new Color(0.42f, 0.95f, 0.50f), null, -1f,
+            _bbFriends = BottomSection(rt, friendsX, friendsRight, "FRIENDS", "0 ONLINE", new Color(0.42f, 0.95f, 0.50f), null, -1f,
                 () => { AudioKit.Click(); ToggleDock(); });
             var friendsSec = rt.Find("Pod_FRIENDS");
             if (friendsSec != null)
