@@ -145,7 +145,7 @@ namespace TorneRex.Presentation
             UIKit.NavButton(navCol, "deck", "DECK", "Pick what you bring", () => Show(Screen.Deck));
             _tradeNav = UIKit.NavButton(navCol, "trade", "TRADE", "Marketplace & swaps", () =>
             {
-                if (_level >= 5) Show(Screen.Market);
+                if (_level >= TradeMinLevel) Show(Screen.Market);
             });
             foreach (var txt in _tradeNav.GetComponentsInChildren<Text>(true))
                 if (txt.text == "Marketplace & swaps") { _tradeNavSub = txt; break; }
@@ -457,7 +457,7 @@ namespace TorneRex.Presentation
             }, 40);
             {
                 var resetNote = UIKit.Label(stackCard, "won pogs leave the stack; refills when empty",
-                    14, new Color(0.62f, 0.66f, 0.74f), TextAnchor.MiddleCenter);
+                    14, UISkin.TextDim, TextAnchor.MiddleCenter);
                 resetNote.GetComponent<LayoutElement>().preferredHeight = 20;
             }
             UIKit.PanelBehind(stackRt, new Color(0.04f, 0.03f, 0.07f, 0.55f), 18, 12);
@@ -531,7 +531,7 @@ namespace TorneRex.Presentation
             slamStripRt.pivot = new Vector2(0.5f, 0f);
             slamStripRt.offsetMin = new Vector2(24f, 16f);
             slamStripRt.offsetMax = new Vector2(-24f, 150f); // ends just below the pog columns
-            var slamStripTitleRt = ((RectTransform)UIKit.Label(slamStrip.transform, "SLAMMERS — tap to add/remove (up to 4)", 18, new Color(0.72f, 0.78f, 0.85f), TextAnchor.UpperCenter).rectTransform);
+            var slamStripTitleRt = UIKit.Label(slamStrip.transform, "SLAMMERS — tap to add/remove (up to 4)", 18, new Color(0.72f, 0.78f, 0.85f), TextAnchor.UpperCenter).rectTransform;
             slamStripTitleRt.anchorMin = new Vector2(0f, 1f);
             slamStripTitleRt.anchorMax = new Vector2(1f, 1f);
             slamStripTitleRt.pivot = new Vector2(0.5f, 1f);
@@ -715,17 +715,17 @@ namespace TorneRex.Presentation
 
             // ---------------- inspect (3D spin of a pog or the Slammer) ----------
             _pInspect = UIKit.FullPanel(_root, "Inspect", new Color(0.02f, 0.02f, 0.05f, 0.975f)).gameObject;
-            var inspectImg_go = new GameObject("InspectRender", typeof(RectTransform), typeof(RawImage));
-            var inspectImgRt = (RectTransform)inspectImg_go.transform;
+            var inspectImgGo = new GameObject("InspectRender", typeof(RectTransform), typeof(RawImage));
+            var inspectImgRt = (RectTransform)inspectImgGo.transform;
             inspectImgRt.SetParent(_pInspect.transform, false);
             inspectImgRt.anchorMin = inspectImgRt.anchorMax = inspectImgRt.pivot = new Vector2(0.5f, 0.5f);
             inspectImgRt.sizeDelta = new Vector2(700, 700);
             inspectImgRt.anchoredPosition = new Vector2(0f, -28f);
-            _inspectImg = inspectImg_go.GetComponent<RawImage>();
+            _inspectImg = inspectImgGo.GetComponent<RawImage>();
             _inspectImg.raycastTarget = false;
             _inspectInfo = UIKit.Label(_pInspect.transform, "", 34, Color.white, TextAnchor.UpperCenter);
             _inspectInfo.font = UIKit.FontBold;
-            var inspectInfoRt = ((RectTransform)_inspectInfo.rectTransform);
+            var inspectInfoRt = _inspectInfo.rectTransform;
             inspectInfoRt.anchorMin = new Vector2(0f, 1f);
             inspectInfoRt.anchorMax = new Vector2(1f, 1f);
             inspectInfoRt.pivot = new Vector2(0.5f, 1f);
@@ -761,7 +761,7 @@ namespace TorneRex.Presentation
 
             {
                 var scrimGo = new GameObject("Scrim", typeof(RectTransform), typeof(Image));
-                ((RectTransform)scrimGo.transform).SetParent(_pBoot.transform, false);
+                scrimGo.transform.SetParent(_pBoot.transform, false);
                 UIKit.Stretch((RectTransform)scrimGo.transform);
                 scrimGo.GetComponent<Image>().color = new Color(0.03f, 0.02f, 0.06f, 0.55f);
                 scrimGo.GetComponent<Image>().raycastTarget = false;

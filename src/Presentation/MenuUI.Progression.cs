@@ -72,7 +72,7 @@ namespace TorneRex.Presentation
             bool claimable = q.completed && !q.claimed;
             rowImg.color = claimable ? new Color(0.16f, 0.15f, 0.08f, 0.98f) : UISkin.Panel;
 
-            long shown = Math.Min(q.progress, (long)q.target);
+            long shown = Math.Min(q.progress, q.target);
             var title = UIKit.Label(row.transform, $"{q.title}   ({shown}/{q.target})", 23, Color.white, TextAnchor.UpperLeft);
             title.font = UIKit.FontBold;
             var titleRt = title.rectTransform;
@@ -202,7 +202,7 @@ namespace TorneRex.Presentation
         private void RefreshTradeGate()
         {
             if (_tradeNav == null) return;
-            bool unlocked = _level >= 5;
+            bool unlocked = _level >= TradeMinLevel;
             _tradeNav.interactable = unlocked;
             var fx = _tradeNav.GetComponent<NavButtonFx>();
             if (fx != null) fx.enabled = unlocked; // no shine/pop/target ring on a locked pod
@@ -210,7 +210,7 @@ namespace TorneRex.Presentation
             if (img != null) img.color = unlocked ? Color.white : new Color(0.55f, 0.55f, 0.6f);
             if (_tradeNavSub != null)
             {
-                _tradeNavSub.text  = unlocked ? "Marketplace & swaps" : $"Level {5} required";
+                _tradeNavSub.text  = unlocked ? "Marketplace & swaps" : $"Level {TradeMinLevel} required";
                 _tradeNavSub.color = unlocked ? new Color(0.9f, 0.92f, 0.96f) : new Color(0.97f, 0.62f, 0.52f);
             }
         }
@@ -360,7 +360,7 @@ namespace TorneRex.Presentation
 
             _progHeader.text = $"LEVEL {_level}";
             int pct = _xpToNext > 0
-                ? Mathf.Clamp(Mathf.RoundToInt(100f * _xp / (float)_xpToNext), 0, 100) : 0;
+                ? Mathf.Clamp(Mathf.RoundToInt(100f * _xp / _xpToNext), 0, 100) : 0;
             _progStatus.text = $"{_xp}/{_xpToNext} XP to level {_level + 1} ({pct}%) · earn XP from matches & daily quests";
 
             int count = _tiers.Length;

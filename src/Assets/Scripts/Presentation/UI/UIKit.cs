@@ -676,7 +676,7 @@ namespace TorneRex.Presentation
                 hoverImg.color = new Color(1, 1, 1, 0f);
 
                 var normalClr = Color.white;
-                var normalTitle = new Color(0.10f, 0.08f, 0.03f);
+                var normalTitle = UISkin.Ink;
                 var normalSub = new Color(0.90f, 0.92f, 0.96f);
                 var hoverTitle = new Color(0.20f, 0.16f, 0.06f);
 
