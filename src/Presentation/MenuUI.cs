@@ -48,14 +48,14 @@ namespace TorneRex.Presentation
         private Button _collTabPogs, _collTabSlam;
         private string _collSetId;     // collection grid: current set page (null = All)
         private int _collFilter;       // 0 all, 1 grade, 2 secret, 3 promo
-        // Slammer inspect bay (SM-5): shares the pog inspect overlay plate/stage.
+        // Slammer inspect bay: shares the pog inspect overlay plate/stage.
         private SlammerDefinition _inspectSlammer;
 
-        // --- SM-5: in-match slammer strip ------------------------------------
+        // --- in-match slammer strip ------------------------------------
         private GameObject _hudSlammerPanel;
         private RectTransform _hudSlammerRow;
 
-        // --- SM-4: casual pick-N modal ---------------------------------------
+        // --- casual pick-N modal ---------------------------------------
         private GameObject _pCommit;
         private Text _commitTitle, _commitStatus, _commitCount, _commitClock;
         private RectTransform _commitGrid;
@@ -66,7 +66,7 @@ namespace TorneRex.Presentation
         private float _commitClockAnchorTime;
         private bool _commitSent;                  // disables Lock In during the win beat
 
-        // --- SM-6: round celebration banner + end-of-round summary ------------
+        // --- round celebration banner + end-of-round summary ------------
         private GameObject _pRoundBanner, _pRoundSummary;
         private Text _roundBannerText, _roundSummaryTitle, _roundSummaryText, _roundSummaryBtnText;
         private int _summarySeenRound;             // last round whose summary was already shown
