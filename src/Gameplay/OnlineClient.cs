@@ -527,9 +527,9 @@ namespace TorneRex.Sim
         /// <summary>fetch marketplace catalog</summary>
         public IEnumerator FetchCatalog(Action<CatalogData> ok, Action<string> fail)
         {
-            yield return Send(HttpMethod.Get, "/catalog", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/catalog", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<CatalogData>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<CatalogData>(json));
                 else fail?.Invoke("couldn't load catalog");
             });
         }
@@ -537,27 +537,27 @@ namespace TorneRex.Sim
         /// <summary>fetch your collection</summary>
         public IEnumerator FetchCollection(Action<CollectionResp> ok, Action<string> fail)
         {
-            yield return Send(HttpMethod.Get, "/collection", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/collection", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<CollectionResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<CollectionResp>(json));
                 else fail?.Invoke("couldn't load collection");
             });
         }
 
         public IEnumerator FetchNews(Action<NewsResp> ok, Action<string> fail)
         {
-            yield return Send(HttpMethod.Get, "/news", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/news", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<NewsResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<NewsResp>(json));
                 else fail?.Invoke("couldn't load news");
             });
         }
 
         public IEnumerator FetchDeck(Action<DeckResp> ok, Action<string> fail)
         {
-            yield return Send(HttpMethod.Get, "/deck", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/deck", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<DeckResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<DeckResp>(json));
                 else fail?.Invoke("couldn't load deck");
             });
         }
@@ -565,9 +565,9 @@ namespace TorneRex.Sim
         public IEnumerator SaveDeck(string[] pogIds, string[] slammerIds, Action<DeckResp> ok, Action<string> fail)
         {
             var body = JsonUtility.ToJson(new DeckPutReq { pogIds = pogIds, slammerIds = slammerIds });
-            yield return Send(HttpMethod.Put, "/deck", body, (sub, json) =>
+            yield return Send(HttpMethod.Put, "/deck", body, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<DeckResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<DeckResp>(json));
                 else fail?.Invoke(json ?? "save failed");
             });
         }
@@ -582,29 +582,29 @@ namespace TorneRex.Sim
         public IEnumerator FetchListings(string def, Action<ListingsResp> ok, Action<string> fail)
         {
             var path = "/listings" + (string.IsNullOrEmpty(def) ? "" : "?def=" + UnityEngine.Networking.UnityWebRequest.EscapeURL(def));
-            yield return Send(HttpMethod.Get, path, null, (sub, json) =>
+            yield return Send(HttpMethod.Get, path, null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<ListingsResp>(json)); else fail?.Invoke("couldn't load listings");
+                if (success) ok?.Invoke(JsonUtility.FromJson<ListingsResp>(json)); else fail?.Invoke("couldn't load listings");
             });
         }
 
         /// <summary>your own listings</summary>
         public IEnumerator FetchMyListings(Action<ListingsResp> ok)
         {
-            yield return Send(HttpMethod.Get, "/listings/mine", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/listings/mine", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<ListingsResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<ListingsResp>(json));
             });
         }
 
         /// <summary>create a listing</summary>
         public IEnumerator CreateListing(CreateListingBody body, Action<CreateListingResp> done)
         {
-            yield return Send(HttpMethod.Post, "/listings", JsonUtility.ToJson(body), (sub, json) =>
+            yield return Send(HttpMethod.Post, "/listings", JsonUtility.ToJson(body), (success, json) =>
             {
                 // Fall back to a failure message when the body isn't a response.
                 var r = TryJson<CreateListingResp>(json) ?? new CreateListingResp { message = "create failed" };
-                if (!sub) r.id = null; // HTTP failure must not read as success
+                if (!success) r.id = null; // HTTP failure must not read as success
                 done?.Invoke(r);
             });
         }
@@ -612,10 +612,10 @@ namespace TorneRex.Sim
         /// <summary>buy a listing</summary>
         public IEnumerator BuyOffer(string listingId, BuyBody body, Action<BuyResp> done)
         {
-            yield return Send(HttpMethod.Post, $"/listings/{listingId}/buy", JsonUtility.ToJson(body), (sub, json) =>
+            yield return Send(HttpMethod.Post, $"/listings/{listingId}/buy", JsonUtility.ToJson(body), (success, json) =>
             {
                 var r = TryJson<BuyResp>(json) ?? new BuyResp { message = "buy failed" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR"; // HTTP failure must not read as success
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR"; // HTTP failure must not read as success
                 done?.Invoke(r);
             });
         }
@@ -623,7 +623,7 @@ namespace TorneRex.Sim
         /// <summary>cancel your own listing</summary>
         public IEnumerator CancelListing(string listingId, Action<bool> done)
         {
-            yield return Send(HttpMethod.Post, $"/listings/{listingId}/cancel", null, (sub, json) => done?.Invoke(sub));
+            yield return Send(HttpMethod.Post, $"/listings/{listingId}/cancel", null, (success, json) => done?.Invoke(success));
         }
 
         // ---- Trades ----------------------------------------------------------
@@ -631,7 +631,7 @@ namespace TorneRex.Sim
         {
             yield return Send(HttpMethod.Post, "/trade/invite",
                 JsonUtility.ToJson(new TradeInviteBody { toId = toId }),
-                (sub, json) => done?.Invoke(TryJson<TradeInviteResp>(json) ?? new TradeInviteResp { message = "invite failed" }));
+                (success, json) => done?.Invoke(TryJson<TradeInviteResp>(json) ?? new TradeInviteResp { message = "invite failed" }));
         }
         public IEnumerator TradeAccept(string id, Action done)  => Send(HttpMethod.Post, $"/trade/{id}/accept",  null, (_, __) => done?.Invoke());
         public IEnumerator TradeDecline(string id)              => Send(HttpMethod.Post, $"/trade/{id}/decline", null, (_, __) => { });
@@ -644,9 +644,9 @@ namespace TorneRex.Sim
         /// <summary>fetch your profile (does NOT need a match)</summary>
         public IEnumerator FetchMe(Action<MeResp> ok, Action<string> fail)
         {
-            yield return Send(HttpMethod.Get, "/me", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/me", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<MeResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<MeResp>(json));
                 else fail?.Invoke("couldn't load profile");
             });
         }
@@ -655,12 +655,12 @@ namespace TorneRex.Sim
         public IEnumerator SetUsername(string username, Action<UsernameResp> done)
         {
             var body = JsonUtility.ToJson(new UsernameReqBody { username = username });
-            yield return Send(HttpMethod.Post, "/username", body, (sub, json) =>
+            yield return Send(HttpMethod.Post, "/username", body, (success, json) =>
             {
                 UsernameResp r = null;
                 try { r = JsonUtility.FromJson<UsernameResp>(json); } catch { }
                 if (r == null) r = new UsernameResp { error = "ERROR", message = "couldn't set name" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
                 done?.Invoke(r);
             });
         }
@@ -668,58 +668,58 @@ namespace TorneRex.Sim
         /// <summary>fetch shop item catalog</summary>
         public IEnumerator FetchShop(Action<ShopResp> ok, Action<string> fail)
         {
-            yield return Send(HttpMethod.Get, "/shop", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/shop", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<ShopResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<ShopResp>(json));
                 else fail?.Invoke("couldn't load shop");
             });
         }
 
         public IEnumerator FetchCurrency(Action<long> ok)
         {
-            yield return Send(HttpMethod.Get, "/currency", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/currency", null, (success, json) =>
             {
-                if (sub) { var c = JsonUtility.FromJson<CurrencyResp>(json); ok?.Invoke(c != null ? c.coins : 0); }
+                if (success) { var c = JsonUtility.FromJson<CurrencyResp>(json); ok?.Invoke(c != null ? c.coins : 0); }
             });
         }
 
         public IEnumerator FetchProgression(Action<ProgressionResp> ok)
         {
-            yield return Send(HttpMethod.Get, "/progression", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/progression", null, (success, json) =>
             {
-                if (sub) { var p = JsonUtility.FromJson<ProgressionResp>(json); if (p != null) ok?.Invoke(p); }
+                if (success) { var p = JsonUtility.FromJson<ProgressionResp>(json); if (p != null) ok?.Invoke(p); }
             });
         }
 
         public IEnumerator ClaimTier(int level, Action<TierClaimResp> done)
         {
-            yield return Send(HttpMethod.Post, "/progression/claim/" + level, null, (sub, json) =>
+            yield return Send(HttpMethod.Post, "/progression/claim/" + level, null, (success, json) =>
             {
                 TierClaimResp r = null;
                 try { r = JsonUtility.FromJson<TierClaimResp>(json); } catch { }
                 if (r == null) r = new TierClaimResp { error = "ERROR", message = "claim failed" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
                 done?.Invoke(r);
             });
         }
 
         public IEnumerator FetchQuests(Action<QuestsResp> ok, Action<string> fail)
         {
-            yield return Send(HttpMethod.Get, "/quests", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/quests", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<QuestsResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<QuestsResp>(json));
                 else fail?.Invoke("couldn't load quests");
             });
         }
 
         public IEnumerator ClaimQuest(string questId, Action<QuestClaimResp> done)
         {
-            yield return Send(HttpMethod.Post, $"/quests/{questId}/claim", null, (sub, json) =>
+            yield return Send(HttpMethod.Post, $"/quests/{questId}/claim", null, (success, json) =>
             {
                 QuestClaimResp r = null;
                 try { r = JsonUtility.FromJson<QuestClaimResp>(json); } catch { }
                 if (r == null) r = new QuestClaimResp { error = "ERROR", message = "claim failed" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
                 done?.Invoke(r);
             });
         }
@@ -728,12 +728,12 @@ namespace TorneRex.Sim
         public IEnumerator OpenPack(string packId, Action<OpenPackResp> done)
         {
             var body = JsonUtility.ToJson(new ShopBuyReqBody { packId = packId });
-            yield return Send(HttpMethod.Post, "/openpack", body, (sub, json) =>
+            yield return Send(HttpMethod.Post, "/openpack", body, (success, json) =>
             {
                 OpenPackResp r = null;
                 try { r = JsonUtility.FromJson<OpenPackResp>(json); } catch { }
                 if (r == null) r = new OpenPackResp { error = "ERROR", message = "open failed" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
                 done?.Invoke(r);
             });
         }
@@ -741,12 +741,12 @@ namespace TorneRex.Sim
         public IEnumerator Redeem(string code, Action<RedeemResp> done)
         {
             var body = JsonUtility.ToJson(new RedeemReqBody { code = code });
-            yield return Send(HttpMethod.Post, "/redeem", body, (sub, json) =>
+            yield return Send(HttpMethod.Post, "/redeem", body, (success, json) =>
             {
                 RedeemResp r = null;
                 try { r = JsonUtility.FromJson<RedeemResp>(json); } catch { }
                 if (r == null) r = new RedeemResp { error = "INVALID", message = "redeem failed" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
                 done?.Invoke(r);
             });
         }
@@ -754,21 +754,21 @@ namespace TorneRex.Sim
         // ---- Social -------------------------------------------------------
         public IEnumerator FetchFriends(Action<FriendsResp> ok)
         {
-            yield return Send(HttpMethod.Get, "/friends", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/friends", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<FriendsResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<FriendsResp>(json));
             });
         }
 
         public IEnumerator SendFriendRequest(string handle, Action<FriendActionResp> done)
         {
             var body = JsonUtility.ToJson(new FriendRequestBody { handle = handle });
-            yield return Send(HttpMethod.Post, "/friends/request", body, (sub, json) =>
+            yield return Send(HttpMethod.Post, "/friends/request", body, (success, json) =>
             {
                 FriendActionResp r = null;
                 try { r = JsonUtility.FromJson<FriendActionResp>(json); } catch { }
                 if (r == null) r = new FriendActionResp { error = "ERROR", message = "request failed" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
                 done?.Invoke(r);
             });
         }
@@ -777,26 +777,26 @@ namespace TorneRex.Sim
         {
             yield return Send(HttpMethod.Post, $"/friends/{id}/respond",
                 JsonUtility.ToJson(new RespondBody { accept = accept }),
-                (sub, json) => done?.Invoke());
+                (success, json) => done?.Invoke());
         }
 
         public IEnumerator RemoveFriend(string id, Action done)
         {
-            yield return Send(HttpMethod.Delete, $"/friends/{id}", null, (sub, json) => done?.Invoke());
+            yield return Send(HttpMethod.Delete, $"/friends/{id}", null, (success, json) => done?.Invoke());
         }
 
         public IEnumerator BlockUser(string accountId, Action done)
         {
             yield return Send(HttpMethod.Post, "/friends/block",
                 JsonUtility.ToJson(new BlockBody { accountId = accountId }),
-                (sub, json) => done?.Invoke());
+                (success, json) => done?.Invoke());
         }
 
         public IEnumerator FetchMessages(string otherId, Action<MessagesResp> ok)
         {
-            yield return Send(HttpMethod.Get, $"/messages/{otherId}", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, $"/messages/{otherId}", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<MessagesResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<MessagesResp>(json));
             });
         }
 
@@ -804,51 +804,51 @@ namespace TorneRex.Sim
         {
             yield return Send(HttpMethod.Post, "/messages",
                 JsonUtility.ToJson(new SendMessageBody { toId = toId, text = text }),
-                (sub, json) => done?.Invoke(sub));
+                (success, json) => done?.Invoke(success));
         }
 
         public IEnumerator SetInvisible(bool invisible, Action<bool> done)
         {
             yield return Send(HttpMethod.Post, "/presence/invisible",
                 JsonUtility.ToJson(new InvisibleBody { invisible = invisible }),
-                (sub, json) => done?.Invoke(sub));
+                (success, json) => done?.Invoke(success));
         }
 
         public IEnumerator SendInvite(string toId, string mode, Action<FriendActionResp> done)
         {
             var body = JsonUtility.ToJson(new InviteReqBody { toId = toId, mode = mode });
-            yield return Send(HttpMethod.Post, "/invites", body, (sub, json) =>
+            yield return Send(HttpMethod.Post, "/invites", body, (success, json) =>
             {
                 FriendActionResp r = null;
                 try { r = JsonUtility.FromJson<FriendActionResp>(json); } catch { }
                 if (r == null) r = new FriendActionResp { error = "ERROR", message = "invite failed" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
                 done?.Invoke(r);
             });
         }
 
         public IEnumerator AcceptInvite(string id, Action<MatchStartResp> done)
         {
-            yield return Send(HttpMethod.Post, $"/invites/{id}/accept", "", (sub, json) =>
+            yield return Send(HttpMethod.Post, $"/invites/{id}/accept", "", (success, json) =>
             {
                 MatchStartResp r = null;
                 try { r = JsonUtility.FromJson<MatchStartResp>(json); } catch { }
                 if (r == null) r = new MatchStartResp { error = "ERROR", message = "couldn't join" };
-                if (!sub && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
+                if (!success && string.IsNullOrEmpty(r.error)) r.error = "ERROR";
                 done?.Invoke(r);
             });
         }
 
         public IEnumerator DeclineInvite(string id, Action done)
         {
-            yield return Send(HttpMethod.Post, $"/invites/{id}/decline", "", (sub, json) => done?.Invoke());
+            yield return Send(HttpMethod.Post, $"/invites/{id}/decline", "", (success, json) => done?.Invoke());
         }
 
         public IEnumerator FetchRecentOpponents(Action<RecentOpponentsResp> ok)
         {
-            yield return Send(HttpMethod.Get, "/recent-opponents", null, (sub, json) =>
+            yield return Send(HttpMethod.Get, "/recent-opponents", null, (success, json) =>
             {
-                if (sub) ok?.Invoke(JsonUtility.FromJson<RecentOpponentsResp>(json));
+                if (success) ok?.Invoke(JsonUtility.FromJson<RecentOpponentsResp>(json));
             });
         }
 
