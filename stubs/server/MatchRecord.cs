@@ -1,5 +1,5 @@
 // Server stand-in: the match record in its smallest form — an id, the two players and the kind (CASUAL or STAKES) —
-// as invite matches (Friends.cs) create it; the online matches (issue 11) take it over. Creating one records the
+// as invite matches (Friends.cs) create it; the online matches (Matches.cs) take it over. Creating one records the
 // two players as each other's recent opponents (GET /recent-opponents).
 using System;
 using System.Collections.Generic;

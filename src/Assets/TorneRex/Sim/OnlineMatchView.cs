@@ -411,8 +411,7 @@ namespace TorneRex.Sim
                 if (pog == null || pog.Definition == null) continue;
                 string hash = catalog.ArtHash(pog.Definition.id);
                 if (string.IsNullOrEmpty(hash)) continue;               // placeholder stays
-                var captured = pog;
-                artCache.GetTexture(hash, tex => { if (captured != null) captured.SetFrontTexture(tex); });
+                artCache.GetTexture(hash, tex => { if (pog != null) pog.SetFrontTexture(tex); });
             }
         }
 
