@@ -420,8 +420,8 @@ namespace TorneRex.Gameplay
             }
 
             float effPower = _throw.IsCharging ? _throw.Power : idlePreviewPower;
-            if (_preview != null && _throw.PreviewVelocity(effPower, out var vel, out var angVel))
-                _preview.Show(vel, angVel, UnityEngine.Physics.gravity.y, config.slammer.linearDamping,
+            if (_preview != null && _throw.PreviewVelocity(effPower, out var launchPoint, out var velocity))
+                _preview.Show(launchPoint, velocity, UnityEngine.Physics.gravity.y, config.slammer.linearDamping,
                               Time.fixedDeltaTime, config.throwTuning.previewSteps, pileCenter.y);
         }
 

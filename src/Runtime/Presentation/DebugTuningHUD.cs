@@ -35,10 +35,10 @@ namespace TorneRex.Presentation
             GUILayout.Label($"Power {(tc != null ? tc.Power : 0f):0.00}   Angle {(tc != null ? tc.AngleDeg : 0f):0.}° (Q/E)   Charging {(tc != null && tc.IsCharging)}");
             GUILayout.Label("Camera: = / - zoom · [ / ] rotate  (or scroll / middle-drag)");
 
-            SpinInput _spin = sandbox.Spin;
-            if (_spin != null)
+            SpinInput spin = sandbox.Spin;
+            if (spin != null)
             {
-                GUILayout.Label($"Spin offset ({_spin.ClickOffset.x:0.0},{_spin.ClickOffset.y:0.0})  curl {_spin.CurlInput:0.0}");
+                GUILayout.Label($"Spin offset ({spin.ClickOffset.x:0.0},{spin.ClickOffset.y:0.0})  curl {spin.CurlInput:0.0}");
             }
             GUILayout.Label($"Last throw: won {sandbox.LastFaceUp}/{sandbox.LastTotal}  commits {sandbox.LastCommits}");
             GUILayout.Label($"WON total: {sandbox.TotalWon}    pile remaining: {sandbox.Pogs?.Count ?? 0}");
@@ -86,9 +86,9 @@ namespace TorneRex.Presentation
             GUILayout.Space(6);
             GUILayout.Label("Spin (keyboard):  ←/→ side · ↑/↓ back · , / . curl");
             DrawSpinWidget();
-            if (_spin != null)
+            if (spin != null)
             {
-                GUILayout.Label($"  curl {_spin.CurlInput:0.00}");
+                GUILayout.Label($"  curl {spin.CurlInput:0.00}");
             }
             GUILayout.EndArea();
         }

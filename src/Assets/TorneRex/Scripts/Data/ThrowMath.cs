@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace TorneRex.Gameplay
 {
-    /// <summary>Pure throw math shared by the authoritative sim and the ThrowPreview so the arc drawn is the arc
+    /// <summary>Pure throw math shared by the authoritative sim and the TrajectoryPreview so the arc drawn is the arc
     /// that happens. Stateless: no UnityEngine.Physics. Owns ComputeSlam, ResolveLaunchVelocity, LaunchRotation,
     /// ComputeSpin and StepTrajectory (the preview's pure sample stepper).</summary>
     public static class ThrowMath
@@ -48,11 +48,11 @@ namespace TorneRex.Gameplay
         public static Quaternion LaunchRotation(in TorneRex.Core.ThrowSpec spec)
         {
             if (spec.slammerTiltDeg <= 0.01f) return Quaternion.identity;
-            var aw = new Vector3(spec.aimDir.x, 0f, spec.aimDir.z);
-            aw = aw.sqrMagnitude > 1e-6f ? aw.normalized : Vector3.forward;
+            var dirXz = new Vector3(spec.aimDir.x, 0f, spec.aimDir.z);
+            dirXz = dirXz.sqrMagnitude > 1e-6f ? dirXz.normalized : Vector3.forward;
 
-            Vector3 up = Vector3.Cross(Vector3.up, aw);
-            return Quaternion.AngleAxis(Mathf.Clamp(spec.slammerTiltDeg, 0f, 89f), up);
+            Vector3 axis = Vector3.Cross(Vector3.up, dirXz);
+            return Quaternion.AngleAxis(Mathf.Clamp(spec.slammerTiltDeg, 0f, 89f), axis);
         }
 
         /// <summary>The launch SPIN the Slammer consumes (world space): curl about world up, plus the click offset's
