@@ -87,38 +87,35 @@ namespace UnityEngine.StandIn
                 var texts = new List<string>();
                 CollectTexts(t, texts);
                 foreach (var over in TextsOver(t)) texts.Add(ShownText(over.gameObject).Trim());
-                var b = button;
                 w.Report(new ScreenItem
                 {
                     Kind = "button", Label = string.Join(" ", texts),
-                    Interactable = b.enabled && b.interactable && groupInteractable,
-                    Click = () => { EventSystem.current?.SetSelectedGameObject(b.gameObject); b.onClick.Invoke(); },
+                    Interactable = button.enabled && button.interactable && groupInteractable,
+                    Click = () => { EventSystem.current?.SetSelectedGameObject(button.gameObject); button.onClick.Invoke(); },
                 });
                 inControl = true;
             }
             else if (input != null)
             {
-                var f = input;
-                string ph = (f.placeholder as Text)?.text ?? "";
+                string ph = (input.placeholder as Text)?.text ?? "";
                 string before = TextJustBefore(t);
                 string label = string.IsNullOrEmpty(before) ? ph : string.IsNullOrEmpty(ph) ? before : before + " | " + ph;
                 w.Report(new ScreenItem
                 {
-                    Kind = "input", Label = label, Value = f.DisplayText,
-                    Interactable = f.enabled && f.interactable && groupInteractable,
-                    Set = v => f.StandInType(v),
+                    Kind = "input", Label = label, Value = input.DisplayText,
+                    Interactable = input.enabled && input.interactable && groupInteractable,
+                    Set = v => input.StandInType(v),
                 });
                 inControl = true;
             }
             else if (slider != null)
             {
-                var s = slider;
                 w.Report(new ScreenItem
                 {
                     Kind = "slider", Label = NearestLabelBefore(t) ?? go.name,
-                    Value = s.value.ToString("0.###", CultureInfo.InvariantCulture),
-                    Interactable = s.enabled && s.interactable && groupInteractable,
-                    Set = v => s.value = float.Parse(v, NumberStyles.Float, CultureInfo.InvariantCulture),
+                    Value = slider.value.ToString("0.###", CultureInfo.InvariantCulture),
+                    Interactable = slider.enabled && slider.interactable && groupInteractable,
+                    Set = v => slider.value = float.Parse(v, NumberStyles.Float, CultureInfo.InvariantCulture),
                 });
                 inControl = true;
             }

@@ -230,7 +230,7 @@ namespace TorneRex.Gameplay
                 return;
             }
 
-            var up = (Vector3)transform.up;
+            var up = transform.up;
             var tilt = Vector3.Angle(up, Vector3.down);
             if (tilt <= _flip.flipLockAngleDeg)
             {
