@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace TorneRex.Data
 {
-    /// <summary>Shared flip math (plan layer 4 + the "curated dials" principle). Values are INITIAL; tune in Play
+    /// <summary>Shared flip math (the "curated dials" principle). Values are INITIAL; tune in Play
     /// Mode, then bake into the authored composition. Numbers with no home in the tuning assets yet are grouped as
     /// NAMED FIELDS below.</summary>
     [CreateAssetMenu(menuName = "TorneRex/Tuning/Flip", fileName = "FlipTuning")]

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace TorneRex.Data
 {
-    /// <summary>Central tuning container (plan sec. 2.2). Cross-ref only; the mutators live on the pog/slammer
+    /// <summary>Central tuning container. Cross-ref only; the mutators live on the pog/slammer
     /// definitions.</summary>
     [CreateAssetMenu(menuName = "TorneRex/Game Config", fileName = "GameConfig")]
     public sealed class GameConfig : ScriptableObject

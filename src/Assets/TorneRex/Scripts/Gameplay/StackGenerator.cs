@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace TorneRex.Gameplay
 {
-    /// <summary>Composition-driven pile generator (plan sec. 4, layer 5), used by both local/debug and network (host) paths.</summary>
+    /// <summary>Composition-driven pile generator, used by both local/debug and network (host) paths.</summary>
     public sealed class StackGenerator : MonoBehaviour
     {
         /// <summary>Legacy/demo path: fills <paramref name="count"/> pogs weighted randomly from the config pool.</summary>
